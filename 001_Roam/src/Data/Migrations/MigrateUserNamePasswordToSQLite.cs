@@ -1,0 +1,33 @@
+using Roam.Data.Model;
+using Roam.Infrastructure.Migrations;
+using Roam.Utils;
+
+namespace Roam.Data.Migrations
+{
+    /// <summary>
+    /// Copies the stored credential value into AlvovexSetting as the last logged-in user.
+    /// </summary>
+    internal class MigrateUsernamePasswordToSQLite : DbMigration<MigrateUsernamePasswordToSQLite>
+    {
+        private readonly IFileUtils _fileUtils;
+
+        public MigrateUsernamePasswordToSQLite(IFileUtils fileUtils) : base(202012141257, false)
+        {
+            _fileUtils = fileUtils;
+        }
+
+        public override void Apply(SQLite.SQLiteConnection connection)
+        {
+            var kvPairCredentials = _fileUtils.RetrieveCredentials();
+            // The insert happens only when a key is present. The value, not the key, is what gets
+            // stored.
+            if (!string.IsNullOrEmpty(kvPairCredentials.Key))
+            {        
+                var insertScript = "INSERT INTO AlvovexSetting (key, value) VALUES (?, ?)";
+                // A plain insert. It fails if the LastLoggedInUser setting already exists and the
+                // key column is unique.
+                connection.Execute(insertScript, (int)AlvovexConfigSetting.LastLoggedInUser, kvPairCredentials.Value);
+            }
+        }
+    }
+}
