@@ -32,8 +32,7 @@ namespace Roam.Data.Model
 
         public byte[] ThumbnailData { get; set; }
 
-        [DependsOn(nameof(ThumbnailData))]
-        [DependsOn(nameof(FileName))]
+        [DependsOn(nameof(ThumbnailData), nameof(FileName))]
         public ImageSource ThumbnailImageSource
         {
             get

@@ -2,10 +2,9 @@ using System.Collections.Generic;
 
 namespace Roam.View.Pages.RecordSearchPage.SearchFields
 {
-    public interface ISearchFieldModel
+    public partial interface ISearchFieldModel
     {
         string ComponentFieldId { get; }
-        string FieldName { get; }
         /// <summary>
         /// One field can hold several criteria.
         /// </summary>

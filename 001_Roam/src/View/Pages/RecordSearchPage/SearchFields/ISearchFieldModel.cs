@@ -41,7 +41,7 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
     /// <summary>
     /// What a search form needs from each field editor; ViewType names the view built for it.
     /// </summary>
-    public interface ISearchFieldModel
+    public partial interface ISearchFieldModel
     {
         ICommand ClearValueCommand { get; }
         string SelectedValueDescription { get; }
