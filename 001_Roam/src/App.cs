@@ -433,7 +433,7 @@ namespace Roam
                 else
                 {
                     await SetMainPage<WelcomePage>();
-                    await _navigationService.Value.PushPageAsync<ServerAddressPage>(popIfPagesInStack: true);
+                    await _navigationService.Value.PushPageAsync<ServerAddressPage>();
                 }
             }
             else
@@ -498,7 +498,7 @@ namespace Roam
                     if (string.IsNullOrWhiteSpace(username))
                     {
                         await SetMainPage<WelcomePage>();
-                        await _navigationService.Value.PushPageAsync<LoginPage>(popIfPagesInStack: true);
+                        await _navigationService.Value.PushPageAsync<LoginPage>();
                     }
                     else
                     {

@@ -217,7 +217,7 @@ namespace Roam.Conditions
 
 			if (Entries)
 				query = Query.Where(query, value, GetLikeOperator(ConditionOperator),
-					c => c.Value, parentPlaceholder: parentPlaceholder);
+					c => c.Value, coalesce: parentPlaceholder);
 			else if (ConditionOperator == ConditionOperator.In)
 			{
 				var multiChoiceValues = value?.Split(',');
@@ -237,7 +237,7 @@ namespace Roam.Conditions
 					// Also matches the unwrapped value with Like, for stored values that lack the
 					// pipe delimiters.
 					query = Query.OrWhere(query, singleValue, EqualityOperator.Like, c => c.Value,
-						parentPlaceholder: parentPlaceholder);
+						coalesce: parentPlaceholder);
 
 					head = true;
 				}

@@ -6,7 +6,6 @@ using Roam.Data.QueryBuilder;
 using Roam.Services.Authentication;
 using System;
 using System.Collections.Generic;
-using XLabs;
 
 namespace Roam.Data
 {
@@ -44,7 +43,7 @@ namespace Roam.Data
         /// </summary>
         void UpdateCredentials(string username, string password);
 
-        (string password, string username) GetCredentials();
+        (string username, string password) GetCredentials();
 
         void UpdateLoginStatus(bool loggedIn);
 
@@ -94,7 +93,7 @@ namespace Roam.Data
         /// <summary>
         /// Both info and exc are optional, so a level alone is a valid entry.
         /// </summary>
-        void Log(OperationLogLevel level, string info = null, Exception exc = null);
+        void Log(OperationLogLevel level, string info = null, Exception exception = null);
 
         /// <summary>
         /// Value is object, so the caller picks the stored form of each RoamSetting.
@@ -235,7 +234,7 @@ namespace Roam.Data
         /// </summary>
         IList<AlvovexRecord> GetRecordsAwaitingUploadOrCurrentlyUploading();
 
-        IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record, string[] selectedValues);
+        IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record = null, string[] selectedValues = null);
 
         IEnumerable<AlvovexLookupValue> GetLookupValues(string lookupUniqueId);
 

@@ -573,7 +573,7 @@ namespace Roam.Data
             return _roamDb.GetRecordsAwaitingUploadOrCurrentlyUploading();
         }
 
-        public IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record, string[] selectedValues)
+        public IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record = null, string[] selectedValues = null)
         {
             return _roamDb.GetLookupValues(field, record, selectedValues);
         }
@@ -660,9 +660,9 @@ namespace Roam.Data
         }
 
         /// <summary>
-        /// The condition is written onto every field that uses this filter. Then a parent–child
-        /// relationship row is added for each field that has a related field. Fields without a
-        /// related field are skipped.
+        /// The condition is written onto every field that uses this filter. Then each field's
+        /// parent–child relationship row is replaced, for fields that have a related field.
+        /// Fields without a related field are skipped.
         /// </summary>
         public void SetFilterCondition(string filterId, string condition)
         {
@@ -676,6 +676,7 @@ namespace Roam.Data
                 ParentFieldId = f.GetRelatedFieldId(),
                 ChildFieldId = f.UniqueId
             }).Where(f => f.ParentFieldId != null);
+            fields.ForEach(f => _roamDb.ExecuteWithLock("delete from AlvovexFormFieldRelationship where ChildFieldId = ?", f.UniqueId));
             InsertAll(relationships);
         }
 

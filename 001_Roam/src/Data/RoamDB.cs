@@ -346,7 +346,7 @@ namespace Roam.Data
 			lock (Locker)
 			{
 				var currentlyEditedRecord =
-					_database.Table<AlvovexRecord>().FirstOrDefault(r => r.Status == RecordStatus.Editing);
+					_database.Table<AlvovexRecord>().FirstOrDefault(r => r.Status == (int)RecordStatus.CurrentlyEdited);
 
 				if (currentlyEditedRecord != null) currentlyEditedRecord.Form = GetForm(currentlyEditedRecord.FormId);
 				return currentlyEditedRecord;
@@ -368,7 +368,7 @@ namespace Roam.Data
 			var record = new AlvovexRecord
 			{
 				Id = Guid.NewGuid().ToString(),
-				Status = RecordStatus.Editing,
+				Status = (int)RecordStatus.CurrentlyEdited,
 				Created = DateTime.Now,
 				FormId = form.UniqueId,
 				Form = form,
@@ -441,14 +441,14 @@ namespace Roam.Data
 			lock (Locker)
 			{
 				var query = _database.Table<AlvovexRecord>()
-					.Where(r => !r.IsOnlineRecord && r.Status == RecordStatus.Uploaded);
+					.Where(r => !r.IsOnlineRecord && r.Status == (int)RecordStatus.Uploaded);
 				return RecordsWithForms(query, null);
 			}
 		}
 
 		public IList<AlvovexRecord> GetRecordsAwaitingUploadOrCurrentlyUploading()
 		{
-			var statuses = new[] {RecordStatus.Uploading, RecordStatus.AwaitingUpload};
+			var statuses = new[] {(int)RecordStatus.Uploading, (int)RecordStatus.SubmittedAwaitingUpload};
 
 			lock (Locker)
 			{
@@ -463,7 +463,7 @@ namespace Roam.Data
 			lock (Locker)
 			{
 				var query = _database.Table<AlvovexRecord>()
-					.Where(r => !r.IsOnlineRecord && r.Status == RecordStatus.InProgress);
+					.Where(r => !r.IsOnlineRecord && r.Status == (int)RecordStatus.InProgress);
 				return RecordsWithForms(query, null);
 			}
 		}
@@ -503,7 +503,7 @@ namespace Roam.Data
 				var nextRecordToUpload = _database.Table<AlvovexRecord>()
 					.OrderBy(r => r.LastUploadAttempt)
 					.OrderBy(r => r.Created)
-					.Where(r => r.Status == RecordStatus.AwaitingUpload && r.ParentId == null && !r.IsOnlineRecord).FirstOrDefault();
+					.Where(r => r.Status == (int)RecordStatus.SubmittedAwaitingUpload && r.ParentId == null && !r.IsOnlineRecord).FirstOrDefault();
 
 				if (nextRecordToUpload != null) {
 					nextRecordToUpload.Form = GetForm(nextRecordToUpload.FormId);
@@ -518,7 +518,7 @@ namespace Roam.Data
 			lock (Locker)
 			{
                 string query = "update AlvovexRecord set Status = ? where Status = ?";
-                var cmd = _database.CreateCommand(query, RecordStatus.AwaitingUpload, RecordStatus.Uploading);
+                var cmd = _database.CreateCommand(query, RecordStatus.SubmittedAwaitingUpload, RecordStatus.Uploading);
                 cmd.ExecuteNonQuery();
             }
 		}
@@ -824,8 +824,8 @@ namespace Roam.Data
             ", record.Id);
 		}
 
-		public IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record,
-			string[] selectedValues)
+		public IEnumerable<AlvovexLookupValue> GetLookupValues(AlvovexFormField field, AlvovexRecord record = null,
+			string[] selectedValues = null)
 		{
 			lock (Locker)
 			{
@@ -839,7 +839,7 @@ namespace Roam.Data
                 var lookupValues = _database.Table<AlvovexLookupValue>().Where(l => l.LookupId == field.Reference)
                     .ToArray()
                     .Where(l => !l.IsHidden && (!valueConds.Any() || visibleValues.Any(v => v.Equals(l.Id))) ||
-                                selectedValues.Contains(l.Value))
+                                selectedValues?.Contains(l.Value) == true)
                     .ToArray();
                     
 
@@ -943,6 +943,7 @@ namespace Roam.Data
 
 				if (condition.IsDynamicFilter)
 				{
+					SetDynamicConditionProviders(condition);
 					query = condition.Apply<AlvovexRefDataRecord>(query, recordId);
 				}
 
@@ -1355,7 +1356,7 @@ namespace Roam.Data
 				return IsConditionTrue(record.Id, transientRecord.RecordValues, condition);
 			}
 
-			return IsConditionTrue(record.Id, condition, record.ParentId);
+			return IsConditionTrue(record?.Id, condition, record?.ParentId);
 		}
 
 		public bool IsConditionTrue(string recordId, ICondition condition, string parentId = null)
@@ -1396,6 +1397,23 @@ namespace Roam.Data
 				{
 					var childConditions = compositeCondition.Conditions.ToList();
 					childConditions.ForEach(SetValueConditionProviders);
+					compositeCondition.Conditions = childConditions;
+					break;
+				}
+			}
+		}
+
+		private void SetDynamicConditionProviders(ICondition condition)
+		{
+			switch (condition)
+			{
+				case DynamicCondition dynamicCondition:
+					dynamicCondition.AlvovexRecordProvider = _database.GetTopmostParentRecord;
+					break;
+				case CompositeCondition compositeCondition:
+				{
+					var childConditions = compositeCondition.Conditions.ToList();
+					childConditions.ForEach(SetDynamicConditionProviders);
 					compositeCondition.Conditions = childConditions;
 					break;
 				}

@@ -59,7 +59,7 @@ namespace Roam.RestApi
                 _httpClients[timeout] = httpClient;
             }
 
-            return RestService.For<TApi>(httpClient);
+            return RestService.For<TApi>(httpClient, new RefitSettings(new NewtonsoftJsonContentSerializer()));
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Roam.Exceptions;
 using Roam.Services.Authentication;
 
 namespace Roam.Services

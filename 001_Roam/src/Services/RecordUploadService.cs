@@ -50,7 +50,7 @@ namespace Roam.Services
             var data = await Task.Run(() =>
             {
                 IList<JProperty> multipleRecordData = new List<JProperty>();
-                var recordData = new JObject(record.ToJsonThreadSafe(form, parent: null, ref multipleRecordData, _repository, _transientRecordService));
+                var recordData = new JObject(record.ToJsonThreadSafe(form, subformParentFieldId: null, ref multipleRecordData, _repository, _transientRecordService));
                 var recordObj = new JObject(
                     new JProperty(form.UniqueId, recordData)
                 );
@@ -80,7 +80,7 @@ namespace Roam.Services
                 // Attempt counter and Uploading status are persisted before any network call.
                 record.UploadsAttempts++;
                 record.LastUploadAttempt = System.DateTime.Now;
-                record.Status = RecordStatus.Uploading;
+                record.Status = (int)RecordStatus.Uploading;
                 _repository.Update(record);
 
                 if (Feature.IsEnabled<ServersideValidationFeature>())
@@ -99,7 +99,7 @@ namespace Roam.Services
 
                 result = await _roamApiService.SaveForm(form.UniqueId, dataToUpload);
 
-                record.Status = RecordStatus.Uploaded;
+                record.Status = (int)RecordStatus.Uploaded;
                 
                 Log.Information(AppResources.RecordUploaded);
             }
@@ -107,14 +107,14 @@ namespace Roam.Services
             {
                 // Validation failures keep their own status and are rethrown so the caller can
                 // tell them apart.
-                record.Status = RecordStatus.ValidationFailure;
+                record.Status = (int)RecordStatus.ValidationFailure;
                 throw;
             }
             catch (Exception)
             {
                 // A failed background upload returns to Offline for retry; a foreground one
                 // becomes Draft.
-                record.Status = isBackgroundUpload ? RecordStatus.Offline : RecordStatus.Draft;
+                record.Status = (int)(isBackgroundUpload ? RecordStatus.Offline : RecordStatus.Draft);
                 Log.Information(AppResources.RecordUploadFailure);
                 throw;
             }
@@ -123,7 +123,7 @@ namespace Roam.Services
                 _repository.Update(record);
             }
 
-            if (record.Status == RecordStatus.Uploaded)
+            if (record.Status == (int)RecordStatus.Uploaded)
             {
                 _uploadHistoryService.AddHistoryItem(record, result);
                 // Deletes every uploaded record, not just this one; each delete failure is logged

@@ -121,7 +121,7 @@ namespace Roam.Services
                 return securityInfo.IsWritable;
             }
 
-            return (_repository.GetForm(field.Reference, includeStatistics: false)?.CanCreate ?? false) 
+            return (_repository.GetForm(field.Reference, excludeSubforms: false)?.CanCreate ?? false) 
                    && securityInfo.IsWritable;
         }
 
@@ -145,7 +145,7 @@ namespace Roam.Services
         /// This uses the same endpoint as GetImage, always requesting the full image instead of the
         /// thumbnail, and also reads the file name.
         /// </summary>
-        public async Task<(string fileName, byte[] photo)> GetFile(string serverId)
+        public async Task<(string fileName, byte[] fileContents)> GetFile(string serverId)
         {
             if (string.IsNullOrWhiteSpace(serverId))
                 return (null, null);
@@ -639,7 +639,7 @@ namespace Roam.Services
 
         private T GetRecord<T>(string formId, string recordId) where T : AlvovexRecord, new()
         {
-            var form = _repository.GetForm(formId, includeStatistics: false);
+            var form = _repository.GetForm(formId, excludeSubforms: false);
 
             // Page visibility is looked up by the server record id, so it returns whatever rows
             // are stored locally under that id.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Roam.Data.Alvovex;
 using Roam.Data.Model;
 using SQLite;
 using Xamarin.Forms;

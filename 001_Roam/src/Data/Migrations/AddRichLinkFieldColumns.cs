@@ -6,7 +6,7 @@ namespace Roam.Data.Migrations
     /// Adds four nullable rich link text columns to AlvovexFormField. Existing fields get null in
     /// each of them.
     /// </summary>
-    public class AddRichLinkFieldColumns : DbMigration<AddQrCodeTargetColumn>
+    public class AddRichLinkFieldColumns : DbMigration<AddRichLinkFieldColumns>
     {
         public AddRichLinkFieldColumns() : base(202205100943, false) { }
 

@@ -6,7 +6,7 @@ namespace Roam.Data.Migrations
     /// <summary>
     /// Adds the link count table, using its mapped model.
     /// </summary>
-    public class CreateLinkCountTable : DbMigration<AlvovexLinkCount>
+    public class CreateLinkCountTable : DbMigration<CreateLinkCountTable>
     {
         public CreateLinkCountTable() : base(202210101232, false) { }
 

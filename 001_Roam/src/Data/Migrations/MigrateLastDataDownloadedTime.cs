@@ -21,7 +21,7 @@ namespace Roam.Data.Migrations
                 // fail.
                 var insertScript = "INSERT INTO AlvovexSetting (key, value) VALUES (?, ?)";
                 connection.Execute(insertScript,
-                                   (int)AlvovexConfigSetting.LastError_DataDownloadQueryTime, 
+                                   (int)RoamSetting.LastRefDataUpdateServerTime, 
                                    alvovexProfileData.Value);
             }
         }

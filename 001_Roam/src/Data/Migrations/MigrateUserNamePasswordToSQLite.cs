@@ -5,7 +5,7 @@ using Roam.Utils;
 namespace Roam.Data.Migrations
 {
     /// <summary>
-    /// Copies the stored credential value into AlvovexSetting as the last logged-in user.
+    /// Copies the stored user name into AlvovexSetting as the last logged-in user.
     /// </summary>
     internal class MigrateUsernamePasswordToSQLite : DbMigration<MigrateUsernamePasswordToSQLite>
     {
@@ -19,14 +19,13 @@ namespace Roam.Data.Migrations
         public override void Apply(SQLite.SQLiteConnection connection)
         {
             var kvPairCredentials = _fileUtils.RetrieveCredentials();
-            // The insert happens only when a key is present. The value, not the key, is what gets
-            // stored.
+            // The insert happens only when a key (the user name) is present.
             if (!string.IsNullOrEmpty(kvPairCredentials.Key))
             {        
                 var insertScript = "INSERT INTO AlvovexSetting (key, value) VALUES (?, ?)";
                 // A plain insert. It fails if the LastLoggedInUser setting already exists and the
                 // key column is unique.
-                connection.Execute(insertScript, (int)AlvovexConfigSetting.LastLoggedInUser, kvPairCredentials.Value);
+                connection.Execute(insertScript, (int)RoamSetting.UserId, kvPairCredentials.Key);
             }
         }
     }

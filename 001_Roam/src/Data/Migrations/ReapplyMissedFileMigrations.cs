@@ -7,7 +7,7 @@ namespace Roam.Data.Migrations
     /// Reruns the four file migrations when none of their versions is recorded. They must run in
     /// the order shown.
     /// </summary>
-    public class ReapplyMissedFileMigrations : DbMigration<ReapplyMissedMigrations>
+    public class ReapplyMissedFileMigrations : DbMigration<ReapplyMissedFileMigrations>
     {
         public ReapplyMissedFileMigrations() : base(202105181625, false)
         {

@@ -38,7 +38,7 @@ namespace Roam.Data.Migrations
             {
                 var settings = new AlvovexSetting()
                 {
-                    Key = AlvovexConfigSetting.ServerUrl,
+                    Key = (int)RoamSetting.ServerUrl,
                     Value = appServerUrl
                 };
 
@@ -49,7 +49,7 @@ namespace Roam.Data.Migrations
 
         private bool RepoHasServerUrl(SQLiteConnection connection)
         {
-            var serverUrl = connection.Table<AlvovexSetting>().Where(cs => cs.Key == AlvovexConfigSetting.ServerUrl).FirstOrDefault()?.Value;
+            var serverUrl = connection.Table<AlvovexSetting>().Where(cs => cs.Key == (int)RoamSetting.ServerUrl).FirstOrDefault()?.Value;
             return !string.IsNullOrEmpty(serverUrl);
         }
 

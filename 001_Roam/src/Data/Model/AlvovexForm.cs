@@ -253,7 +253,7 @@ namespace Roam.Data.Model
 
         public bool IsSubform()
         {
-            return Type == (int)RoamFormFieldType.SubForm;
+            return Type == (int)RoamFormFieldType.Subform;
         }
 
         public bool IsLocation()

@@ -22,8 +22,8 @@ namespace Roam.Data.Model
     }
 
     /// <summary>
-    /// RecordId goes through SetProperty, so changing it raises change notification like the base
-    /// class properties.
+    /// RecordId raises change notification like the base class properties, through the woven
+    /// setter.
     /// </summary>
     public class AlvovexRecordLookupValue : AlvovexLookupValue
     {
@@ -32,7 +32,7 @@ namespace Roam.Data.Model
         public string RecordId
         {
             get => _recordId;
-            set => SetProperty(ref _recordId, value);
+            set => _recordId = value;
         }
     }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Roam.Interfaces;
 using Roam.Services;
 using Roam.Utils;
 using SQLite;

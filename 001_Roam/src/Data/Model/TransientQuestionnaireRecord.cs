@@ -1,8 +1,6 @@
 using Autofac.Core;
 using Roam.Data.Model.Templates;
-using Roam.ExceptionHandling;
 using Roam.RestApi.DataTransferObjects;
-using Roam.RestApi.FormUpload;
 using System.Collections.Generic;
 
 namespace Roam.Data.Model

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Roam.View.Pages;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using INavigationService = Roam.Services.Navigation.INavigationService;
+using INavigationService = Roam.Services.INavigationService;
 
 namespace Roam.Services.Authentication
 {

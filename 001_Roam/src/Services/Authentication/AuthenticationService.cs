@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Roam.Data;
 using Roam.Data.Model;
 using Roam.RestApi;
-using Roam.Services.Platform;
 using Roam.Utils;
 using Xamarin.Forms;
 
@@ -80,7 +79,7 @@ namespace Roam.Services.Authentication
                 // URL, authority URL or client id is blank.
                 return config.IsOpenIdConfigured 
                     ? ServerCompatibility.CompatibleAndConfigured 
-                    : ServerCompatibility.Compatible;
+                    : ServerCompatibility.CompatibleNotConfigured;
             }
             catch (Exception exception)
             {

@@ -33,6 +33,7 @@ namespace Roam.Services.Authentication
     public enum LoginType
     {
         NotLoggedIn = 0,
+        Anonymous = NotLoggedIn,
         LoggedInViaBasicAuth = 1,
         LoggedInViaOidc = 2
     }

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Roam.Data;
 using Roam.Data.Model;
 using Roam.RestApi;
-using Roam.Services.Platform;
 using Roam.Utils;
 using Serilog;
 using Xamarin.Forms;

@@ -207,7 +207,7 @@ namespace Roam.Services.Authentication
                         _isRefreshTokenInvalid = false;
                     }
                 }
-                return loginSuccessful ? AuthenticationStatus.Success : AuthenticationStatus.InvalidUser;
+                return loginSuccessful ? AuthenticationStatus.Ok : AuthenticationStatus.Unauthorized;
             }
             catch (Exception ex)
             {

@@ -15,7 +15,7 @@ namespace Roam.View.Controls
         public MenuItem(string title, string icon, Func<Task> onClick)
         {
             // The icon and the title share one text colour.
-            var color = Menu.TextColor;
+            var color = Styles.Menu.TextColor;
             // With a null onClick no tap recogniser is added, so the row shows but does nothing
             // when tapped.
             if (onClick != null)

@@ -64,7 +64,7 @@ namespace Roam.View.Pages
                 _settingsService.SetServerAddress(zxResult.Text);
                 // The scanner modal is closed before anything else is shown, so the next page or
                 // browser opens over the welcome page and not over the camera view.
-                await _navigationService.PopModalAsync(animate: true);
+                await _navigationService.PopModalAsync(animated: true);
 
 		        // Scanned text containing this marker opens the stored address in the system
 		        // browser. Any other text continues to the in-app sign-in page.
@@ -73,7 +73,7 @@ namespace Roam.View.Pages
 			        await Xamarin.Essentials.Browser.OpenAsync(settingsService.GetServerAddress(), Xamarin.Essentials.BrowserLaunchMode.SystemPreferred);
 		        }
 		        else { 
-			        await _navigationService.PushPageAsync<Login.LoginPage>(null, animate: true); 
+			        await _navigationService.PushPageAsync<Login.LoginPage>(null, animated: true); 
 		        }
 	        };
 
@@ -84,7 +84,7 @@ namespace Roam.View.Pages
 		        // ends with nothing shown.
 		        if (await Roam.Utils.Permissions.HasPermission(Plugin.Permissions.Abstractions.Permission.Camera))
 		        {
-			        await _navigationService.PushModalAsync<ScanPage>(new ScanPage(scanAddressWorkflow), animate: true);
+			        await _navigationService.PushModalAsync<ScanPage>(new ScanPage(scanAddressWorkflow), animated: true);
 		        }
 
 		        // This completes the task handed in by DebouncedCommand. It sits after the
@@ -95,7 +95,7 @@ namespace Roam.View.Pages
 
 	        ServerAddressCommand = new DebouncedCommand(async tcs =>
 	        {
-                await _navigationService.PushPageAsync<ServerAddressPage>(null, animate: true);
+                await _navigationService.PushPageAsync<ServerAddressPage>(null, animated: true);
 		        // The task is completed only after the push is awaited, so the completion follows
 		        // the page being shown.
 		        tcs.SetResult(true);

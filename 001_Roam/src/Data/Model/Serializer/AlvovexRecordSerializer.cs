@@ -422,7 +422,7 @@ namespace Roam.Data.Model.Serializer
         /// </summary>
         public static JProperty RetrieveSubFormData(AlvovexFormSection section, string subformParentFieldId, IRepository repository, ref AlvovexRecordValue recordValue, ref IList<JProperty> subformRecords, ITransientRecordService transientRecordService)
         {
-            var subform = repository.GetForm(recordValue.Field.Reference, loadFormFields: false);
+            var subform = repository.GetForm(recordValue.Field.Reference, false);
             var subformItems = GetSubformRecords(recordValue, subform, repository);
 
             if (subformItems != null && subformItems.Count > 0)
@@ -448,7 +448,7 @@ namespace Roam.Data.Model.Serializer
                     subformRecordsPropertiesValues.Add(recordFids);
                     // The recursion can itself add entries to subformRecords, so the earlier
                     // removal and the later re-add keep a single entry per subform.
-                    var subrecordProperties = subformItem.ToJsonThreadSafe(subform, subformRecordFieldUniqueId: subformName, subformRecords: ref subformRecords, repository: repository, transientRecordService: transientRecordService);
+                    var subrecordProperties = subformItem.ToJsonThreadSafe(subform, subformParentFieldId: subformName, subformRecords: ref subformRecords, repository: repository, transientRecordService: transientRecordService);
                     subformRecordsContent.Add(subrecordProperties);
                 }
 
@@ -491,7 +491,7 @@ namespace Roam.Data.Model.Serializer
                 subformRecords.ForEach(s => s.Form = subform);
                 return subformRecords;
             } 
-            var subformItems = subform.GetSubformRecords(record: recordValue.Record);
+            var subformItems = subform.GetSubformRecords(parentRecord: recordValue.Record);
 
             var validationErrors = repository.GetRecordValidationErrors(recordValue.Record).ToList();
             if (validationErrors.Any())

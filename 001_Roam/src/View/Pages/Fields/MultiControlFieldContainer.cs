@@ -4,7 +4,6 @@ using Roam.Utils;
 using Roam.ValueConverters;
 using Roam.Styles;
 using Roam.Font;
-using Roam.Interfaces;
 
 namespace Roam.View.Pages.Fields
 {

@@ -89,7 +89,7 @@ namespace Roam.View.Pages.Login
 					var config  = await _mobileConfigService.GetConfiguration(serverUrl);
 
 					var serverVersionCheckStatus = _authenticationService.IsServerValidForUWP(config);
-					if (ServerVersionCheckStatus.Incompatible == serverVersionCheckStatus)
+					if (ServerCompatibility.Incompatible == serverVersionCheckStatus)
 					{
 						await _dialogService.DisplayAlert(AppResources.Info, AppResources.IncompatibleRoamVersion, AppResources.OK);
 						await _navigationService.ReplaceRoot<WelcomePage>(false);

@@ -1,4 +1,4 @@
-using Roam.Styles.Palette;
+using static Roam.Styles.Palette;
 using Roam.Utils;
 using Roam.ValueConverters;
 using Roam.View.Controls;

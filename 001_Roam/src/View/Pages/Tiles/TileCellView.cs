@@ -244,7 +244,7 @@ namespace Roam.View.Pages.Tiles
             }
 
             return new[] {
-                new TileFieldModel(){ Label = AppResources.Distance, Value = GetDisplayDistance(distanceInKm.Value), FormFieldType = (int)eFormFieldType.Location }
+                new TileFieldModel(){ Label = AppResources.Distance, Value = GetDisplayDistance(distanceInKm.Value), FormFieldType = (int)RoamFormFieldType.Location }
             };
         }
 
@@ -309,9 +309,9 @@ namespace Roam.View.Pages.Tiles
         {
             switch (recordStatus)
             {
-                case (int)eAlvovexRecordStatus.Pending:
+                case (int)RecordStatus.SubmittedAwaitingUpload:
                     return "Awaiting Upload";
-                case (int)eAlvovexRecordStatus.Uploading:
+                case (int)RecordStatus.Uploading:
                     return "Uploading";
                 default:
                     return null;
@@ -363,12 +363,12 @@ namespace Roam.View.Pages.Tiles
         public string Label { get; set; }
         public string Value { get; set; }
         /// <summary>
-        /// FormFieldType holds the numeric value of eFormFieldType. These flags compare against it.
+        /// FormFieldType holds the numeric value of RoamFormFieldType. These flags compare against it.
         /// </summary>
-        public bool IsLocation => FormFieldType == (int) eFormFieldType.Location;
-        public bool IsAutoNumber => FormFieldType == (int) eFormFieldType.AutoNumber;
-        public bool IsDate => FormFieldType == (int) eFormFieldType.Date;
-        public bool IsText => FormFieldType == (int) eFormFieldType.Text || FormFieldType == (int) eFormFieldType.MultiText;
+        public bool IsLocation => FormFieldType == (int) RoamFormFieldType.Location;
+        public bool IsAutoNumber => FormFieldType == (int) RoamFormFieldType.AutoNumber;
+        public bool IsDate => FormFieldType == (int) RoamFormFieldType.Date;
+        public bool IsText => FormFieldType == (int) RoamFormFieldType.Text || FormFieldType == (int) RoamFormFieldType.Memo;
         
         /// <summary>
         /// Tiles are equal when type, label and value all match, with ordinal string comparison.

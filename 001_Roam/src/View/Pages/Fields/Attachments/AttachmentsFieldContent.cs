@@ -3,7 +3,6 @@ using Roam.Data.Model;
 using Roam.Features;
 using Roam.Font;
 using Roam.Styles;
-using Roam.Styles.Extensions;
 using Roam.Utils;
 using Roam.ValueConverters;
 using Roam.View.Controls;

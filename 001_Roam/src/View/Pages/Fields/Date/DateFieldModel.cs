@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using Roam.Data.Model;
-using Roam.Exceptions;
 using Roam.Services;
 using Roam.Utils;
 

@@ -6,7 +6,6 @@ using Roam.View.Controls;
 using System;
 using Xamarin.Forms;
 using Xamarin.Forms.Maps;
-using ILanguage = Roam.Interfaces.ILanguage;
 using AppLanguage = Roam.AppResources;
 
 namespace Roam.View.Pages.Fields.Location

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;
-using ILanguage = Roam.Interfaces.ILanguage;
 using AppLanguage = Roam.AppResources;
 using Roam.Utils;
 using Roam.View.Controls;

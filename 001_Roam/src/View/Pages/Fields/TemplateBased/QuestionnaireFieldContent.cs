@@ -3,6 +3,7 @@ using Roam.Font;
 using Roam.Styles;
 using Roam.Utils;
 using Roam.ValueConverters;
+using Roam.View.Controls;
 using Roam.View.Pages.Fields.TemplateBased.Views;
 using System.Collections;
 using System.Collections.Generic;

@@ -20,7 +20,7 @@ namespace Roam.View.Pages.Fields.Text
             // value loads intact.
             _doCapLength = (value.Value?.Length ?? 0) <= _inputSize;
 
-            IsMemo = value.Field.Type == (int)AlvovexDataType.Memo;
+            IsMemo = value.Field.Type == (int)RoamFormFieldType.Memo;
 
             TextValue = value.Value;
         }

@@ -1,0 +1,13 @@
+using Xamarin.Forms;
+
+namespace Roam.Styles
+{
+    /// <summary>
+    /// The two ends of the page header's gradient.
+    /// </summary>
+    public static class PageHeader
+    {
+        public static Color GradientStartColor { get; set; } = Color.FromHex("#01419C");
+        public static Color GradientEndColor { get; set; } = Palette.Common.Accent500;
+    }
+}

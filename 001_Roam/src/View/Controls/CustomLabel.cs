@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace Roam.View.Controls
+{
+    /// <summary>
+    /// The label used for text cut to a number of lines.
+    /// </summary>
+    public class CustomLabel : Label
+    {
+    }
+}

@@ -1,0 +1,51 @@
+using Roam.Data.Model;
+using Roam.View.Pages.Fields;
+using Roam.View.Pages.Fields.Date;
+using Roam.View.Pages.Fields.Default;
+using Roam.View.Pages.Fields.DisplayText;
+using Roam.View.Pages.Fields.Matrix;
+using Roam.View.Pages.Fields.Text;
+using Roam.View.Pages.Fields.Time;
+
+namespace Roam.Views.Infrastructure
+{
+    /// <summary>
+    /// Holds the field model of a record value, chosen by the field's type. Types without a model
+    /// of their own get the default one, which shows the stored value as it is.
+    /// </summary>
+    public class FieldHandler
+    {
+        public BaseFieldModel FieldModel { get; }
+
+        private FieldHandler(BaseFieldModel fieldModel)
+        {
+            FieldModel = fieldModel;
+        }
+
+        public static FieldHandler For(AlvovexRecordValue recordValue)
+        {
+            return new FieldHandler(CreateFieldModel(recordValue));
+        }
+
+        private static BaseFieldModel CreateFieldModel(AlvovexRecordValue recordValue)
+        {
+            switch (recordValue.Field.FieldType)
+            {
+                case RoamFormFieldType.Text:
+                case RoamFormFieldType.Memo:
+                    return new TextFieldModel(recordValue);
+                case RoamFormFieldType.Date:
+                    return new DateFieldModel(recordValue);
+                case RoamFormFieldType.Time:
+                    return new TimeFieldModel(recordValue);
+                case RoamFormFieldType.Matrix:
+                    return new MatrixFieldModel(recordValue);
+                case RoamFormFieldType.Header:
+                case RoamFormFieldType.Note:
+                    return new DisplayTextFieldModel(recordValue);
+                default:
+                    return new DefaultFieldModel(recordValue);
+            }
+        }
+    }
+}

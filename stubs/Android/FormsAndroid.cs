@@ -1,0 +1,100 @@
+// Stands in for Xamarin.Forms.Platform.Android: FormsAppCompatActivity handing the activity lifecycle to the
+// Forms application (start, sleep, resume, back), ButtonRenderer and PlatformEffect, and Forms.Init, which sets up
+// the headless Forms platform of HeadlessPlatform.cs.
+using System;
+using System.Linq;
+using Android.App;
+using Android.Content;
+using Android.OS;
+using Xamarin.Forms.Internals;
+using Xamarin.Forms.Platform.Android;
+
+namespace Xamarin.Forms
+{
+    public static class Forms
+    {
+        public static bool IsInitialized { get; private set; }
+
+        public static Context Context { get; private set; }
+
+        public static void Init(Context activity, Bundle bundle)
+        {
+            Context = activity;
+            Device.PlatformServices = new HeadlessPlatformServices();
+            Device.SetIdiom(TargetIdiom.Phone);
+            DependencyService.Register<ISystemResourcesProvider, HeadlessSystemResourcesProvider>();
+            DependencyService.Register<IDeserializer, HeadlessDeserializer>();
+            Registrar.RegisterAll(Array.Empty<Type>());
+            Dialogs.Subscribe();
+            IsInitialized = true;
+        }
+    }
+}
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public class FormsAppCompatActivity : Activity
+    {
+        Application _application;
+        bool _wasStopped;
+
+        public static int ToolbarResource { get; set; }
+
+        public static int TabLayoutResource { get; set; }
+
+        protected void LoadApplication(Application application)
+        {
+            _application = application;
+            Dialogs.EnablePlatform(application);
+            application.DescendantAdded += (sender, e) => Dialogs.EnablePlatform(e.Element);
+            application.ModalPushing += (sender, e) => Dialogs.EnablePlatform(e.Modal);
+        }
+
+        protected override void OnStart()
+        {
+            base.OnStart();
+            if (_wasStopped)
+            {
+                _application?.SendResume();
+            }
+            else
+            {
+                _application?.SendStart();
+            }
+        }
+
+        protected override void OnStop()
+        {
+            base.OnStop();
+            _wasStopped = true;
+            _application?.SendSleep();
+        }
+
+        /// <summary>
+        /// The Forms pages handle back first; only when none does does the activity.
+        /// </summary>
+        public override void OnBackPressed()
+        {
+            if (_application?.MainPage?.SendBackButtonPressed() == true)
+            {
+                return;
+            }
+            base.OnBackPressed();
+        }
+    }
+
+    public class ButtonRenderer : global::Android.Views.ViewGroup
+    {
+        public ButtonRenderer(Context context) : base(context)
+        {
+            Control = new global::Android.Widget.Button(context);
+            AddView(Control);
+        }
+
+        protected global::Android.Widget.Button Control { get; }
+    }
+
+    public abstract class PlatformEffect : PlatformEffect<global::Android.Views.ViewGroup, global::Android.Views.View>
+    {
+    }
+}
