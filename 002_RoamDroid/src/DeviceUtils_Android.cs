@@ -12,6 +12,8 @@ using Xamarin.Essentials;
 using RootCheck;
 using Roam.Droid.Utils;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Roam.Droid.DeviceUtils_Android))]
+
 namespace Roam.Droid
 {
     /// <summary>
@@ -93,7 +95,7 @@ namespace Roam.Droid
             return $"{versionNumber} ({versionCode})";
         }
 
-        static View GetContentView()
+        static Android.Views.View GetContentView()
         {
             return CrossCurrentActivity.Current.Activity.Window.DecorView.FindViewById(Android.Resource.Id.Content);
         }

@@ -19,6 +19,8 @@ using Javax.Crypto;
 using Java.IO;
 using Android.Runtime;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Roam.Droid.FileUtils_Android))]
+
 namespace Roam.Droid
 {
     /// <summary>
@@ -325,6 +327,19 @@ namespace Roam.Droid
                 JNIEnv.CopyArray(native_arg1, password);
                 JNIEnv.DeleteLocalRef(native_arg1);
             }
+        }
+
+        public string GetTextFileContents(string fileName)
+        {
+            var filePath = FilePath(fileName);
+
+            // A missing file gives null.
+            return File.Exists(filePath) ? File.ReadAllText(filePath) : null;
+        }
+
+        public void ReplaceTextFileContents(string fileName, string settingsText)
+        {
+            WriteToPath(Encoding.UTF8.GetBytes(settingsText), FilePath(fileName));
         }
 
         public void SaveCustomImage(string fileName, byte[] fileData)

@@ -12,7 +12,7 @@ namespace Roam.Droid
         {
         }
 
-        public override void ChildDrawableStateChanged(View child)
+        public override void ChildDrawableStateChanged(Android.Views.View child)
         {
             base.ChildDrawableStateChanged(child);
             // Reassigning the same text makes the native button re-apply its label after a child's

@@ -36,10 +36,9 @@ namespace Android.App
         }
 
         /// <summary>
-        /// The activity class marked MainLauncher in the given assembly.
+        /// The activity class marked MainLauncher among the loaded assemblies.
         /// </summary>
-        public static Type MainLauncher(Assembly assembly) =>
-            assembly.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+        public static Type MainLauncher => FindActivity(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
 
         /// <summary>
         /// Makes the calling thread the main thread and runs its queue until cancelled.
@@ -114,8 +113,9 @@ namespace Android.App
             Invoke(() => Create(activityType, intent ?? new Intent(Intent.ActionView), null, -1));
 
         /// <summary>
-        /// Hands the intent to the activity it names or whose filter takes its scheme: a running single-top or
-        /// single-instance one gets OnNewIntent, otherwise a new one starts. False when no activity takes it.
+        /// Hands the intent to the activity it names, the launcher activity for MAIN, or the one whose filter
+        /// takes its scheme: a running single-top or single-instance one gets OnNewIntent, otherwise a new one
+        /// starts. False when no activity takes it.
         /// </summary>
         public static bool Deliver(Intent intent) => Invoke(() => Start(intent, null, -1));
 
@@ -131,7 +131,9 @@ namespace Android.App
 
         internal static bool Start(Intent intent, Activity caller, int requestCode)
         {
-            var type = intent.Component ?? FindActivityFor(intent.Data?.Scheme);
+            var type = intent.Component ?? (intent.Action == Intent.ActionMain
+                ? MainLauncher
+                : FindActivity(t => t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.DataScheme == intent.Data?.Scheme)));
             if (type == null)
             {
                 Console.WriteLine("No activity found to handle " + intent);
@@ -203,12 +205,11 @@ namespace Android.App
             return activity;
         }
 
-        static Type FindActivityFor(string scheme) =>
+        internal static Type FindActivity(Func<Type, bool> predicate) =>
             AppDomain.CurrentDomain.GetAssemblies()
                 .Where(a => !a.IsDynamic)
                 .SelectMany(TypesOf)
-                .FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) &&
-                                     t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.DataScheme == scheme));
+                .FirstOrDefault(t => typeof(Activity).IsAssignableFrom(t) && predicate(t));
 
         static IEnumerable<Type> TypesOf(Assembly assembly)
         {

@@ -64,6 +64,7 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
+        public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string CategoryBrowsable = "android.intent.category.BROWSABLE";
         public const string CategoryDefault = "android.intent.category.DEFAULT";
@@ -232,6 +233,12 @@ namespace Android.Content.PM
                 VersionCode = int.Parse(manifest.Attribute(XName.Get("versionCode", AndroidNamespace))?.Value ?? "0")
             };
         }
+
+        /// <summary>
+        /// A MAIN intent, which reaches the activity marked MainLauncher; null for another package.
+        /// </summary>
+        public Intent GetLaunchIntentForPackage(string packageName) =>
+            packageName == Manifest.Attribute("package")?.Value ? new Intent(Intent.ActionMain) : null;
 
         public IList<ResolveInfo> QueryIntentServices(Intent intent, int flags)
         {

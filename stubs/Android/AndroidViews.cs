@@ -1,4 +1,4 @@
-// Stands in for Android.Views, Android.Widget and Android.Resource (Mono.Android): a window whose decor view
+// Stands in for Android.Views, Android.Widget, Android.Text and Android.Resource (Mono.Android): a window whose decor view
 // holds the content view, sized to the screen, and the TextView and Button widgets with their text and paint
 // flags. Nothing is drawn.
 using System;
@@ -101,6 +101,16 @@ namespace Android.Views
         public void AddFlags(WindowManagerFlags flags) => Flags |= flags;
 
         public void ClearFlags(WindowManagerFlags flags) => Flags &= ~flags;
+    }
+}
+
+namespace Android.Text
+{
+    /// <summary>
+    /// Named by a using only.
+    /// </summary>
+    public static class TextUtils
+    {
     }
 }
 

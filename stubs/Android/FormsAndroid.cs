@@ -1,6 +1,6 @@
 // Stands in for Xamarin.Forms.Platform.Android: FormsAppCompatActivity handing the activity lifecycle to the
 // Forms application (start, sleep, resume, back), ButtonRenderer and PlatformEffect, and Forms.Init, which sets up
-// the headless Forms platform of HeadlessPlatform.cs.
+// the headless Forms platform of HeadlessPlatform.cs; pages are told when they are shown by PageLifecycle.cs.
 using System;
 using System.Linq;
 using Android.App;
@@ -48,6 +48,7 @@ namespace Xamarin.Forms.Platform.Android
             Dialogs.EnablePlatform(application);
             application.DescendantAdded += (sender, e) => Dialogs.EnablePlatform(e.Element);
             application.ModalPushing += (sender, e) => Dialogs.EnablePlatform(e.Modal);
+            PageLifecycle.Track(application);
         }
 
         protected override void OnStart()

@@ -63,8 +63,8 @@ namespace RoamServer
             DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var time) ? time : null;
 
         /// <summary>
-        /// The user of a Basic Authorization header, or null when the header names no user or the
-        /// wrong password. With check set, a locked user or an expired password is refused too.
+        /// The user of a Basic Authorization header and the status the login answers with: 401 for
+        /// no user or a wrong password, 423 for a locked user, 417 for an expired password.
         /// </summary>
         private static (User User, int Status) Authenticate(RoamData data, HttpRequest request)
         {

@@ -3,8 +3,9 @@
 // and builds the record and component-data replies the app reads.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Roam.RestApi.DataTransferObjects;
 
@@ -204,14 +205,14 @@ namespace RoamServer
             }
             var records = data.LiveRecords(form.Id).ToList();
             var members = filterIds.Where(data.Filters.ContainsKey).ToDictionary(f => f, f => records.Where(r => data.Matches(r, data.Filters[f].Where, user)).Select(r => r.Id).ToHashSet());
-            var hashes = members.ToDictionary(m => m.Key, m => Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(string.Join(",", m.Value.OrderBy(id => id))))));
+            var hashes = members.ToDictionary(m => m.Key, m => Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(string.Join(",", m.Value.OrderBy(id => id))))));
             var changedFilters = hashes.Where(h => clientHashes?.GetValueOrDefault(h.Key) != h.Value).Select(h => h.Key).ToArray();
             var location = form.LocationField?.LocationAttributes;
             return new ComponentDataDto
             {
                 AttributesOrder = string.Join(",", form.ListAttributes),
-                References = "",
-                ManyToManyReference = "",
+                References = null,
+                ManyToManyReference = null,
                 ComponentId = listId,
                 ComponentName = form.Name,
                 IsDelta = since != null,

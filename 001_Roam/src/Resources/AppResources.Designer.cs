@@ -113,6 +113,7 @@ namespace Roam
         public static string SearchUnavailableOffline => ResourceManager.GetString(nameof(SearchUnavailableOffline), Culture);
         public static string Searching => ResourceManager.GetString(nameof(Searching), Culture);
         public static string SendLogs => ResourceManager.GetString(nameof(SendLogs), Culture);
+        public static string ServerAddress => ResourceManager.GetString(nameof(ServerAddress), Culture);
         public static string ServerAuthConfigCheckingError => ResourceManager.GetString(nameof(ServerAuthConfigCheckingError), Culture);
         public static string SetupSystemPleaseWait => ResourceManager.GetString(nameof(SetupSystemPleaseWait), Culture);
         public static string ShutDown => ResourceManager.GetString(nameof(ShutDown), Culture);

@@ -4,7 +4,6 @@ using Roam.Services.Authentication;
 using Roam.Utils;
 using Roam.View.Navigation;
 using Roam.View.Pages;
-using Roam.View.Pages.Signalr;
 using Serilog;
 using System;
 using System.Linq;

@@ -2,6 +2,9 @@ using System;
 using Android.Graphics;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ResolutionGroupName("SELDATIX")]
+[assembly: Xamarin.Forms.ExportEffect(typeof(Roam.Droid.Effects.UnderlineLabelEffect), nameof(Roam.Droid.Effects.UnderlineLabelEffect))]
+
 namespace Roam.Droid.Effects
 {
 	/// <summary>

@@ -182,7 +182,7 @@ namespace Roam.View.Pages.Fields
 
         protected async Task DeleteAttachment(object item, TaskCompletionSource<bool> tcs)
         {
-            await _attachmentsService.RemoveAttachment(item, removeLocallyOnly: true, onAttachmentRemoved: this.OnAttachmentRemoved);
+            await _attachmentsService.RemoveAttachment(item, true, this.OnAttachmentRemoved);
             tcs.SetResult(true);
         }
 

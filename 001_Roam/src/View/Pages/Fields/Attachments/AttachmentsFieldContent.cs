@@ -15,7 +15,7 @@ namespace Roam.View.Pages.Fields.Attachments
 {
     public class AttachmentsFieldContent : BaseFieldContent
     {
-        public static BindableProperty DisplayValueProperty = BindableProperty.Create("DisplayValue", typeof(string), typeof(FormFieldContent), null, BindingMode.OneWay);
+        public static BindableProperty DisplayValueProperty = BindableProperty.Create("DisplayValue", typeof(string), typeof(AttachmentsFieldContent), null, BindingMode.OneWay);
 
         public string DisplayValue
         {

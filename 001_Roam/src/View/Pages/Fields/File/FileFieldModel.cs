@@ -36,7 +36,7 @@ namespace Roam.View.Pages.Fields.File
         /// </summary>
         protected override int LocalFilesAttachedCount => -1;
 
-        public FileFieldModel(AlvovexRecordValue recordValue, INavigationService navigationService = null, IRepository repository = null, IAttachmentsService attachmentsService = null) : base(recordValue, navigationService: navigationService, repository: repository, attachmentsService: attachmentsService)
+        public FileFieldModel(AlvovexRecordValue recordValue, INavigationService navigationService = null, IRepository repository = null, IAttachmentsService attachmentsService = null) : base(recordValue, false, navigationService: navigationService, repository: repository, attachmentsService: attachmentsService)
         {
             AttachmentSelectedCommand = new DebouncedCommand(async (tcs) => await AttachmentSelected(Attachment, tcs));
             DeleteAttachmentCommand = new DebouncedCommand(async (tcs) => await DeleteAttachment(Attachment, tcs));
@@ -80,6 +80,8 @@ namespace Roam.View.Pages.Fields.File
         {
             await _attachmentsService.RemoveAttachment(Attachment, false, OnAttachmentRemoved);
             Attachment = attachment;
+            LoadThumbnailData();
+            Save();
         }
 
         protected override async void LoadThumbnailData()

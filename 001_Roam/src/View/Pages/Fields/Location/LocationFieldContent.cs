@@ -1,7 +1,6 @@
 using Roam.Font;
 using Roam.Styles;
 using Roam.Utils;
-using Roam.View.Behaviors;
 using Roam.View.Controls;
 using System;
 using Xamarin.Forms;

@@ -58,6 +58,18 @@ namespace Roam.View.Pages.Fields.Lookup
         public ICommand FocusCommand { get; }
 
         /// <summary>
+        /// Loads the lookup and its values and restores the stored choice; the values are
+        /// reloaded each time the picker takes focus.
+        /// </summary>
+        public LookupFieldModel(AlvovexRecordValue recordValue) : base(recordValue, null, 22)
+        {
+            Lookup = App.DB.GetLookup(recordValue.Field);
+            LookupValues = GetLookupValues();
+            SelectedValue = LookupValues.FirstOrDefault(v => v.Value == recordValue.Value);
+            FocusCommand = new Command(SetLookupValues);
+        }
+
+        /// <summary>
         /// The current record value is passed so the database query can include it in the results.
         /// </summary>
         private IEnumerable<AlvovexLookupValue> GetLookupValues()

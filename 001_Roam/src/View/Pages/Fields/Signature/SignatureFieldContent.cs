@@ -24,7 +24,7 @@ namespace Roam.View.Pages.Fields.Signature
                 FontSize = 14,
             }
             .Bind(BindingContextProperty, nameof(BindingContext), source: this)
-            .Bind(Label.TextProperty, nameof(FormElement.FieldName));
+            .Bind(Label.TextProperty, nameof(BaseFieldModel.FieldName));
 
             var signatureView = new StackLayout
             {

@@ -125,7 +125,7 @@ namespace Roam.View.Pages.Fields.Signature
 
         private async void OnSign(TaskCompletionSource<bool> tcs)
         {
-            if (!ElementEditable()) return;
+            if (!ElementEditable()) { tcs.SetResult(true); return; }
 
             await _navigationService.PushModalPageAsync<SignatureFieldPage>(page =>
                 {
@@ -208,7 +208,7 @@ namespace Roam.View.Pages.Fields.Signature
             if (Signature.Data == null)
             {
                 Signature.Data = Signature.IsOnline
-                    ? await _transientRecordService.GetImage(Signature.FileId, thumbnail: false)
+                    ? await _transientRecordService.GetImage(Signature.FileId, isThumbnail: false)
                     : _repository.LoadPhotoData(Signature.FileId, thumbnail: false);
             }
         }

@@ -154,7 +154,7 @@ namespace Roam.View.Pages.Fields.Subform
             {
                 foreach (var subformRecord in records)
                 {
-                    subformRecord.HasValidationErrors = ValidationErrors.Any(v => v.HierarchyPath.Contains(subformRecord.Id));
+                    subformRecord.HasValidationErrors = ValidationErrors.Any(v => v.HierarchyPath?.Contains(subformRecord.Id) ?? false);
                 }
             }
 

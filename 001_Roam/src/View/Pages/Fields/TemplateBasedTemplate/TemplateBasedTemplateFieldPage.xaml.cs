@@ -2,12 +2,10 @@ using Autofac;
 using Roam.Data.Model;
 using Roam.View.Controls;
 using Roam.ValueConverters;
-using Roam.View.Pages.Properties;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Roam.Utils;
 using Roam.Data.Model.Templates;
-using Roam.Forms.MapControls;
 using Roam.View.Pages.Fields;
 
 namespace Roam.View.Pages.Fields.TemplateBasedTemplate
