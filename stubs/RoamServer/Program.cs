@@ -47,7 +47,9 @@ namespace RoamServer
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             var app = builder.Build();
             var data = new RoamData(dataFolder ?? Path.Combine(AppContext.BaseDirectory, "Data"));
-            Map(app, data);
+            var openId = new OpenId(data);
+            Map(app, data, openId);
+            openId.Map(app);
             return app;
         }
 
@@ -63,12 +65,16 @@ namespace RoamServer
             DateTime.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var time) ? time : null;
 
         /// <summary>
-        /// The user of a Basic Authorization header and the status the login answers with: 401 for
-        /// no user or a wrong password, 423 for a locked user, 417 for an expired password.
+        /// The user of a Basic (or OpenID Bearer) Authorization header and the status the login answers
+        /// with: 401 for no user or a wrong password, 423 for a locked user, 417 for an expired password.
         /// </summary>
-        private static (User User, int Status) Authenticate(RoamData data, HttpRequest request)
+        private static (User User, int Status) Authenticate(RoamData data, OpenId openId, HttpRequest request)
         {
             var header = (string)request.Headers.Authorization ?? "";
+            if (header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+            {
+                return Status(openId.UserOf(header[7..].Trim()));
+            }
             if (!header.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
             {
                 return (null, 401);
@@ -87,18 +93,20 @@ namespace RoamServer
             {
                 return (null, 401);
             }
-            return (user, user.Locked ? 423 : user.PasswordExpired ? 417 : 200);
+            return Status(user);
         }
 
-        private static void Map(WebApplication app, RoamData data)
+        private static (User User, int Status) Status(User user) => (user, user == null ? 401 : user.Locked ? 423 : user.PasswordExpired ? 417 : 200);
+
+        private static void Map(WebApplication app, RoamData data, OpenId openId)
         {
-            // Every call but the configuration ones needs a user who may sign in.
+            // Every REST call but the configuration ones needs a user who may sign in.
             app.Use(async (context, next) =>
             {
                 var path = context.Request.Path.Value ?? "";
-                if (!path.StartsWith("/rest/roam/mobileconfig") && !path.StartsWith("/rest/roam/device/i18n"))
+                if (path.StartsWith("/rest/") && !path.StartsWith("/rest/roam/mobileconfig") && !path.StartsWith("/rest/roam/device/i18n"))
                 {
-                    var (user, status) = Authenticate(data, context.Request);
+                    var (user, status) = Authenticate(data, openId, context.Request);
                     if (status != 200)
                     {
                         context.Response.StatusCode = status;
@@ -112,7 +120,12 @@ namespace RoamServer
 
             app.MapGet("/rest/roam/login", () => Json(new { login = "successful" }));
 
-            app.MapGet("/rest/roam/mobileconfig", () => Json(data.Config["mobileConfig"].ToObject<MobileConfigResponse>()));
+            app.MapGet("/rest/roam/mobileconfig", (HttpRequest request) =>
+            {
+                var config = data.Config["mobileConfig"].ToObject<MobileConfigResponse>();
+                config.OpenIdAuthenticationUrl = openId.Authority(request);
+                return Json(config);
+            });
 
             app.MapGet("/rest/roam/mobileconfig/customlogo", () => Results.Text(data.Logo));
 

@@ -9,6 +9,7 @@ using Roam.Data;
 using Roam.Data.Model;
 using Roam.Font;
 using Roam.Utils;
+using Roam.Utils.PhotoAnnotation;
 using Roam.View.Controls;
 using Roam.View.Pages.Fields.Attachments;
 using Serilog;
@@ -161,6 +162,8 @@ namespace Roam.Services
                         _navigationService.PopModalAsync();
                     });
                 }));
+                if (attachment.IsImage) header.AddActionButton(Icons.Edit, new Command(() => ImageEditor.Instance.Open(attachment.Data, data =>
+                    { _repository.ResizePhotoAndCreateThumbnail(attachment.Data = data, attachment.FileId); attachment.ThumbnailData = _repository.LoadPhotoData(attachment.FileId, true); })));
             }
 
             page.Content = new StackLayout

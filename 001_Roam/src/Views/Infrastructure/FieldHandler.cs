@@ -1,9 +1,18 @@
 using Roam.Data.Model;
 using Roam.View.Pages.Fields;
+using Roam.View.Pages.Fields.Attachments;
 using Roam.View.Pages.Fields.Date;
 using Roam.View.Pages.Fields.Default;
 using Roam.View.Pages.Fields.DisplayText;
+using Roam.View.Pages.Fields.File;
+using Roam.View.Pages.Fields.Location;
+using Roam.View.Pages.Fields.Lookup;
 using Roam.View.Pages.Fields.Matrix;
+using Roam.View.Pages.Fields.MultiLookup;
+using Roam.View.Pages.Fields.Number;
+using Roam.View.Pages.Fields.Signature;
+using Roam.View.Pages.Fields.Subform;
+using Roam.View.Pages.Fields.TemplateBasedTemplate;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.Fields.Time;
 
@@ -38,8 +47,31 @@ namespace Roam.Views.Infrastructure
                     return new DateFieldModel(recordValue);
                 case RoamFormFieldType.Time:
                     return new TimeFieldModel(recordValue);
+                case RoamFormFieldType.Integer:
+                case RoamFormFieldType.Decimal:
+                    return new NumberFieldModel(recordValue);
+                case RoamFormFieldType.Lookup:
+                    return new LookupFieldModel(recordValue);
+                case RoamFormFieldType.MultiLookup:
+                case RoamFormFieldType.ComponentLookup:
+                case RoamFormFieldType.MultiComponentLookup:
+                    return new MultiLookupFieldModel(recordValue);
                 case RoamFormFieldType.Matrix:
                     return new MatrixFieldModel(recordValue);
+                case RoamFormFieldType.Files:
+                    return new AttachmentsFieldModel(recordValue);
+                case RoamFormFieldType.File:
+                    return new FileFieldModel(recordValue);
+                case RoamFormFieldType.Signature:
+                    return new SignatureFieldModel(recordValue);
+                case RoamFormFieldType.Subform:
+                    return new SubformFieldModel(recordValue);
+                case RoamFormFieldType.Location:
+                    return new LocationFieldModel(recordValue);
+                case RoamFormFieldType.QuestionnaireTemplatePicker:
+                    return new QuestionnaireTemplateFieldModel(recordValue);
+                case RoamFormFieldType.WalkthroughTemplatePicker:
+                    return new WalkthroughTemplateFieldModel(recordValue);
                 case RoamFormFieldType.Header:
                 case RoamFormFieldType.Note:
                     return new DisplayTextFieldModel(recordValue);

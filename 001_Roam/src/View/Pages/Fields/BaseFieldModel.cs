@@ -138,7 +138,7 @@ namespace Roam.View.Pages.Fields
 
             if (!(RecordValue is TransientRecordValue))
             {
-                App.DB.Update(RecordValue);
+                App.DB.InsertOrReplace(RecordValue);
             }
 
             OnPropertyChanged(nameof(FormDisplayValue));

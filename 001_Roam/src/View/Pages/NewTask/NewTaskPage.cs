@@ -12,12 +12,12 @@ namespace Roam.View.Pages.NewTask
     {
         protected override Xamarin.Forms.View GetContentView()
         {
-            var cardView = new CarouselView
+            var cardView = new PanCardView.CarouselView
             {
                 BackgroundColor = Carousel.BackgroundColor,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 ItemTemplate = new DataTemplate(() => new NewTaskGridView())
-            }.Bind(CarouselView.ItemsSourceProperty, nameof(NewTaskPageModel.NewTaskGrids));
+            }.Bind(PanCardView.CarouselView.ItemsSourceProperty, nameof(NewTaskPageModel.NewTaskGrids));
 
             var selectedStyle = new Style(typeof(Frame))
             {

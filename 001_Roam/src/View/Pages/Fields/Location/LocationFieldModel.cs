@@ -94,7 +94,7 @@ namespace Roam.View.Pages.Fields.Location
             componentValue.IsDirty = true;
             if (!(componentValue is TransientRecordValue))
             {
-                App.DB.Update(componentValue);
+                App.DB.InsertOrReplace(componentValue);
             }
         }
 
