@@ -66,7 +66,7 @@ namespace Roam.Droid
             // Android log.
             var log = new LoggerConfiguration()
                 .MinimumLevel.Is(LogEventLevel.Debug)
-                .WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l{NewLine:l}{Exception:l}")
+                .WriteTo.AndroidLog(outputTemplate: "[{Level}] {Message:l}{NewLine:l}{Exception:l}")
                 .Enrich.WithProperty("SourceContext", "EHS360")
                 .CreateLogger();
 

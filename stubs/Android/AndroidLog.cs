@@ -28,8 +28,10 @@ namespace Serilog
 
             public void Emit(LogEvent logEvent)
             {
-                _formatter.Format(logEvent, Console.Out);
-                Console.Out.WriteLine();
+                // Like the Android log, one line per event, however the template ends.
+                var text = new System.IO.StringWriter();
+                _formatter.Format(logEvent, text);
+                Console.Out.WriteLine(text.ToString().TrimEnd());
             }
         }
     }

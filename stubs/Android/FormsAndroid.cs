@@ -48,6 +48,13 @@ namespace Xamarin.Forms.Platform.Android
             Dialogs.EnablePlatform(application);
             application.DescendantAdded += (sender, e) => Dialogs.EnablePlatform(e.Element);
             application.ModalPushing += (sender, e) => Dialogs.EnablePlatform(e.Modal);
+            application.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(Xamarin.Forms.Application.MainPage))
+                {
+                    Dialogs.EnablePlatform(application);
+                }
+            };
             PageLifecycle.Track(application);
         }
 

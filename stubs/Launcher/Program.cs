@@ -3,7 +3,9 @@
 // and keeps the main thread running until stopped. It prints each page as it appears and each alert with the
 // answer given: a line typed on standard input (a button's text or number), or the cancel button when there is none.
 using System;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Android.App;
 using Android.Content;
@@ -34,6 +36,11 @@ namespace Roam.Launcher
         /// </summary>
         public static Activity Start(string link = null)
         {
+            // Android finds the launcher activity in the installed package: here, the assemblies beside this one.
+            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Roam*.dll"))
+            {
+                Assembly.LoadFrom(file);
+            }
             var activity = ActivityHost.Invoke(() =>
             {
                 var launched = ActivityHost.Launch(ActivityHost.MainLauncher, new Intent(Intent.ActionMain));

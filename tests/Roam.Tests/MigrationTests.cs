@@ -1,44 +1,33 @@
-using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using Roam.Infrastructure;
 using Roam.Infrastructure.Migrations;
-using Roam.Utils;
-using SQLite;
 using Xunit;
 
 namespace Roam.Tests
 {
     public class MigrationTests
     {
-        private class FileDatabase : ISQLite
+        [Fact]
+        public void FreshDatabaseRecordsEveryMigrationOnceAndASecondRunChangesNothing()
         {
-            private readonly string _path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db3");
+            var database = new DataTestDatabase().Migrate();
+            var before = Schema(database);
 
-            public SQLiteConnection GetConnection()
-            {
-                var connection = new SQLiteConnection(_path);
-                SQLitePCL.raw.sqlite3_db_config(connection.Handle, 1013, 1, out _);
-                SQLitePCL.raw.sqlite3_db_config(connection.Handle, 1014, 1, out _);
-                return connection;
-            }
+            new DbMigrator(database, DataTestDatabase.AllMigrations(), new DateTimeOffsetProvider()).Migrate();
+
+            Assert.Equal(before, Schema(database));
+            Assert.Contains("AlvovexRecordValueSplitView", before);
+            Assert.Equal(DataTestDatabase.AllMigrations().Length, before.Count(line => line.StartsWith("migration ")));
         }
 
-        [Fact]
-        public void FreshDatabaseRecordsEveryMigrationOnce()
+        private static List<string> Schema(DataTestDatabase database)
         {
-            var database = new FileDatabase();
-            var migrations = typeof(DbMigrator).Assembly.GetTypes()
-                .Where(t => typeof(IDbMigration).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null)
-                .Select(t => (IDbMigration) Activator.CreateInstance(t))
-                .ToList();
-
-            new DbMigrator(database, migrations, new DateTimeOffsetProvider()).Migrate();
-            new DbMigrator(database, migrations, new DateTimeOffsetProvider()).Migrate();
-
             using (var connection = database.GetConnection())
             {
-                Assert.Equal(migrations.Count, connection.Table<Migration>().Count());
+                return connection.QueryScalars<string>("select name from sqlite_master order by name")
+                    .Concat(connection.Table<Migration>().ToList().Select(m => $"migration {m.Version} {m.Name}"))
+                    .ToList();
             }
         }
     }

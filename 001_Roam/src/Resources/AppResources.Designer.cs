@@ -25,6 +25,7 @@ namespace Roam
         public static string AboutPageTitle => ResourceManager.GetString(nameof(AboutPageTitle), Culture);
         public static string All => ResourceManager.GetString(nameof(All), Culture);
         public static string Annotations => ResourceManager.GetString(nameof(Annotations), Culture);
+        public static string AppVersion => ResourceManager.GetString(nameof(AppVersion), Culture);
         public static string AuthenticationFailed => ResourceManager.GetString(nameof(AuthenticationFailed), Culture);
         public static string CannotSetMultipleValues => ResourceManager.GetString(nameof(CannotSetMultipleValues), Culture);
         public static string ChangeServer => ResourceManager.GetString(nameof(ChangeServer), Culture);
@@ -73,6 +74,7 @@ namespace Roam
         public static string Module => ResourceManager.GetString(nameof(Module), Culture);
         public static string MoreThanOneValueFound => ResourceManager.GetString(nameof(MoreThanOneValueFound), Culture);
         public static string MyHistory => ResourceManager.GetString(nameof(MyHistory), Culture);
+        public static string MyTasks => ResourceManager.GetString(nameof(MyTasks), Culture);
         public static string MyTasksOfflineHeader => ResourceManager.GetString(nameof(MyTasksOfflineHeader), Culture);
         public static string MyTasksOfflineMessage => ResourceManager.GetString(nameof(MyTasksOfflineMessage), Culture);
         public static string NavigatorPageTitle => ResourceManager.GetString(nameof(NavigatorPageTitle), Culture);
@@ -103,6 +105,7 @@ namespace Roam
         public static string RecordSearchError => ResourceManager.GetString(nameof(RecordSearchError), Culture);
         public static string RecordUploadFailure => ResourceManager.GetString(nameof(RecordUploadFailure), Culture);
         public static string RecordUploaded => ResourceManager.GetString(nameof(RecordUploaded), Culture);
+        public static string RecordValidationFailed => ResourceManager.GetString(nameof(RecordValidationFailed), Culture);
         public static string RecordsAttached => ResourceManager.GetString(nameof(RecordsAttached), Culture);
         public static string RequiredField => ResourceManager.GetString(nameof(RequiredField), Culture);
         public static string ScanQRCode => ResourceManager.GetString(nameof(ScanQRCode), Culture);
@@ -113,8 +116,10 @@ namespace Roam
         public static string SearchUnavailableOffline => ResourceManager.GetString(nameof(SearchUnavailableOffline), Culture);
         public static string Searching => ResourceManager.GetString(nameof(Searching), Culture);
         public static string SendLogs => ResourceManager.GetString(nameof(SendLogs), Culture);
+        public static string Server => ResourceManager.GetString(nameof(Server), Culture);
         public static string ServerAddress => ResourceManager.GetString(nameof(ServerAddress), Culture);
         public static string ServerAuthConfigCheckingError => ResourceManager.GetString(nameof(ServerAuthConfigCheckingError), Culture);
+        public static string ServerVersion => ResourceManager.GetString(nameof(ServerVersion), Culture);
         public static string SetupSystemPleaseWait => ResourceManager.GetString(nameof(SetupSystemPleaseWait), Culture);
         public static string ShutDown => ResourceManager.GetString(nameof(ShutDown), Culture);
         public static string ShutDownJailbroken => ResourceManager.GetString(nameof(ShutDownJailbroken), Culture);

@@ -2,8 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using Autofac;
 using Refit;
 using Roam.Infrastructure;
+using Roam.Services;
+using Roam.View.Pages.Login;
+using Serilog;
+using Xamarin.Forms;
 
 namespace Roam.Utils
 {
@@ -28,6 +33,21 @@ namespace Roam.Utils
             return exception.SelfAndInner().Any(e =>
                 (e is ApiException apiException && apiException.StatusCode == HttpStatusCode.Unauthorized)
                 || e is RefreshTokenException);
+        }
+
+        /// <summary>
+        /// Shows the login page over the current pages so the user can sign in again; the login
+        /// handler refreshes the data, pops the page and clears the flag.
+        /// </summary>
+        public static void HandleUnauthorizedException(this Exception exception)
+        {
+            if (App.IsReAuthenticating)
+                return;
+
+            App.IsReAuthenticating = true;
+            Log.Information(exception, "Authorization error, asking the user to log in again");
+            Device.BeginInvokeOnMainThread(async () =>
+                await App.IocContainer.Resolve<INavigationService>().PushModalPageAsync<LoginPage>());
         }
 
         private static IEnumerable<Exception> SelfAndInner(this Exception exception)

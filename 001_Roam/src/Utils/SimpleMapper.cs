@@ -36,7 +36,7 @@ namespace Roam.Utils
 
         public static TDestination Map<TSource, TDestination>(this TSource source, TDestination destination)
         {
-            Map(source, destination);
+            Map((object)source, (object)destination);
             return destination;
         }
     }

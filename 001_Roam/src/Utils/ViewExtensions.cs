@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Input;
+using Autofac;
 using Roam.View.Controls;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
@@ -87,6 +88,16 @@ namespace Roam.Utils
         public static void Execute(this ICommand command)
         {
             command.Execute(null);
+        }
+
+        /// <summary>
+        /// Resolves the page's model from the container and makes it the binding context.
+        /// </summary>
+        public static TModel BindModel<TModel>(this Xamarin.Forms.Page page)
+        {
+            var model = App.IocContainer.Resolve<TModel>();
+            page.BindingContext = model;
+            return model;
         }
     }
 }

@@ -38,7 +38,9 @@ namespace Roam.View.Controls
                 ScrollTo(firstItem, ScrollToPosition.Start, false);
             }
 
-            ScrollToTop = false;
+            // Reset once the binding that set it has finished, or the two-way binding sets it back
+            // to true at once, without end.
+            Device.BeginInvokeOnMainThread(() => ScrollToTop = false);
         }
     }
 }

@@ -305,7 +305,7 @@ namespace Roam.View.Pages
                 }
                 Validate();
 
-                await _navigationService.DisplayAlert(AppResources.Info, AppResources.ValidationNavigationMessage, AppResources.OK);
+                await _navigationService.DisplayAlert(AppResources.Info, AppResources.RecordValidationFailed, AppResources.OK);
             }
             catch (Exception ex)
             {

@@ -63,7 +63,7 @@ namespace Roam.View.Pages.LocationAware
 		protected override void InitialiseAdditionalUwpToolbarItems()
 		{
 			ToolbarItems.Add(new FontAwesomeToolbarItem("\U0000f5a0")
-				.Bind(MenuItem.CommandProperty, nameof(LocationAwarePageModel.ShowMapCommand)));
+				.Bind(Xamarin.Forms.MenuItem.CommandProperty, nameof(LocationAwarePageModel.ShowMapCommand)));
 		}
 
 		protected override List<CustomToolbarItem> GetAdditionalToolbarItems()
@@ -122,12 +122,12 @@ namespace Roam.View.Pages.LocationAware
 				ItemTemplate = new DataTemplate(typeof(TileCellView)),
 				IsPullToRefreshEnabled = true
 			}
-			.Bind(ItemsView<Cell>.ItemsSourceProperty, nameof(TilePageModel.TileCellViewModels))
-			.Bind(ListView.SelectedItemProperty, nameof(TilePageModel.SelectedRecord), BindingMode.TwoWay)
-			.Bind(CustomListView.ScrollToTopProperty, nameof(TilePageModel.ScrollToTop))
-			.Bind(ListView.RefreshCommandProperty, nameof(TilePageModel.RefreshCommand))
-			.Bind(ListView.IsRefreshingProperty, nameof(TilePageModel.IsRefreshing))
-			.Bind(IsVisibleProperty, nameof(TilePageModel.TileCellViewModels), converter: new IsNotNullOrEmptyCollectionConverter()));
+			.Bind(ItemsView<Cell>.ItemsSourceProperty, nameof(LocationAwarePageModel.TileCellViewModels))
+			.Bind(ListView.SelectedItemProperty, nameof(LocationAwarePageModel.SelectedRecord), BindingMode.TwoWay)
+			.Bind(CustomListView.ScrollToTopProperty, nameof(LocationAwarePageModel.ScrollToTop))
+			.Bind(ListView.RefreshCommandProperty, nameof(LocationAwarePageModel.RefreshCommand))
+			.Bind(ListView.IsRefreshingProperty, nameof(LocationAwarePageModel.IsRefreshing))
+			.Bind(IsVisibleProperty, nameof(LocationAwarePageModel.TileCellViewModels), converter: new IsNotNullOrEmptyCollectionConverter()));
 
 			stackLayout.Children.Add(new Label
 			{
@@ -137,7 +137,7 @@ namespace Roam.View.Pages.LocationAware
 				FontFamily = Font.RobotoFont.Light,
                 FontSize = FieldStyle.FieldValueFontSize
 			}
-				.Bind(IsVisibleProperty, nameof(TilePageModel.TileCellViewModels), converter: new IsNullOrEmptyCollectionConverter()));
+				.Bind(IsVisibleProperty, nameof(LocationAwarePageModel.TileCellViewModels), converter: new IsNullOrEmptyCollectionConverter()));
 
 			return stackLayout;
 		}

@@ -157,7 +157,7 @@ namespace Roam.View.Pages.LocationAware
         }
 
         public ICommand RefreshCommand { get; }
-        public ICommand ShowMapCommand { get; }
+        public DebouncedCommand ShowMapCommand { get; }
 
         public IEnumerable<TileCellViewModel> TileCellViewModels
         {
@@ -219,8 +219,10 @@ namespace Roam.View.Pages.LocationAware
                 _selectedRecord = value;
                 OnPropertyChanged();
                 // Opening the form comes after the change notification. Setting the same tile
-                // again does nothing, so tapping it twice without a reset opens no form.
-                RecordSelected(value);
+                // again does nothing, so tapping it twice without a reset opens no form; a reset
+                // to null opens nothing.
+                if (value != null)
+                    RecordSelected(value);
             }
         }
 

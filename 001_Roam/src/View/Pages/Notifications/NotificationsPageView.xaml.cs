@@ -175,7 +175,7 @@ namespace Roam.View.Pages.Notifications
                             HasShadow = false,
                             VerticalOptions = LayoutOptions.Start,
                             HorizontalOptions = LayoutOptions.End
-                        }.Bind(IsVisibleProperty, nameof(NotificationListItemDto.IsRead), converter: new InverseBoolConverter())
+                        }.Bind(IsVisibleProperty, nameof(NotificationDto.IsRead), converter: new InverseBoolConverter())
                     }
                 }
             };

@@ -2,9 +2,10 @@ using System.Collections.Generic;
 
 namespace Roam.View.Pages.RecordSearchPage.SearchFields
 {
-    public partial interface ISearchFieldModel
+    public interface ISearchFieldModel
     {
         string ComponentFieldId { get; }
+        string FieldName { get; }
         /// <summary>
         /// One field can hold several criteria.
         /// </summary>

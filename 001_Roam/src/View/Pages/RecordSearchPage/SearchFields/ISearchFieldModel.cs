@@ -37,23 +37,4 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
             }
         }
     }
-
-    /// <summary>
-    /// What a search form needs from each field editor; ViewType names the view built for it.
-    /// </summary>
-    public partial interface ISearchFieldModel
-    {
-        ICommand ClearValueCommand { get; }
-        string SelectedValueDescription { get; }
-        /// <summary>
-        /// The criteria this field adds to a search; a field may return null or a criterion with a
-        /// null value when nothing is entered.
-        /// </summary>
-        IList<BaseSearchCriteriaModel> CriteriaList { get; }
-        Type ViewType { get; }
-        string FieldName { get; }
-        string FieldIcon { get; }
-        double FieldIconSize { get; }
-        bool ValueIsSet { get; }
-    }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Roam.Data.Model;
-using Roam.ViewModel;
 
 namespace Roam.View.Pages.RecordSearchPage.SearchFields.Date
 {

@@ -1,10 +1,7 @@
 using Autofac;
-using Roam.Common;
 using Roam.Data.Model;
 using Roam.Services;
-using Roam.View.Content;
 using Roam.View.Pages.Fields.MultiLookup;
-using Roam.ViewModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

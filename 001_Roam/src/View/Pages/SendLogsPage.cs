@@ -1,0 +1,64 @@
+using System.Linq;
+using Roam.Data;
+using Roam.Services;
+using Roam.Utils;
+using Roam.View.Controls;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+
+namespace Roam.View.Pages
+{
+    /// <summary>
+    /// Modal page showing the log entries of the last 48 hours, which its button puts into an
+    /// e-mail for the user to send.
+    /// </summary>
+    public class SendLogsPage : BaseContentPage
+    {
+        private readonly IRepository _repository;
+        private readonly Editor _logsEditor;
+
+        public SendLogsPage(INavigationService navigationService, IRepository repository)
+        {
+            _repository = repository;
+            Title = AppResources.SendLogs;
+            BackgroundColor = Color.White;
+
+            var closeCommand = new DebouncedCommand(async tcs =>
+            {
+                await navigationService.PopModalAsync();
+                tcs.SetResult(true);
+            });
+
+            _logsEditor = new Editor { IsReadOnly = true, FontSize = 12, VerticalOptions = LayoutOptions.FillAndExpand };
+
+            var sendButton = new Button { Text = AppResources.SendLogs, HorizontalOptions = LayoutOptions.FillAndExpand };
+            sendButton.Command = new DebouncedCommand(async tcs =>
+            {
+                await Email.ComposeAsync(new EmailMessage
+                {
+                    Subject = $"{AppResources.SystemLogs} - {_repository.GetServerUrl()}",
+                    Body = _logsEditor.Text
+                });
+                await navigationService.PopModalAsync();
+                tcs.SetResult(true);
+            });
+
+            Content = new StackLayout
+            {
+                Children =
+                {
+                    new NavBar(Title, "\uE912", closeCommand, Color.White, 20),
+                    _logsEditor,
+                    sendButton
+                }
+            };
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            _logsEditor.Text = string.Join("\n", _repository.GetOperationLogsLast48Hours()
+                .Select(l => $"{l.TimestampInfo} {l.Level} {l.Info} {l.Exception} {l.StackTrace}".TrimEnd()));
+        }
+    }
+}

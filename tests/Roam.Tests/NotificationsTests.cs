@@ -1,0 +1,95 @@
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Content;
+using Newtonsoft.Json.Linq;
+using Roam.Droid.Notifications;
+using Roam.View.Pages;
+using Roam.View.Pages.MyTasks;
+using Roam.View.Pages.Notifications;
+using Xamarin.Forms;
+using Application = Xamarin.Forms.Application;
+using Xunit;
+
+namespace Roam.Tests
+{
+    /// <summary>
+    /// The notifications tab, a notification's details and a tapped push notification, against the server stand-in.
+    /// </summary>
+    public class NotificationsTests : AppTest
+    {
+        [Fact]
+        public void NotificationsAreListedAndOpenedAndMarkedRead() => InOwnProcess(async () =>
+        {
+            var server = await LogIn();
+            OnMain(() => { ((MainPage)Application.Current.MainPage).SetCurrentTab<NotificationsPage>(); return 0; });
+            var page = await WaitForPage<NotificationsPage>();
+            var model = (NotificationsPageModel)page.BindingContext;
+            await WaitFor(() => OnMain(() => model.Notifications.Count) == 3, "the three notifications");
+            Assert.Equal(new[] { "NOTE_3", "NOTE_1", "NOTE_2" }, OnMain(() => model.Notifications.Select(n => n.NotificationId).ToArray()));
+            Assert.Equal("Inspection", OnMain(() => model.Notifications[1].FormName));
+            await WaitFor(() => OnMain(() => ((Page)page.Parent).Title) == AppResources.Notifications + " (2)", "the unread badge");
+
+            OnMain(() => model.SelectedNotification = model.Notifications[0]);
+            var details = await WaitForPage<NotificationDetailsPage>();
+            Assert.Equal("Maintenance", OnMain(() => ((NotificationDetailsPageModel)details.BindingContext).Title));
+            await WaitFor(() => (bool)GetNotification(server, "NOTE_3")["isRead"], "NOTE_3 read on the server");
+
+            OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(); return 0; });
+            await WaitForPage<NotificationsPage>();
+            await WaitFor(() => OnMain(() => model.Notifications.Count) == 3, "the reloaded list");
+            OnMain(() => model.SelectedNotification = model.Notifications[1]);
+            var form = await WaitForPage<FormPage>();
+            Assert.Equal("F_INSPECT_0001", OnMain(() => form.Model.RecordData.ServerId));
+            await WaitFor(() => (bool)GetNotification(server, "NOTE_1")["isRead"], "NOTE_1 read on the server");
+        });
+
+        [Fact]
+        public void PushNotificationOpensItsRecordOrItsDetails() => InOwnProcess(async () =>
+        {
+            var server = await LogIn();
+            await QrRoutingTests.ShowSearchTab();
+            ActivityHost.Deliver(new Intent(Intent.ActionMain)
+                .PutExtra(PushNotificationKeys.NotificationId, "NOTE_1")
+                .PutExtra(PushNotificationKeys.FormId, "F_INSPECT")
+                .PutExtra(PushNotificationKeys.RecordId, "F_INSPECT_0001"));
+            var form = await WaitForPage<FormPage>();
+            Assert.Equal("F_INSPECT_0001", OnMain(() => form.Model.RecordData.ServerId));
+            await WaitFor(() => (bool)GetNotification(server, "NOTE_1")["isRead"], "NOTE_1 read on the server");
+
+            OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(); return 0; });
+            ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.NotificationId, "NOTE_3"));
+            await WaitForPage<NotificationsPage>();
+            var details = OnMain(() => Application.Current.MainPage.Navigation.ModalStack.OfType<NotificationDetailsPage>().Single());
+            await WaitFor(() => OnMain(() => ((NotificationDetailsPageModel)details.BindingContext).Title) == "Maintenance", "the details");
+
+            OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(false); return Application.Current.MainPage.Navigation.PopModalAsync(false); });
+            ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.IsOfflineValidationError, true));
+            await WaitForPage<MyTasksPage>();
+        });
+
+        /// <summary>
+        /// Logs alice in through a set-up link and waits for the main page.
+        /// </summary>
+        internal static async Task<string> LogIn()
+        {
+            var server = StartServer();
+            StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
+            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
+            return server;
+        }
+
+        private static JObject GetNotification(string server, string id)
+        {
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                    System.Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:Passw0rd!")));
+                return JObject.Parse(client.GetStringAsync($"{server}/rest/roam/systemNotification?notificationId={id}").Result);
+            }
+        }
+    }
+}
