@@ -185,6 +185,8 @@ namespace Roam
 
             Log.Debug("Installation ID : " + InstallationId);
 
+            IocContainer.Resolve<IStyleService>().UpdateStyling();
+
             // Runs without being awaited so start-up does not wait for the keep-alive loop.
             Task.Run(_keepAliveService.Value.Start);
             

@@ -9,7 +9,7 @@ namespace Roam.Droid
 {
     /// <summary>
     /// AES-256 in CBC mode with a key hashed from the key string and a random IV stored in front of
-    /// the data. A missing key string counts as an empty one.
+    /// the data.
     /// </summary>
     public class EncryptionService_Android : IEncryptionService
     {
@@ -40,7 +40,7 @@ namespace Roam.Droid
         static Aes CreateAes(string key)
         {
             var aes = Aes.Create();
-            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key ?? string.Empty));
+            aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key));
             return aes;
         }
     }

@@ -45,7 +45,14 @@ namespace Roam.Droid
             get
             {
                 // Blocks the caller on the async read, and is read afresh on every load and save.
-                return Xamarin.Essentials.SecureStorage.GetAsync(KeyReference).Result;
+                // The first use makes the key.
+                var key = Xamarin.Essentials.SecureStorage.GetAsync(KeyReference).Result;
+                if (key == null)
+                {
+                    key = Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+                    Xamarin.Essentials.SecureStorage.SetAsync(KeyReference, key).Wait();
+                }
+                return key;
             }
         }
 

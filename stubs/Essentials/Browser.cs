@@ -11,11 +11,17 @@ namespace Xamarin.Essentials
 
     public static class Browser
     {
+        /// <summary>
+        /// The last address opened, kept only for the tests, which cannot read this process's console.
+        /// </summary>
+        public static Uri LastOpened { get; private set; }
+
         public static Task OpenAsync(string uri) => OpenAsync(uri, BrowserLaunchMode.SystemPreferred);
 
         public static Task OpenAsync(string uri, BrowserLaunchMode launchMode)
         {
-            Console.WriteLine($"Browser ({launchMode}): {new Uri(uri).AbsoluteUri}");
+            LastOpened = new Uri(uri);
+            Console.WriteLine($"Browser ({launchMode}): {LastOpened.AbsoluteUri}");
             return Task.CompletedTask;
         }
     }

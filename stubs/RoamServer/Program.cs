@@ -296,7 +296,7 @@ namespace RoamServer
 
         /// <summary>
         /// Questionnaire and walkthrough templates: all of them, those whose hash differs from the
-        /// app's, or those changed (or deleted) since a time, counting the one at that time.
+        /// app's, or those changed (or deleted) after a time.
         /// </summary>
         private static void MapTemplates(WebApplication app, RoamData data)
         {
@@ -305,8 +305,8 @@ namespace RoamServer
                 var modifiedFrom = Time(request.Query["getModificationsFrom"]);
                 var deletedFrom = Time(request.Query["getDeletionsFrom"]);
                 return templates.Where(t => t.Value.IsDeleted
-                        ? Flag(request, "getAllDeletions") || t.Value.LastModified >= deletedFrom
-                        : Flag(request, "getAllModifications") || t.Value.LastModified >= modifiedFrom)
+                        ? Flag(request, "getAllDeletions") || t.Value.LastModified > deletedFrom
+                        : Flag(request, "getAllModifications") || t.Value.LastModified > modifiedFrom)
                     .ToDictionary(t => t.Key, t => t.Value.ToDto(withFiles));
             }
 

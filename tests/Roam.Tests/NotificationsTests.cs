@@ -29,19 +29,24 @@ namespace Roam.Tests
             var page = await WaitForPage<NotificationsPage>();
             var model = (NotificationsPageModel)page.BindingContext;
             await WaitFor(() => OnMain(() => model.Notifications.Count) == 3, "the three notifications");
-            Assert.Equal(new[] { "NOTE_3", "NOTE_1", "NOTE_2" }, OnMain(() => model.Notifications.Select(n => n.NotificationId).ToArray()));
-            Assert.Equal("Inspection", OnMain(() => model.Notifications[1].FormName));
+            var items = OnMain(() => model.Notifications.ToArray());
+            Assert.Equal(new[] { "NOTE_3", "NOTE_1", "NOTE_2" }, items.Select(n => n.NotificationId));
+            Assert.Equal("Inspection", items[1].FormName);
             await WaitFor(() => OnMain(() => ((Page)page.Parent).Title) == AppResources.Notifications + " (2)", "the unread badge");
 
-            OnMain(() => model.SelectedNotification = model.Notifications[0]);
+
+            OnMain(() => model.SelectedNotification = items[0]);
             var details = await WaitForPage<NotificationDetailsPage>();
             Assert.Equal("Maintenance", OnMain(() => ((NotificationDetailsPageModel)details.BindingContext).Title));
             await WaitFor(() => (bool)GetNotification(server, "NOTE_3")["isRead"], "NOTE_3 read on the server");
 
             OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(); return 0; });
             await WaitForPage<NotificationsPage>();
-            await WaitFor(() => OnMain(() => model.Notifications.Count) == 3, "the reloaded list");
-            OnMain(() => model.SelectedNotification = model.Notifications[1]);
+            OnMain(() => { model.ShowNotificationDetailsCommand.Execute(items[1]); return 0; });
+            details = await WaitForPage<NotificationDetailsPage>();
+            var detailsModel = (NotificationDetailsPageModel)details.BindingContext;
+            Assert.Single(OnMain(() => detailsModel.ActionButtons));
+            OnMain(() => { detailsModel.OpenRecordCommand.Execute(null); return 0; });
             var form = await WaitForPage<FormPage>();
             Assert.Equal("F_INSPECT_0001", OnMain(() => form.Model.RecordData.ServerId));
             await WaitFor(() => (bool)GetNotification(server, "NOTE_1")["isRead"], "NOTE_1 read on the server");
@@ -60,13 +65,14 @@ namespace Roam.Tests
             Assert.Equal("F_INSPECT_0001", OnMain(() => form.Model.RecordData.ServerId));
             await WaitFor(() => (bool)GetNotification(server, "NOTE_1")["isRead"], "NOTE_1 read on the server");
 
-            OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(); return 0; });
+            await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync());
             ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.NotificationId, "NOTE_3"));
             await WaitForPage<NotificationsPage>();
             var details = OnMain(() => Application.Current.MainPage.Navigation.ModalStack.OfType<NotificationDetailsPage>().Single());
             await WaitFor(() => OnMain(() => ((NotificationDetailsPageModel)details.BindingContext).Title) == "Maintenance", "the details");
 
-            OnMain(() => { Application.Current.MainPage.Navigation.PopModalAsync(false); return Application.Current.MainPage.Navigation.PopModalAsync(false); });
+            await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
+            await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
             ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.IsOfflineValidationError, true));
             await WaitForPage<MyTasksPage>();
         });

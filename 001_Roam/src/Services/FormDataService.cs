@@ -92,6 +92,7 @@ namespace Roam.Services
             }
             catch (Exception ex) when(ex.IsUnauthorizedException())
             {
+                _repository.RollbackTransaction();
                 ex.HandleUnauthorizedException();
             }
             catch (Exception e)
@@ -205,6 +206,7 @@ namespace Roam.Services
             // Task.Run, so the blocking stays off the UI thread. The profile and logo tasks only
             // run for their side effects.
             Task.WaitAll(mobileConfigTask, _profileDataService.UpdateProfileData(), _styleService.DownloadCustomLogo());
+            _styleService.UpdateStyling();
 
             return await mobileConfigTask;
         }
@@ -515,10 +517,9 @@ namespace Roam.Services
         private void SetTemplateLastUpdated(TemplateLastUpdated templateLastUpdated,
                     Dictionary<string, TemplateDto> data)
         {
-            // Max throws on an empty sequence. For example, a response holding only deletions
-            // would throw at the modifications line.
-            var modificationLastDeleted = data.Where(d => !d.Value.IsDeleted).Max(d => d.Value.LastModified);
-            var deletionLastDeleted = data.Where(d => d.Value.IsDeleted).Max(d => d.Value.LastModified);
+            // A reply without modifications or without deletions leaves that date as it was.
+            var modificationLastDeleted = data.Where(d => !d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
+            var deletionLastDeleted = data.Where(d => d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
             templateLastUpdated.SetLastUpdated(modificationLastDeleted, deletionLastDeleted);
         }
 

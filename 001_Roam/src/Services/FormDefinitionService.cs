@@ -106,6 +106,37 @@ namespace Roam.Services
                 case RoamFormFieldType.Subform:
                     formField.Reference = formFieldDto.SubformId;
                     break;
+                case RoamFormFieldType.Location:
+                    PersistLocationFields(formFieldDto, formField);
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The latitude, longitude and address of a location are kept in fields of their own that
+        /// refer to it, each named by its attribute id.
+        /// </summary>
+        private void PersistLocationFields(FormFieldDto formFieldDto, AlvovexFormField formField)
+        {
+            var parts = new[]
+            {
+                (RoamFormFieldType.LocationLatitude, formFieldDto.LocationLatitudeField),
+                (RoamFormFieldType.LocationLongitude, formFieldDto.LocationLongitudeField),
+                (RoamFormFieldType.LocationAddress, formFieldDto.LocationAddressField)
+            };
+            foreach (var (type, attributeId) in parts.Where(p => p.Item2.HasValue()))
+            {
+                _repository.InsertOrReplace(new AlvovexFormField
+                {
+                    UniqueId = attributeId,
+                    Name = formField.Name,
+                    Type = (int)type,
+                    ComponentFieldId = attributeId,
+                    Reference = formField.UniqueId,
+                    SectionId = formField.SectionId,
+                    LayoutId = formField.LayoutId,
+                    IsCreatable = formField.IsCreatable
+                });
             }
         }
 

@@ -40,12 +40,15 @@ namespace Roam.Services
 
         public bool LocalDatesNotInitialised() => _lastModified == null && _lastDeleted == null;
 
-        public void SetLastUpdated(DateTime lastModified, DateTime lastDeleted)
+        /// <summary>
+        /// A null time keeps the one stored before.
+        /// </summary>
+        public void SetLastUpdated(DateTime? lastModified, DateTime? lastDeleted)
         {
-            _lastModified = lastModified;
-            _lastDeleted = lastDeleted;
-            _repository.SaveSetting(_lastModifiedSetting, lastModified);
-            _repository.SaveSetting(_lastDeletedSetting, lastDeleted);
+            _lastModified = lastModified ?? _lastModified;
+            _lastDeleted = lastDeleted ?? _lastDeleted;
+            _repository.SaveSetting(_lastModifiedSetting, _lastModified);
+            _repository.SaveSetting(_lastDeletedSetting, _lastDeleted);
         }
 
         private static string Format(DateTime? value) => value?.ToString("o", CultureInfo.InvariantCulture);

@@ -77,7 +77,7 @@ namespace Roam.View.Pages.Login
 			base.OnAppearing();
 
 			// Busy stays on from here until the end of the method, so the Show* views stay hidden
-			// while the server is checked. A return taken before line 158 leaves it on.
+			// while the server is checked. A return taken before the end leaves it on.
 			IsShowingBusy = true;
 			// UWP gets an extra server version check first. If the version is incompatible, the
 			// user is sent back to the welcome page before the sign-on check runs.
@@ -123,12 +123,10 @@ namespace Roam.View.Pages.Login
 				var status = await _authenticationService.IsConfiguredForOpenIdConnect(serverUrl, config);
 				switch (status)
 				{
-					// No return after this navigation, so the code goes on to the dual-login and
-					// sign-in step below.
 					case ServerCompatibility.Incompatible:
 						await _dialogService.DisplayAlert(AppResources.Info, AppResources.IncompatibleRoamVersion, AppResources.OK);
 						await _navigationService.ReplaceRoot<WelcomePage>(false);
-						break;
+						return;
 					case ServerCompatibility.CompatibleNotConfigured:
 						IsUsingOpenIdConnect = false;
 						break;
@@ -137,9 +135,6 @@ namespace Roam.View.Pages.Login
 						break;
 					case ServerCompatibility.Undetermined:
 						await _dialogService.DisplayAlert(AppResources.Info, AppResources.ServerAuthConfigCheckingError, AppResources.OK);
-						// Returns here, while the catch below falls through. After a failure in
-						// the catch, IsUsingDualLogin and IsUsingOpenIdConnect keep their earlier
-						// values, and execution still reaches line 145.
 						exit();
 						return;
 					default:
@@ -150,6 +145,7 @@ namespace Roam.View.Pages.Login
 			{
 				await _dialogService.DisplayAlert(AppResources.Info, AppResources.ServerAuthConfigCheckingError, AppResources.OK);
 				exit();
+				return;
 			}
 
 			// Dual login takes precedence. Both buttons are shown and no sign-in starts by itself.

@@ -35,16 +35,16 @@ namespace Roam.View.Pages.Questions
             {
                 new ColumnDefinition {Width = GridLength.Star}
             };
-            // All bindings resolve against an AnswerConfigViewModel of the same data model set as
+            // All bindings resolve against a BaseQuestionModel of the same data model set as
             // the BindingContext.
-            this.Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.IsVisible));
+            this.Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.IsVisible));
 
             // The title has no SetGridRow, so it stays in the default row 0.
             var titleLabel = new Label
             {
                 FontFamily = RobotoFont.Light,
                 FontSize = 20
-            }.Bind(Label.TextProperty, nameof(AnswerConfigViewModel<TDataModel>.Title));
+            }.Bind(Label.TextProperty, nameof(BaseQuestionModel<TDataModel>.Title));
             
             var informationLayout = new Grid
             {
@@ -73,15 +73,15 @@ namespace Roam.View.Pages.Questions
                         FontSize = 18
                     }
                     .SetGridColumn(1)
-                    .Bind(Label.TextProperty, nameof(AnswerConfigViewModel<TDataModel>.InformationText)),
+                    .Bind(Label.TextProperty, nameof(BaseQuestionModel<TDataModel>.InformationText)),
                 }
             }
             .SetGridRow(1)
-            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.ShowInformation));
+            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.ShowInformation));
 
             // Tapping anywhere on the information row opens its link, not only the text.
             informationLayout.GestureRecognizers.Add(new TapGestureRecognizer()
-                .Bind(TapGestureRecognizer.CommandProperty, nameof(AnswerConfigViewModel<TDataModel>.OpenInformationLinkCommand)));
+                .Bind(TapGestureRecognizer.CommandProperty, nameof(BaseQuestionModel<TDataModel>.OpenInformationLinkCommand)));
 
             var optionsLayout = new Grid
             {
@@ -114,8 +114,8 @@ namespace Roam.View.Pages.Questions
                                 Text = Symbols.ic_comment,
                                 FontSize = 27,
                             }
-                            .Bind(Button.CommandProperty, nameof(AnswerConfigViewModel<TDataModel>.ForceShowCommentsCommand))
-                            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.AllowComments)),
+                            .Bind(Button.CommandProperty, nameof(BaseQuestionModel<TDataModel>.ForceShowCommentsCommand))
+                            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.AllowComments)),
                             new IconButton
                             {
                                 TextColor = Palette.Common.TextColor,
@@ -124,8 +124,8 @@ namespace Roam.View.Pages.Questions
                                 Text = Symbols.ic_open_with,
                                 FontSize = 27,
                             }
-                            .Bind(Button.CommandProperty, nameof(AnswerConfigViewModel<TDataModel>.OpenRelatedRecordsCommand))
-                            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.AllowRelatedRecords)),
+                            .Bind(Button.CommandProperty, nameof(BaseQuestionModel<TDataModel>.OpenRelatedRecordsCommand))
+                            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.AllowRelatedRecords)),
                             new IconButton
                             {
                                 TextColor = Palette.Common.TextColor,
@@ -134,8 +134,8 @@ namespace Roam.View.Pages.Questions
                                 Text = Symbols.ic_attach_file,
                                 FontSize = 27,
                             }
-                            .Bind(Button.CommandProperty, nameof(AnswerConfigViewModel<TDataModel>.OpenAttachmentsCommand))
-                            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.AllowAttachments))
+                            .Bind(Button.CommandProperty, nameof(BaseQuestionModel<TDataModel>.OpenAttachmentsCommand))
+                            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.AllowAttachments))
                         }
                     },
                     new Switch
@@ -145,13 +145,13 @@ namespace Roam.View.Pages.Questions
                         OnColor = Palette.Common.Accent200,
                         Margin = new Thickness(0,12,5,12)
                     }.SetGridRow(0)
-                    .Bind(Switch.IsToggledProperty, nameof(AnswerConfigViewModel<TDataModel>.IsApplicable))
-                    .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.AllowNa))
-                    .Bind(IsEnabledProperty, nameof(AnswerConfigViewModel<TDataModel>.CanToggleNa)),
+                    .Bind(Switch.IsToggledProperty, nameof(BaseQuestionModel<TDataModel>.IsApplicable))
+                    .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.AllowNa))
+                    .Bind(IsEnabledProperty, nameof(BaseQuestionModel<TDataModel>.CanToggleNa)),
                 }
             }
             .SetGridRow(2)
-            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.ShowOptions));
+            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.ShowOptions));
 
             // The holder is created here so SetQuestionView can swap its content later; it keeps
             // its row and applicability binding.
@@ -159,7 +159,7 @@ namespace Roam.View.Pages.Questions
             {
                 Padding = new Thickness(0, 10, 0, 10)
             }.SetGridRow(3)
-              .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.IsApplicable));
+              .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.IsApplicable));
 
             var commentSection = new Frame
             {
@@ -178,12 +178,12 @@ namespace Roam.View.Pages.Questions
                         new EntryEffect(),
                     }
                 }
-                .Bind(Editor.TextProperty, nameof(AnswerConfigViewModel<TDataModel>.Comments))
-                .Bind(PlaceholderEditor.PlaceholderProperty, nameof(AnswerConfigViewModel<TDataModel>.CommentsPlaceholder))
-                .Bind(IsEnabledProperty, nameof(AnswerConfigViewModel<TDataModel>.IsEditable))
+                .Bind(Editor.TextProperty, nameof(BaseQuestionModel<TDataModel>.Comments))
+                .Bind(PlaceholderEditor.PlaceholderProperty, nameof(BaseQuestionModel<TDataModel>.CommentsPlaceholder))
+                .Bind(IsEnabledProperty, nameof(BaseQuestionModel<TDataModel>.IsEditable))
             }
             .SetGridRow(4)
-            .Bind(IsVisibleProperty, nameof(AnswerConfigViewModel<TDataModel>.ShowComments));
+            .Bind(IsVisibleProperty, nameof(BaseQuestionModel<TDataModel>.ShowComments));
 
             var bottomDividerImage = new Image
             {

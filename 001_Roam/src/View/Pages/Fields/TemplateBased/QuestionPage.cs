@@ -7,6 +7,7 @@ using Roam.Data.Model.Templates;
 using Roam.Utils;
 using Roam.View.Controls;
 using Roam.View.Pages.Questions;
+using Serilog;
 using Xamarin.Forms;
 
 namespace Roam.View.Pages.Fields.TemplateBased
@@ -116,6 +117,14 @@ namespace Roam.View.Pages.Fields.TemplateBased
         protected void OnClose()
         {
             OnCloseCallback?.Invoke();
+        }
+
+        /// <summary>
+        /// Notes in the log which record the page opens and whether it may be edited.
+        /// </summary>
+        private void markAsCurrentlyEditing(AlvovexRecord record, bool editable)
+        {
+            Log.Information("Editing {Title} of record {RecordId}, editable: {Editable}", Title, record?.Id, editable);
         }
         protected override async void OnAppearing()
         {

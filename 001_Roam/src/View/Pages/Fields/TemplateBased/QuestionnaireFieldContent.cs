@@ -9,6 +9,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Windows.Input;
 using Xamarin.Forms;
+using ViewModel = Roam.View.Pages.Fields.TemplateBased.QuestionnaireFieldModel<Roam.Data.Model.AlvovexQuestionnaireTemplate>;
+
 namespace Roam.View.Pages.Fields.TemplateBased
 {
     public class QuestionnaireFieldContent : TemplateBasedFieldContent<AlvovexQuestionnaireTemplate>

@@ -30,7 +30,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
     public class QuestionnaireFieldModel<TDataModel> : BaseFieldModel, ISelectableListPage
         where TDataModel : TemplateBasedDataModel, new()
     {
-        private string _currentQuestionnaireName;
+        private JObject _currentQuestionnaireData;
         private readonly INavigationService _navigationService;
         private readonly IRepository _repository;
         private ResultMapping _resultMapping;
@@ -106,6 +106,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
                     return;
                 }
                 _questionnaireData = value;
+                _resultMapping = _questionnaireData == null ? null : new ResultMapping(_questionnaireData["resultMapping"]);
                 OnPropertyChanged(nameof(QuestionnaireName));
                 OnPropertyChanged(nameof(ShowResult));
                 OnPropertyChanged(nameof(ResultSummary));
@@ -117,10 +118,6 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 OnPropertyChanged(nameof(PercentageLabel));
                 OnPropertyChanged(nameof(Result));
                 OnPropertyChanged(nameof(QuestionnaireData));
-                // The mapping is rebuilt after the change notifications fire, so ResultItem,
-                // ResultSummary and ResultColor read by bindings during those notifications still
-                // see the previous mapping.
-                _resultMapping = _questionnaireData == null ? null : new ResultMapping(_questionnaireData["resultMapping"]);
             }
         }
 
@@ -378,9 +375,9 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 return;
             }
 
-            // Sections are rebuilt only when the questionnaire name changes, so saving the same
+            // Sections are rebuilt only when the questionnaire data is replaced, so saving the same
             // questionnaire keeps the existing section models and their state.
-            if (_currentQuestionnaireName == QuestionnaireName)
+            if (ReferenceEquals(_currentQuestionnaireData, QuestionnaireData))
             {
                 return;
             }
@@ -392,7 +389,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
             ClearQuestionnaireSections();
             QuestionnaireSections = new ExtendedObservableCollection<QuestionnaireSectionModel<TDataModel>>(sections);
             QuestionnaireSections.ChildPropertyChanged += QuestionnaireSectionsChildPropertyChanged;
-            _currentQuestionnaireName = QuestionnaireName;
+            _currentQuestionnaireData = QuestionnaireData;
         }
 
         protected virtual QuestionnaireSectionModel<TDataModel>[] GetSectionModels(bool isEditable)
@@ -486,7 +483,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
             SelectedTemplate = null;
             QuestionnaireData = null;
             // Reset so a later selection of the same questionnaire still rebuilds the sections.
-            _currentQuestionnaireName = null;
+            _currentQuestionnaireData = null;
             SetQuestionnaireSections();
         }
 
@@ -514,7 +511,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
         public override void SaveFieldValue()
         {
             base.SaveFieldValue();
-            // Rebuilds sections after saving in case the questionnaire changed; an unchanged name
+            // Rebuilds sections after saving in case the questionnaire changed; unchanged data
             // keeps the current sections.
             SetQuestionnaireSections();
         }

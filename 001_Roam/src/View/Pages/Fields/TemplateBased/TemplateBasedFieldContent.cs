@@ -125,8 +125,8 @@ namespace Roam.View.Pages.Fields.TemplateBased
                     FontFamily = Font.RobotoFont.Regular,
                     FontSize = 14,
                     Margin = new Thickness(20, 0, 20, 0)
-                }.Bind(IsVisibleProperty, nameof(ShouldDisplayAsInvalid))
-                .Bind(Label.TextProperty, nameof(ValidationMessage));
+                }.Bind(IsVisibleProperty, nameof(IValidatableModel.ShouldDisplayAsInvalid))
+                .Bind(Label.TextProperty, nameof(IValidatableModel.ValidationMessage));
 
             return validationLabel;
         }

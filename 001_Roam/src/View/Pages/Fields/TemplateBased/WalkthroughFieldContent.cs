@@ -105,7 +105,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 // This replaces the fixed LightGray border with one that tracks validity, falling
                 // back to LightGray when the field is valid.
                 walkthroughFrame.Bind(Frame.BorderColorProperty,
-                                          nameof(ShouldDisplayAsInvalid),
+                                          nameof(IValidatableModel.ShouldDisplayAsInvalid),
                                           converter: new ValidationColorConverter(Color.LightGray));
             }
 

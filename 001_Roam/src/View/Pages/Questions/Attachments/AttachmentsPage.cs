@@ -49,15 +49,15 @@ namespace Roam.View.Pages.Questions.Attachments
             {
                 Children = {
                     new AttachmentsView { ItemTemplate = new DataTemplate(GetItemTemplate) }
-                        .Bind(AttachmentsView.ItemsSourceProperty, nameof(AttachmentQuestionModel<TDataModel>.FileAttachments))
-                        .Bind(AttachmentsView.SelectedCommandProperty, nameof(BaseNavigationModel.AttachmentSelectedCommand)),
+                        .Bind(AttachmentsView.ItemsSourceProperty, nameof(AttachmentsPageModel<TDataModel>.FileAttachments))
+                        .Bind(AttachmentsView.SelectedCommandProperty, nameof(AttachmentsPageModel<TDataModel>.AttachmentSelectedCommand)),
                     new Label {
                         Margin = new Thickness(20, 10, 0, 0),
                         FontSize = 16,
                         FontFamily = RobotoFont.Light,
                         Text = AppResources.NoRecordsToDisplay,
                     }
-                    .Bind(VisualElement.IsVisibleProperty, nameof(AttachmentQuestionModel<TDataModel>.DisplayFooter))
+                    .Bind(VisualElement.IsVisibleProperty, nameof(AttachmentsPageModel<TDataModel>.DisplayFooter))
                 },
             };
 

@@ -23,8 +23,8 @@ namespace Roam.View.Pages.Questions.RelatedRecords
                     ItemTemplate = new DataTemplate(typeof(SubformViewCell)),
                     Footer = GetFooterView()
                 }
-                .Bind(ItemsView<Cell>.ItemsSourceProperty, nameof(RelatedRecordsPageViewModel<TDataModel>.Records))
-                .Bind(ListView.SelectedItemProperty, nameof(RelatedRecordsPageViewModel<TDataModel>.SelectedRecord), BindingMode.TwoWay);
+                .Bind(ItemsView<Cell>.ItemsSourceProperty, nameof(RelatedRecordsPageModel<TDataModel>.Records))
+                .Bind(ListView.SelectedItemProperty, nameof(RelatedRecordsPageModel<TDataModel>.SelectedRecord), BindingMode.TwoWay);
         }
 
         Xamarin.Forms.View GetFooterView()
@@ -37,7 +37,7 @@ namespace Roam.View.Pages.Questions.RelatedRecords
                 FontSize = 16,
                 FontFamily = RobotoFont.Light,
                 Text = AppResources.NoRecordsToDisplay
-            }.Bind(VisualElement.IsVisibleProperty, nameof(RelatedRecordsPageViewModel<TDataModel>.DisplayFooter));
+            }.Bind(VisualElement.IsVisibleProperty, nameof(RelatedRecordsPageModel<TDataModel>.DisplayFooter));
         }
     }
 }

@@ -6,6 +6,7 @@ namespace Roam.View.Pages.Questions.RelatedRecords
     using System.Threading.Tasks;
     using System.Windows.Input;
     using Data.Model;
+    using Data.Model.Templates;
     using Font;
     using Infrastructure;
     using Resources;
