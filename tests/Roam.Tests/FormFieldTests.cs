@@ -198,5 +198,24 @@ namespace Roam.Tests
             header.Save();
             Assert.Null(Stored(header));
         }
+
+        [Fact]
+        public void ServerMessagesComeBackOntoTheirFieldUntilItIsChanged()
+        {
+            var text = Model<TextFieldModel>(Field(RoamFormFieldType.Text));
+            var torbetecId = text.RecordValue.Record.TorbetecId;
+            text.SetServerValidationMessages(new[]
+            {
+                new AlvovexRecordValidationError { TorbetecId = torbetecId, FieldId = text.RecordValue.FieldId, Message = "Too short." },
+                new AlvovexRecordValidationError { TorbetecId = torbetecId, FieldId = "other", Message = "Other field." }
+            });
+            text.UpdateValidationStateAndDisplayErrors(true);
+            Assert.True(text.ShouldDisplayAsInvalid);
+            Assert.Equal("Too short.", text.ValidationMessage);
+
+            text.TextValue = "A longer title";
+            text.Save();
+            Assert.True(text.IsValid);
+        }
     }
 }

@@ -113,8 +113,8 @@ namespace Roam.Services
         }
 
         /// <summary>
-        /// The latitude, longitude and address of a location are kept in fields of their own that
-        /// refer to it, each named by its attribute id.
+        /// The latitude, longitude and address of a location are kept in hidden fields of their own
+        /// that refer to it, each named by its attribute id.
         /// </summary>
         private void PersistLocationFields(FormFieldDto formFieldDto, AlvovexFormField formField)
         {
@@ -135,7 +135,8 @@ namespace Roam.Services
                     Reference = formField.UniqueId,
                     SectionId = formField.SectionId,
                     LayoutId = formField.LayoutId,
-                    IsCreatable = formField.IsCreatable
+                    IsCreatable = formField.IsCreatable,
+                    Hidden = true
                 });
             }
         }

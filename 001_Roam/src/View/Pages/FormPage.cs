@@ -23,6 +23,7 @@ using Roam.View.Pages.Fields.MultiLookup;
 using Roam.View.Pages.Fields.Number;
 using Roam.View.Pages.Fields.Signature;
 using Roam.View.Pages.Fields.Subform;
+using Roam.View.Pages.Fields.TemplateBased;
 using Roam.View.Pages.Fields.TemplateBasedTemplate;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.Fields.Time;
@@ -225,6 +226,16 @@ namespace Roam.View.Pages
                     return PageRow(model, editable, () => new QuestionnaireTemplateFieldPage(Model.Name, model.RecordValue, editable), questionnaireTemplate);
                 case WalkthroughTemplateFieldModel walkthroughTemplate:
                     return PageRow(model, editable, () => new WalkthroughTemplateFieldPage(Model.Name, model.RecordValue, editable), walkthroughTemplate);
+                case WalkthroughFieldModel walkthrough:
+                    return Bind(new WalkthroughFieldContent(editable, walkthrough.CanChangeQuestionnaire()), model)
+                        .Bind(TemplateBasedFieldContent<AlvovexWalkthroughTemplate>.DisplayValueProperty, nameof(BaseFieldModel.FormDisplayValue))
+                        .Apply(c => c.TappedCommand = OpenPageCommand(() => new TemplateSelectFieldPage<AlvovexWalkthroughTemplate>(Model.Name, model.RecordValue, editable), walkthrough));
+                case QuestionnaireFieldModel<AlvovexQuestionnaireTemplate> questionnaire:
+                    return Bind(new QuestionnaireFieldContent(editable, questionnaire.CanChangeQuestionnaire()), model)
+                        .Bind(TemplateBasedFieldContent<AlvovexQuestionnaireTemplate>.DisplayValueProperty, nameof(BaseFieldModel.FormDisplayValue))
+                        .Bind(QuestionnaireFieldContent.QuestionnaireSectionsProperty, nameof(QuestionnaireFieldModel<AlvovexQuestionnaireTemplate>.QuestionnaireSections))
+                        .Bind(QuestionnaireFieldContent.SectionSelectedCommandProperty, nameof(QuestionnaireFieldModel<AlvovexQuestionnaireTemplate>.SectionSelectedCommand))
+                        .Apply(c => c.TappedCommand = OpenPageCommand(() => new TemplateSelectFieldPage<AlvovexQuestionnaireTemplate>(Model.Name, model.RecordValue, editable), questionnaire));
                 default:
                     return Bind(new TextFieldContent(editable), model)
                         .Bind(TextFieldContent.TextValueProperty, nameof(DefaultFieldModel.Value), BindingMode.TwoWay);

@@ -14,51 +14,40 @@ namespace Roam.View.Pages
     /// </summary>
     public class SendLogsPage : BaseContentPage
     {
-        private readonly IRepository _repository;
-        private readonly Editor _logsEditor;
-
         public SendLogsPage(INavigationService navigationService, IRepository repository)
         {
-            _repository = repository;
             Title = AppResources.SendLogs;
             BackgroundColor = Color.White;
 
-            var closeCommand = new DebouncedCommand(async tcs =>
-            {
-                await navigationService.PopModalAsync();
-                tcs.SetResult(true);
-            });
+            var logs = string.Join("\n", repository.GetOperationLogsLast48Hours()
+                .Select(l => $"{l.TimestampInfo} {l.Level} {l.Info} {l.Exception} {l.StackTrace}".TrimEnd()));
 
-            _logsEditor = new Editor { IsReadOnly = true, FontSize = 12, VerticalOptions = LayoutOptions.FillAndExpand };
-
-            var sendButton = new Button { Text = AppResources.SendLogs, HorizontalOptions = LayoutOptions.FillAndExpand };
-            sendButton.Command = new DebouncedCommand(async tcs =>
+            var sendButton = new Button
             {
-                await Email.ComposeAsync(new EmailMessage
+                Text = AppResources.SendLogs,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                Command = new DebouncedCommand(async tcs =>
                 {
-                    Subject = $"{AppResources.SystemLogs} - {_repository.GetServerUrl()}",
-                    Body = _logsEditor.Text
-                });
-                await navigationService.PopModalAsync();
-                tcs.SetResult(true);
-            });
+                    await Email.ComposeAsync(new EmailMessage
+                    {
+                        Subject = $"{AppResources.SystemLogs} - {repository.GetServerUrl()}",
+                        Body = logs
+                    });
+                    await navigationService.PopModalAsync();
+                    tcs.SetResult(true);
+                })
+            };
 
+            var closeCommand = new DebouncedCommand(async tcs => { await navigationService.PopModalAsync(); tcs.SetResult(true); });
             Content = new StackLayout
             {
                 Children =
                 {
                     new NavBar(Title, "\uE912", closeCommand, Color.White, 20),
-                    _logsEditor,
+                    new Editor { Text = logs, IsReadOnly = true, FontSize = 12, VerticalOptions = LayoutOptions.FillAndExpand },
                     sendButton
                 }
             };
-        }
-
-        protected override void OnAppearing()
-        {
-            base.OnAppearing();
-            _logsEditor.Text = string.Join("\n", _repository.GetOperationLogsLast48Hours()
-                .Select(l => $"{l.TimestampInfo} {l.Level} {l.Info} {l.Exception} {l.StackTrace}".TrimEnd()));
         }
     }
 }

@@ -12,6 +12,7 @@ using Roam.View.Pages.Fields.MultiLookup;
 using Roam.View.Pages.Fields.Number;
 using Roam.View.Pages.Fields.Signature;
 using Roam.View.Pages.Fields.Subform;
+using Roam.View.Pages.Fields.TemplateBased;
 using Roam.View.Pages.Fields.TemplateBasedTemplate;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.Fields.Time;
@@ -68,6 +69,10 @@ namespace Roam.Views.Infrastructure
                     return new SubformFieldModel(recordValue);
                 case RoamFormFieldType.Location:
                     return new LocationFieldModel(recordValue);
+                case RoamFormFieldType.Questionnaire:
+                    return new QuestionnaireFieldModel<AlvovexQuestionnaireTemplate>(recordValue);
+                case RoamFormFieldType.Walkthrough:
+                    return new WalkthroughFieldModel(recordValue);
                 case RoamFormFieldType.QuestionnaireTemplatePicker:
                     return new QuestionnaireTemplateFieldModel(recordValue);
                 case RoamFormFieldType.WalkthroughTemplatePicker:

@@ -17,11 +17,7 @@ namespace Roam.View.Pages.About
             Title = AppResources.AboutPageTitle;
             BackgroundColor = Color.White;
 
-            var closeCommand = new DebouncedCommand(async tcs =>
-            {
-                await navigationService.PopModalAsync();
-                tcs.SetResult(true);
-            });
+            var closeCommand = new DebouncedCommand(async tcs => { await navigationService.PopModalAsync(); tcs.SetResult(true); });
 
             Content = new StackLayout
             {

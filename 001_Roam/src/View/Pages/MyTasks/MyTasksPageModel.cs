@@ -96,6 +96,15 @@ namespace Roam.View.Pages.MyTasks
             }
         }
 
+        /// <summary>
+        /// Selecting the tab shows all tiles again, from the top.
+        /// </summary>
+        public override void OnTabSelected()
+        {
+            ScrollToTop = true;
+            SelectedFilterValue = AppResources.All;
+        }
+
         private void OnSelectedFilterValueChanged()
         {
             if (SelectedFilterValue == null)
@@ -207,12 +216,6 @@ namespace Roam.View.Pages.MyTasks
         {
             base.OnAppearing();
             await Initialise();
-        }
-
-        public override void OnTabSelected()
-        {
-            ScrollToTop = true;
-            SelectedFilterValue = AppResources.All;
         }
     }
 }

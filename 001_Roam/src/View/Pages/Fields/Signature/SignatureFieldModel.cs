@@ -125,7 +125,11 @@ namespace Roam.View.Pages.Fields.Signature
 
         private async void OnSign(TaskCompletionSource<bool> tcs)
         {
-            if (!ElementEditable()) { tcs.SetResult(true); return; }
+            if (!ElementEditable())
+            {
+                tcs.SetResult(true);
+                return;
+            }
 
             await _navigationService.PushModalPageAsync<SignatureFieldPage>(page =>
                 {

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 using Roam.Data;
 using Roam.Data.Model;
@@ -71,7 +72,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
             return toolbar;
         }
 
-        private static Button ToolbarButton(string text, string fontFamily, System.Windows.Input.ICommand command)
+        private static Button ToolbarButton(string text, string fontFamily, ICommand command)
         {
             return new Button
             {

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Input;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Roam.Data.Model;
@@ -10,7 +13,7 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
     protected readonly AlvovexFormField FormField;
 
     private string _fieldIcon;
-    private int _fieldIconSize;
+    private double _fieldIconSize;
 
     public abstract IList<BaseSearchCriteriaModel> CriteriaList { get; }
     public string FieldName { get; }
@@ -28,7 +31,7 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
       }
     }
 
-    public int FieldIconSize
+    public double FieldIconSize
     {
       get => _fieldIconSize;
       set
@@ -40,6 +43,20 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
     }
 
     public string ComponentFieldId => FormField.ComponentFieldId;
+
+    public abstract Type ViewType { get; }
+
+    public bool ValueIsSet => CriteriaList?.Any(c => c?.QueryValue != null) == true;
+
+    public virtual string SelectedValueDescription =>
+      string.Join(", ", CriteriaList?.Where(c => c?.QueryValue != null).Select(c => c.QueryValue) ?? Enumerable.Empty<string>());
+
+    public ICommand ClearValueCommand => new Xamarin.Forms.Command(ClearValue);
+
+    /// <summary>
+    /// Empties what was entered, so the field adds no criteria.
+    /// </summary>
+    protected abstract void ClearValue();
 
     protected BaseSearchFieldModel(AlvovexFormField formField, string fieldIcon = null, int fieldIconSize = 22)
     {

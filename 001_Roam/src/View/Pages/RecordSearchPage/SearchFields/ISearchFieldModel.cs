@@ -37,4 +37,17 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields
             }
         }
     }
+
+    /// <summary>
+    /// What a search form needs from each field editor; ViewType names the view built for it.
+    /// </summary>
+    public partial interface ISearchFieldModel
+    {
+        ICommand ClearValueCommand { get; }
+        string SelectedValueDescription { get; }
+        Type ViewType { get; }
+        string FieldIcon { get; }
+        double FieldIconSize { get; }
+        bool ValueIsSet { get; }
+    }
 }

@@ -6,6 +6,14 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Date
 {
     public class DateSearchFieldModel : BaseSearchFieldModel
     {
+        public override Type ViewType => typeof(DateSearchFieldView);
+
+        protected override void ClearValue()
+        {
+            FromDateValue = null;
+            ToDateValue = null;
+        }
+
         DateTime? _fromDateValue;
         DateTime? _toDateValue;
         string _fromDateLabelText;

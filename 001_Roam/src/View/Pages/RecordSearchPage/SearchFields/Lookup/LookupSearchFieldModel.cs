@@ -14,6 +14,18 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Lookup
 {
     public class LookupSearchFieldModel : BaseSearchFieldModel
     {
+        public override Type ViewType => typeof(LookupSearchFieldView);
+
+        public override string SelectedValueDescription => DisplayValue;
+
+        protected override void ClearValue()
+        {
+            foreach (var lv in LookupValues ?? Enumerable.Empty<AlvovexLookupValue>())
+                lv.IsSelected = false;
+            OnPropertyChanged(nameof(DisplayValue));
+            OnPropertyChanged(nameof(CriteriaList));
+        }
+
         readonly INavigationService _navigationService;
 
         MultiLookupFieldPage _multiLookupFieldPage;

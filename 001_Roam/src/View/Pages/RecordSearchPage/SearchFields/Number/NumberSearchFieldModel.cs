@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Roam.Data.Model;
 using Roam.Utils;
@@ -9,6 +10,10 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Number
     /// </summary>
     public class NumberSearchFieldModel : BaseSearchFieldModel
     {
+        public override Type ViewType => typeof(NumberSearchFieldView);
+
+        protected override void ClearValue() => NumberValue = null;
+
         private string _numberValue;
 
         public string NumberValue

@@ -9,6 +9,10 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Text
     /// </summary>
     public class TextSearchFieldModel : BaseSearchFieldModel
     {
+        public override Type ViewType => typeof(TextSearchFieldView);
+
+        protected override void ClearValue() => TextValue = null;
+
         private string _textValue;
 
         public string TextValue

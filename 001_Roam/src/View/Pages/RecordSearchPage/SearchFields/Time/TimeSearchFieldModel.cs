@@ -9,6 +9,10 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Time
     /// </summary>
     public class TimeSearchFieldModel : BaseSearchFieldModel
     {
+        public override Type ViewType => typeof(TimeSearchFieldView);
+
+        protected override void ClearValue() => TimeValue = null;
+
         public TimeSearchFieldModel(AlvovexFormField formField) : base(formField, "\uE90F", 26)
         { }
 

@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Autofac;
+using Newtonsoft.Json.Linq;
+using Roam.Data.Model;
+using Roam.Services;
+using Roam.View.Pages;
+using Roam.View.Pages.Fields;
+using Roam.View.Pages.Fields.Attachments;
+using Roam.View.Pages.Fields.Date;
+using Roam.View.Pages.Fields.File;
+using Roam.View.Pages.Fields.Location;
+using Roam.View.Pages.Fields.Lookup;
+using Roam.View.Pages.Fields.Matrix;
+using Roam.View.Pages.Fields.MultiLookup;
+using Roam.View.Pages.Fields.Number;
+using Roam.View.Pages.Fields.Signature;
+using Roam.View.Pages.Fields.Subform;
+using Roam.View.Pages.Fields.Text;
+using Roam.View.Pages.Fields.Time;
+using Roam.View.Pages.NewTask;
+using SkiaSharp;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Roam.Tests
+{
+    /// <summary>
+    /// A new record filled in from the New task tab, refused while a required field is empty, then
+    /// submitted, uploaded to the server stand-in and kept in the upload history.
+    /// </summary>
+    public class FormJobTests : AppTest
+    {
+        [Fact]
+        public void FilledRecordIsSubmittedAndUploaded() => InOwnProcess(async () =>
+        {
+            var photo = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            using (var bitmap = new SKBitmap(40, 30))
+            {
+                File.WriteAllBytes(photo, SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Png, 100).ToArray());
+            }
+            Environment.SetEnvironmentVariable("ROAM_PHOTO", photo);
+            Environment.SetEnvironmentVariable("ROAM_POSITION", "51.5,-0.12");
+            Environment.SetEnvironmentVariable("ROAM_SIGNATURE", "5,5 30,20");
+
+            // The app reads matrix axis 0 as the column: Severity, by the results of F_INSPECT.
+            var server = StartServer(data =>
+            {
+                var form = Path.Combine(data, "forms", "F_INSPECT.xml");
+                File.WriteAllText(form, File.ReadAllText(form).Replace("name=\"Severity\" value=\"2\"", "name=\"Severity\" value=\"0\""));
+            });
+            StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
+            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
+            await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT"), "the forms");
+
+            OnMain(() => { App.IocContainer.Resolve<INavigationService>().OpenMainPageTab<NewTaskPage>(); return 0; });
+            var newTask = await WaitForPage<NewTaskPage>();
+            await WaitFor(() => OnMain(() => ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids?.Any()) == true, "the new task grid");
+            OnMain(() =>
+            {
+                var grid = ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids.First();
+                grid.CellTappedAction(grid.TasksList.Single(f => f.UniqueId == "F_INSPECT"));
+                return 0;
+            });
+            var page = await WaitForPage<FormPage>();
+            var fields = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).ToList());
+
+            var title = fields.OfType<TextFieldModel>().Single(f => f.IsRequired);
+            await OnMain(() => page.Model.SaveForm(null, false));
+            Assert.Contains(Alerts, a => a.Title == title.FieldName && a.Message == AppResources.RequiredField);
+            Assert.Same(page, ShownPage());
+
+            foreach (var field in fields.Where(f => f.ElementEditable()))
+            {
+                await Fill(field);
+            }
+            await OnMain(() => page.Model.SaveForm(null, false));
+            await WaitFor(() => !(ShownPage() is FormPage), "the submitted form to close");
+
+            await WaitFor(() => App.DB.GetAllUploadHistoryItems().Any(), "the upload history entry");
+            var history = App.DB.GetAllUploadHistoryItems().Single();
+            var uploaded = GetRecord(server, "F_INSPECT", history.ServerId);
+            var values = (JObject)uploaded["values"];
+            Assert.Equal(OnMain(() => title.TextValue), (string)values["INS_TITLE"]);
+            Assert.Equal("7", (string)values["INS_COUNT"]);
+            Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)values["INS_DATE"]["displayValue"]);
+            Assert.Equal("09:30:00", (string)values["INS_TIME"]["displayValue"]);
+            Assert.Equal(("51.5", "-0.12"), ((string)values["INS_LAT"], (string)values["INS_LNG"]));
+            Assert.All(new[] { "INS_STATUS", "INS_HAZARDS", "INS_SITE", "INS_RISK", "INS_PHOTOS", "INS_REPORT", "INS_SIGNATURE", "INS_ACTIONS" },
+                key => Assert.True(values[key]?.HasValues, key));
+        });
+
+        /// <summary>
+        /// Enters a value the way the field's view does and writes it back.
+        /// </summary>
+        private static async Task Fill(BaseFieldModel field)
+        {
+            switch (field)
+            {
+                case TextFieldModel text:
+                    OnMain(() => text.TextValue = "Roof " + text.FieldName);
+                    break;
+                case NumberFieldModel number:
+                    OnMain(() => number.NumberValue = "7");
+                    break;
+                case DateFieldModel date:
+                    OnMain(() => date.DateValue = DateTime.Today);
+                    break;
+                case TimeFieldModel time:
+                    OnMain(() => time.TimeValue = new TimeSpan(9, 30, 0));
+                    break;
+                case LookupFieldModel lookup:
+                    OnMain(() => lookup.SelectedValue = lookup.LookupValues.First());
+                    break;
+                case MultiLookupFieldModel multiLookup:
+                    OnMain(() => { multiLookup.LookupValues.Take(1).ToList().ForEach(multiLookup.ToggleValue); return 0; });
+                    break;
+                case MatrixFieldModel matrix:
+                    OnMain(() => matrix.SelectedColumnValue = matrix.ColumnValues.First());
+                    OnMain(() => matrix.SelectedRowValue = matrix.RowValues.First());
+                    break;
+                case LocationFieldModel location:
+                    await Run(location.TappedCommand);
+                    break;
+                case AttachmentsFieldModel attachments:
+                    await Run(attachments.TakePhotoCommand);
+                    break;
+                case FileFieldModel file:
+                    await Run(file.PickPhotosCommand);
+                    break;
+                case SubformFieldModel subform:
+                    await Run(subform.AddRecordCommand);
+                    var child = await WaitForPage<FormPage>();
+                    foreach (var childField in OnMain(() => child.Model.Sections.SelectMany(s => s.Fields).Where(f => f.ElementEditable()).ToList()))
+                    {
+                        await Fill(childField);
+                    }
+                    await OnMain(() => child.Model.SaveForm(null, false));
+                    await WaitFor(() => OnMain(() => subform.Records.Count) == 1, "the subform record");
+                    break;
+                case SignatureFieldModel signature:
+                    OnMain(() => { signature.SignCommand.Execute(null); return 0; });
+                    var pad = await WaitForPage<SignatureFieldPage>();
+                    await Run(OnMain(() => FindCommand(pad, "\uE925")));
+                    break;
+            }
+            OnMain(() => { field.Save(); return 0; });
+        }
+
+        private static async Task Run(ICommand command)
+        {
+            OnMain(() => { command.Execute(null); return 0; });
+            await WaitFor(() => OnMain(() => command.CanExecute(null)), "the command to finish");
+        }
+
+        /// <summary>
+        /// The command of the button showing the glyph.
+        /// </summary>
+        private static ICommand FindCommand(Element element, string text)
+        {
+            if (element is Button button && button.Text == text)
+            {
+                return button.Command;
+            }
+            return ((IElementController)element).LogicalChildren.Select(c => FindCommand(c, text)).FirstOrDefault(c => c != null);
+        }
+
+        private static JObject GetRecord(string server, string formId, string recordId)
+        {
+            using (var client = new HttpClient())
+            {
+                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                    Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:Passw0rd!")));
+                return JObject.Parse(client.GetStringAsync($"{server}/rest/roam/form/{formId}?objInstanceId={recordId}").Result);
+            }
+        }
+    }
+}

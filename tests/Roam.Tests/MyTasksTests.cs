@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Roam.View.Pages;
+using Roam.View.Pages.LocationAware;
+using Roam.View.Pages.LocationAware.MapPage;
+using Roam.View.Pages.MyTasks;
+using Roam.View.Pages.Tiles;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Roam.Tests
+{
+    /// <summary>
+    /// The My tasks and location-aware tabs against the server stand-in, logged in as alice by a link.
+    /// </summary>
+    public class MyTasksTests : AppTest
+    {
+        private static async Task<MainPage> LogIn()
+        {
+            Environment.SetEnvironmentVariable("ROAM_POSITION", "51.5074,-0.1278");
+            StartApp("alvovex-roam://open?url=" + StartServer() + "&username=alice&password=Passw0rd!");
+            await WaitForPage<MyTasksPage>();
+            return OnMain(() => (MainPage)Application.Current.MainPage);
+        }
+
+        private static TModel Model<TModel, TPage>(MainPage main) where TPage : Page =>
+            OnMain(() => (TModel)((TabbedPage)main.Detail).Children.Select(t => ((NavigationPage)t).RootPage).OfType<TPage>().First().BindingContext);
+
+        private static string TabTitle<TPage>(MainPage main) =>
+            OnMain(() => ((TabbedPage)main.Detail).Children.First(t => ((NavigationPage)t).RootPage is TPage).Title);
+
+        [Fact]
+        public void MyTasksShowsTheServersTasksWithTheirCount() => InOwnProcess(async () =>
+        {
+            var main = await LogIn();
+            var model = Model<MyTasksPageModel, MyTasksPage>(main);
+            await WaitFor(() => model.TileCellViewModels?.Any() == true, "task tiles");
+            var tile = Assert.Single(model.TileCellViewModels);
+            Assert.Equal("My open inspections", tile.ListViewName);
+            Assert.Contains(tile.TileFieldModels, f => f.Value == "Warehouse roof");
+            await WaitFor(() => TabTitle<MyTasksPage>(main) == "My tasks (1)", "the badge count");
+        });
+
+        [Fact]
+        public void LocationAwareShowsNearbyRecordsWithDistancesAndPins() => InOwnProcess(async () =>
+        {
+            var main = await LogIn();
+            OnMain(() => { main.SetCurrentTab<LocationAwarePage>(); return 0; });
+            var model = Model<LocationAwarePageModel, LocationAwarePage>(main);
+            await WaitFor(() => model.TileCellViewModels?.Count() == 2, "two nearby sites");
+            var distance = model.TileCellViewModels.First().TileFieldModels.Last();
+            Assert.Equal((AppResources.Distance, "0"), (distance.Label, distance.Value.Split(' ')[0]));
+            await WaitFor(() => TabTitle<LocationAwarePage>(main).EndsWith("(2)"), "the badge count");
+
+            OnMain(() => { model.ShowMapCommand.Execute(null); return 0; });
+            var mapPage = await WaitForPage<LocationAwareMapPage>();
+            var map = OnMain(() => (LocationAwareMap)mapPage.Content);
+            Assert.Equal(2, OnMain(() => map.Pins.Count));
+            Assert.NotNull(OnMain(() => map.VisibleRegion));
+
+            OnMain(() => { map.SendPinClicked(map.Pins[0]); return 0; });
+            var formPage = await WaitForPage<FormPage>();
+            Assert.Equal("F_SITE_0001", OnMain(() => formPage.Model.RecordData.ServerId));
+        });
+    }
+}
