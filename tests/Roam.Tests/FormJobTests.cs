@@ -49,12 +49,7 @@ namespace Roam.Tests
             Environment.SetEnvironmentVariable("ROAM_POSITION", "51.5,-0.12");
             Environment.SetEnvironmentVariable("ROAM_SIGNATURE", "5,5 30,20");
 
-            // The app reads matrix axis 0 as the column: Severity, by the results of F_INSPECT.
-            var server = StartServer(data =>
-            {
-                var form = Path.Combine(data, "forms", "F_INSPECT.xml");
-                File.WriteAllText(form, File.ReadAllText(form).Replace("name=\"Severity\" value=\"2\"", "name=\"Severity\" value=\"0\""));
-            });
+            var server = StartServer();
             StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
             await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
             await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT"), "the forms");

@@ -161,11 +161,7 @@ namespace Roam.Tests
         /// </summary>
         private static async Task<FormPage> OpenInspection()
         {
-            var server = StartServer(d =>
-            {
-                var form = Path.Combine(d, "forms", "F_INSPECT.xml");
-                File.WriteAllText(form, File.ReadAllText(form).Replace("name=\"Likelihood\" value=\"1\"", "name=\"Likelihood\" value=\"0\"").Replace("name=\"Severity\" value=\"2\"", "name=\"Severity\" value=\"1\""));
-            });
+            var server = StartServer();
             StartApp(string.Format(Login, server));
             await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
             await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT")

@@ -14,11 +14,11 @@ namespace Roam.Data.Model
         /// A record in Uploading must not be edited until its upload finishes.
         /// </summary>
         Uploading = 6,                 // this record is currently uplaoding in the background. It may not be finished yet, so you cannot edit it.
-        ValidationFailure = 7,         // the server rejected this record's values; it waits for the user to correct them.
         Synced = 8,                    // a record fetched from the server and stored locally.
         SyncedSubform = 9,             // a subform record of a Synced record.
         TransientFromServer = 10,      // a record being shown from the server that is not stored.
         Offline = SubmittedAwaitingUpload,  // a background upload failed; the record waits to be uploaded again.
-        Draft = CurrentlyEdited        // a foreground upload failed; the record goes back to being edited.
+        Draft = CurrentlyEdited,       // a foreground upload failed; the record goes back to being edited.
+        ValidationFailure = InProgress // the server rejected this record's values; it waits in My tasks for the user to correct them.
     }
 }
