@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using ActivityHost = Android.App.ActivityHost;
@@ -181,13 +180,6 @@ namespace Roam.Tests
                     new StringContent(upload.ToString(), Encoding.UTF8, "application/json")).Result;
                 return (string)JObject.Parse(response.Content.ReadAsStringAsync().Result)["uniqueId"];
             }
-        }
-
-        private static HttpClient Client()
-        {
-            var client = new HttpClient();
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:Passw0rd!")));
-            return client;
         }
     }
 }

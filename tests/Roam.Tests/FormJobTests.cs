@@ -1,11 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using Roam.Data.Model;
@@ -89,6 +85,10 @@ namespace Roam.Tests
             Assert.Equal(("51.5", "-0.12"), ((string)values["INS_LAT"], (string)values["INS_LNG"]));
             Assert.All(new[] { "INS_STATUS", "INS_HAZARDS", "INS_SITE", "INS_RISK", "INS_PHOTOS", "INS_REPORT", "INS_SIGNATURE", "INS_ACTIONS" },
                 key => Assert.True(values[key]?.HasValues, key));
+            // The multi component lookup offers the sites of its filter (the north region).
+            var otherSites = fields.OfType<MultiLookupFieldModel>().Single(f => f.FieldName == "Other sites visited");
+            Assert.Equal(new[] { "F_SITE_0001", "F_SITE_0003" }, OnMain(() => otherSites.LookupValues.Select(v => v.Value).OrderBy(v => v).ToArray()));
+            Assert.Equal(OnMain(() => otherSites.LookupValues.First().Value), (string)values["INS_OTHER_SITES"].Single()["UniqueId"]);
         });
 
         /// <summary>
@@ -148,30 +148,10 @@ namespace Roam.Tests
             OnMain(() => { field.Save(); return 0; });
         }
 
-        private static async Task Run(ICommand command)
-        {
-            OnMain(() => { command.Execute(null); return 0; });
-            await WaitFor(() => OnMain(() => command.CanExecute(null)), "the command to finish");
-        }
-
-        /// <summary>
-        /// The command of the button showing the glyph.
-        /// </summary>
-        private static ICommand FindCommand(Element element, string text)
-        {
-            if (element is Button button && button.Text == text)
-            {
-                return button.Command;
-            }
-            return ((IElementController)element).LogicalChildren.Select(c => FindCommand(c, text)).FirstOrDefault(c => c != null);
-        }
-
         private static JObject GetRecord(string server, string formId, string recordId)
         {
-            using (var client = new HttpClient())
+            using (var client = Client())
             {
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:Passw0rd!")));
                 return JObject.Parse(client.GetStringAsync($"{server}/rest/roam/form/{formId}?objInstanceId={recordId}").Result);
             }
         }

@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Autofac;
+using Roam.Data;
+using Roam.Data.Model;
 using Roam.View.Pages;
 using Roam.View.Pages.LocationAware;
 using Roam.View.Pages.LocationAware.MapPage;
@@ -40,6 +43,22 @@ namespace Roam.Tests
             Assert.Equal("My open inspections", tile.ListViewName);
             Assert.Contains(tile.TileFieldModels, f => f.Value == "Warehouse roof");
             await WaitFor(() => TabTitle<MyTasksPage>(main) == "My tasks (1)", "the badge count");
+        });
+
+        [Fact]
+        public void OfflineMyTasksShowsTheRecordsOnThisDevice() => InOwnProcess(async () =>
+        {
+            var model = Model<MyTasksPageModel, MyTasksPage>(await LogIn());
+            await WaitFor(() => model.TileCellViewModels?.Any() == true, "task tiles");
+            var repository = App.IocContainer.Resolve<IRepository>();
+            repository.UpdateServerUrl("http://127.0.0.1:9");
+            var record = repository.NewRecord(repository.GetForm("F_SITE"), null);
+            record.Status = (int)RecordStatus.SubmittedAwaitingUpload;
+            repository.Update(record);
+
+            OnMain(() => { model.RefreshCommand.Execute(null); return 0; });
+            await WaitFor(() => !model.IsOnline && model.TileCellViewModels.Count() == 1, "the tile of the record on this device");
+            Assert.Equal("Awaiting Upload", model.TileCellViewModels.Single().UploadedStatus);
         });
 
         [Fact]

@@ -1,7 +1,4 @@
 using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
@@ -90,10 +87,8 @@ namespace Roam.Tests
 
         private static JObject GetNotification(string server, string id)
         {
-            using (var client = new HttpClient())
+            using (var client = Client())
             {
-                client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-                    System.Convert.ToBase64String(Encoding.UTF8.GetBytes("alice:Passw0rd!")));
                 return JObject.Parse(client.GetStringAsync($"{server}/rest/roam/systemNotification?notificationId={id}").Result);
             }
         }

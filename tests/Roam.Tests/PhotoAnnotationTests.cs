@@ -1,23 +1,34 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Threading;
+using Autofac;
+using Roam.Data;
+using Roam.Droid;
+using Roam.Font;
+using Roam.Services;
 using Roam.Utils.PhotoAnnotation;
 using Roam.Utils.PhotoAnnotation.EditorPage;
 using Roam.Utils.PhotoAnnotation.TouchTracking;
+using Roam.View.Pages;
+using Roam.View.Pages.Fields.Attachments;
+using Roam.View.Pages.NewTask;
 using SkiaSharp;
 using Xamarin.Forms;
 using Xunit;
 
 namespace Roam.Tests
 {
-    public class PhotoAnnotationTests
+    /// <summary>
+    /// A photo added to a new record's attachments is opened from its preview in the annotation editor, drawn on and
+    /// saved back into the attachment; the back button closes the editor without saving.
+    /// </summary>
+    public class PhotoAnnotationTests : AppTest
     {
         [Fact]
-        public void SavedPhotoDiffersWhereDrawnOnly()
+        public void AttachedPhotoIsAnnotatedWhereDrawnOnly() => InOwnProcess(async () =>
         {
-            Forms.Init(null, null);
-            var app = new Application { MainPage = new ContentPage() };
-            SKBitmap original;
-            byte[] photo;
+            var photo = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
             using (var bitmap = new SKBitmap(400, 200))
             {
                 for (var x = 0; x < 400; x++)
@@ -27,42 +38,78 @@ namespace Roam.Tests
                         bitmap.SetPixel(x, y, new SKColor((byte)(150 + x / 4), 200, (byte)(150 + y / 4)));
                     }
                 }
-                photo = SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 95).ToArray();
-                original = SKBitmap.Decode(photo);
+                File.WriteAllBytes(photo, SKImage.FromBitmap(bitmap).Encode(SKEncodedImageFormat.Jpeg, 95).ToArray());
             }
+            Environment.SetEnvironmentVariable("ROAM_PHOTO", photo);
 
-            byte[] saved = null;
-            ImageEditor.Instance.Open(photo, data => saved = data);
-            MessagingCenter.Send(app, "PhotoAnnotationAndroidBackButton");
-            Assert.False(ImageEditor.IsOpened);
-            Assert.Empty(app.MainPage.Navigation.ModalStack);
-            Assert.Null(saved);
-
-            ImageEditor.Instance.Open(photo, data => saved = data);
-            Assert.True(ImageEditor.IsOpened);
-
-            // The headless platform lays nothing out: the canvas is given the size of the grid it fills, 200 x 100, so
-            // it shows the photo at half size.
-            var page = (ContentPage)app.MainPage.Navigation.ModalStack.Last();
-            var model = (ImageEditorViewModel)page.BindingContext;
-            model.mainCanvas.Layout(new Rectangle(0, 0, 200, 100));
-            var touchGrid = (Grid)page.FindByName<Grid>("canvasMainViewHost").Parent;
-            var touch = touchGrid.Effects.OfType<TouchEffect>().Single();
-            touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Pressed, new Point(20, 50), true));
-            touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Moved, new Point(100, 50), true));
-            touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Moved, new Point(180, 50), true));
-            touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Released, new Point(180, 50), false));
-
-            Assert.True(model.HasCompletedPaths);
-            model.ChangeColorCommand.Execute(Color.Black);
-            model.SaveCommand.Execute(null);
-
-            Assert.False(ImageEditor.IsOpened);
-            using (var result = SKBitmap.Decode(saved))
+            var server = StartServer();
+            var activity = (MainActivity)StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
+            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
+            await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT"), "the forms");
+            OnMain(() => { App.IocContainer.Resolve<INavigationService>().OpenMainPageTab<NewTaskPage>(); return 0; });
+            var newTask = await WaitForPage<NewTaskPage>();
+            await WaitFor(() => OnMain(() => ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids?.Any()) == true, "the new task grid");
+            OnMain(() =>
             {
-                Assert.Equal(400, result.Width);
-                Assert.Equal(200, result.Height);
-                // The stroke runs from (40, 100) to (360, 100) in the photo's pixels, in the first colour, red.
+                var grid = ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids.First();
+                grid.CellTappedAction(grid.TasksList.Single(f => f.UniqueId == "F_INSPECT"));
+                return 0;
+            });
+            var form = await WaitForPage<FormPage>();
+            var photos = OnMain(() => form.Model.Sections.SelectMany(s => s.Fields).OfType<AttachmentsFieldModel>().Single());
+            await Run(photos.TakePhotoCommand);
+            var attachment = OnMain(() => photos.Attachments.Single());
+            var repository = App.IocContainer.Resolve<IRepository>();
+            var original = SKBitmap.Decode(repository.LoadPhotoData(attachment.FileId, false));
+
+            await Run(photos.AttachmentSelectedCommand, attachment);
+            var preview = (ContentPage)ShownPage();
+            Assert.Equal(attachment.FileName, preview.Title);
+            var edit = OnMain(() => FindCommand(preview, Icons.Edit));
+            var image = OnMain(() => ((StackLayout)preview.Content).Children.OfType<Image>().Single());
+            var unedited = OnMain(() => image.Source);
+
+            var backSent = false;
+            MessagingCenter.Subscribe<Application>(this, "PhotoAnnotationAndroidBackButton", sender => backSent = true);
+            OnMain(() => { edit.Execute(null); return 0; });
+            await WaitForPage<ImageEditorPage>();
+            OnMain(() => { activity.OnBackPressed(); return 0; });
+            Assert.True(backSent);
+            Assert.False(ImageEditor.IsOpened);
+            await WaitFor(() => ShownPage() == preview, "the preview after back");
+            Assert.Equal(repository.LoadPhotoData(attachment.FileId, false), File.ReadAllBytes(photo));
+
+            OnMain(() => { edit.Execute(null); return 0; });
+            var editor = await WaitForPage<ImageEditorPage>();
+            OnMain(() =>
+            {
+                // The headless platform lays nothing out: the canvas is given the size of the grid it fills, 200 x
+                // 100, so it shows the photo at half size and the stroke runs from (40, 100) to (360, 100) in it.
+                var model = (ImageEditorViewModel)editor.BindingContext;
+                model.mainCanvas.Layout(new Rectangle(0, 0, 200, 100));
+                var touchGrid = (Grid)editor.FindByName<Grid>("canvasMainViewHost").Parent;
+                var touch = touchGrid.Effects.OfType<TouchEffect>().Single();
+                touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Pressed, new Point(20, 50), true));
+                touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Moved, new Point(100, 50), true));
+                touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Moved, new Point(180, 50), true));
+                touch.OnTouchAction(touchGrid, new TouchActionEventArgs(1, TouchActionType.Released, new Point(180, 50), false));
+                model.SaveCommand.Execute(null);
+                return 0;
+            });
+            await WaitFor(() => ShownPage() == preview, "the preview after saving");
+
+            var stored = repository.LoadPhotoData(attachment.FileId, false);
+            var shown = OnMain(() => image.Source);
+            Assert.NotSame(unedited, shown);
+            using (var stream = await ((StreamImageSource)shown).Stream(CancellationToken.None))
+            using (var copy = new MemoryStream())
+            {
+                await stream.CopyToAsync(copy);
+                Assert.Equal(stored, copy.ToArray());
+            }
+            using (var result = SKBitmap.Decode(stored))
+            {
+                Assert.Equal((400, 200), (result.Width, result.Height));
                 foreach (var x in new[] { 50, 200, 350 })
                 {
                     var drawn = result.GetPixel(x, 100);
@@ -81,6 +128,6 @@ namespace Roam.Tests
                     }
                 }
             }
-        }
+        });
     }
 }

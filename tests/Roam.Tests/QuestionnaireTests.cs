@@ -206,24 +206,6 @@ namespace Roam.Tests
             return await GetRecord("F_INSPECT", App.DB.GetAllUploadHistoryItems().Single().ServerId);
         }
 
-        private static async Task Run(ICommand command, object parameter = null)
-        {
-            OnMain(() => { command.Execute(parameter); return 0; });
-            await WaitFor(() => OnMain(() => command.CanExecute(parameter)), "the command to finish");
-        }
-
-        /// <summary>
-        /// The command of the button showing the text.
-        /// </summary>
-        private static ICommand FindCommand(Element element, string text)
-        {
-            if (element is Button button && button.Text == text)
-            {
-                return button.Command;
-            }
-            return ((IElementController)element).LogicalChildren.Select(c => FindCommand(c, text)).FirstOrDefault(c => c != null);
-        }
-
         private static async Task<Dictionary<string, JToken>> GetRecord(string formId, string recordId)
         {
             return (await App.IocContainer.Resolve<IRoamApiService>().GetRecord(formId, recordId)).Values;

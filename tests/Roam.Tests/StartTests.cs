@@ -42,7 +42,8 @@ namespace Roam.Tests
         [Fact]
         public void OpenLoginLinkShowsLoginPage() => InOwnProcess(async () =>
         {
-            StartApp("alvovex-roam://open?openLogin=true");
+            var server = StartServer();
+            StartApp("alvovex-roam://open?openLogin=true", $"ServerURL={server};AllowChangeServer=true");
             await WaitForPage<LoginPage>();
         });
 

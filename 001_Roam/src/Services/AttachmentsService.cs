@@ -166,13 +166,16 @@ namespace Roam.Services
                     { _repository.ResizePhotoAndCreateThumbnail(attachment.Data = data, attachment.FileId); attachment.ThumbnailData = _repository.LoadPhotoData(attachment.FileId, true); })));
             }
 
+            // Bound, so the preview shows the photo again once the editor has saved it.
+            var image = new Image { BindingContext = attachment, Aspect = Aspect.AspectFit, VerticalOptions = LayoutOptions.FillAndExpand };
+            image.SetBinding(Image.SourceProperty, nameof(FileAttachment.FullImageSource));
             page.Content = new StackLayout
             {
                 Children =
                 {
                     header,
                     attachment.FullImageSource != null && (attachment.FileName == null || attachment.IsImage)
-                        ? (Xamarin.Forms.View)new Image { Source = attachment.FullImageSource, Aspect = Aspect.AspectFit, VerticalOptions = LayoutOptions.FillAndExpand }
+                        ? (Xamarin.Forms.View)image
                         : new Label { Text = attachment.FileName, Margin = 20, FontFamily = RobotoFont.Light, FontSize = 17 }
                 }
             };

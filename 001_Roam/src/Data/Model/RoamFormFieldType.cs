@@ -34,6 +34,6 @@ namespace Roam.Data.Model
         Walkthrough = 26,
         WalkthroughTemplatePicker = 27,
         RichLink = 28,
-        ComponentLivePicker = 29,
+        ComponentLivePicker = MultiComponentLookup,
     }
 }

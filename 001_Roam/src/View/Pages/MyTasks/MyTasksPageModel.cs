@@ -70,14 +70,14 @@ namespace Roam.View.Pages.MyTasks
         public IEnumerable<string> FilterValues { get; private set; }
 
         /// <summary>
-        /// The filter is worth showing only when there are two task lists or more besides "All".
+        /// The filter is shown once there is a task list besides "All".
         /// </summary>
-        public bool ShowFilter => FilterValues != null && FilterValues.Count() > 2;
+        public bool ShowFilter => FilterValues != null && FilterValues.Count() > 1;
         public bool IsListVisible => TileCellViewModels != null && TileCellViewModels.Any();
         public bool IsNoTaskVisible => !ShowLoading && !IsListVisible;
 
         /// <summary>
-        /// A null from the picker is ignored so the selection never goes empty.
+        /// A null from the picker puts "All" back, so the selection never goes empty.
         /// </summary>
         public string SelectedFilterValue { get; set; } = AppResources.All;
 
@@ -166,7 +166,7 @@ namespace Roam.View.Pages.MyTasks
         private IEnumerable<TileCellViewModel> GetLocalTiles()
         {
             var inProgress = _repository.GetInProgressRecords()
-                .Where(r => r.ParentId == null)
+                .Where(r => !r.ParentId.HasValue())
                 .Select(r => GetLocalTile(r, _repository.GetRecordValidationErrors(r).Any(), false));
             var awaitingUpload = _repository.GetRecordsAwaitingUploadOrCurrentlyUploading()
                 .Select(r => GetLocalTile(r, false, true));
@@ -176,7 +176,7 @@ namespace Roam.View.Pages.MyTasks
         private TileCellViewModel GetLocalTile(AlvovexRecord record, bool hasValidationErrors, bool setUploadStatus)
         {
             var fields = _repository.GetFields(record.FormId).ToArray();
-            var attributes = fields.Select(f => f.ComponentFieldId).Take(4);
+            var attributes = fields.Select(f => f.ComponentFieldId).Where(id => id.HasValue()).Take(4);
             return TileCellViewModel.FromAlvovexRecord(record, attributes, fields, true, hasValidationErrors, setUploadStatus);
         }
 
