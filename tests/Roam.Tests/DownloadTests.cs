@@ -122,9 +122,7 @@ namespace Roam.Tests
         private static async Task<string> LogIn(Action<string> prepare = null)
         {
             var server = StartServer(prepare);
-            StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
-            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
-            await WaitFor(() => App.DB.GetLastReferenceDataUpdateLocalTime() != null, "the first download");
+            await StartLoggedIn(server);
             return server;
         }
 

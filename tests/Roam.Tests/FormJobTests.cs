@@ -46,20 +46,8 @@ namespace Roam.Tests
             Environment.SetEnvironmentVariable("ROAM_SIGNATURE", "5,5 30,20");
 
             var server = StartServer();
-            StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
-            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
-            await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT"), "the forms");
-
-            OnMain(() => { App.IocContainer.Resolve<INavigationService>().OpenMainPageTab<NewTaskPage>(); return 0; });
-            var newTask = await WaitForPage<NewTaskPage>();
-            await WaitFor(() => OnMain(() => ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids?.Any()) == true, "the new task grid");
-            OnMain(() =>
-            {
-                var grid = ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids.First();
-                grid.CellTappedAction(grid.TasksList.Single(f => f.UniqueId == "F_INSPECT"));
-                return 0;
-            });
-            var page = await WaitForPage<FormPage>();
+            await StartLoggedIn(server);
+            var page = await OpenNewForm("F_INSPECT");
             var fields = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).ToList());
 
             var title = fields.OfType<TextFieldModel>().Single(f => f.IsRequired);

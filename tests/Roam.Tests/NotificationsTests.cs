@@ -80,8 +80,7 @@ namespace Roam.Tests
         internal static async Task<string> LogIn()
         {
             var server = StartServer();
-            StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
-            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
+            await StartLoggedIn(server);
             return server;
         }
 

@@ -43,19 +43,8 @@ namespace Roam.Tests
             Environment.SetEnvironmentVariable("ROAM_PHOTO", photo);
 
             var server = StartServer();
-            var activity = (MainActivity)StartApp($"alvovex-roam://login?url={server}&username=alice&password=Passw0rd!");
-            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
-            await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT"), "the forms");
-            OnMain(() => { App.IocContainer.Resolve<INavigationService>().OpenMainPageTab<NewTaskPage>(); return 0; });
-            var newTask = await WaitForPage<NewTaskPage>();
-            await WaitFor(() => OnMain(() => ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids?.Any()) == true, "the new task grid");
-            OnMain(() =>
-            {
-                var grid = ((NewTaskPageModel)newTask.BindingContext).NewTaskGrids.First();
-                grid.CellTappedAction(grid.TasksList.Single(f => f.UniqueId == "F_INSPECT"));
-                return 0;
-            });
-            var form = await WaitForPage<FormPage>();
+            var activity = (MainActivity)await StartLoggedIn(server);
+            var form = await OpenNewForm("F_INSPECT");
             var photos = OnMain(() => form.Model.Sections.SelectMany(s => s.Fields).OfType<AttachmentsFieldModel>().Single());
             await Run(photos.TakePhotoCommand);
             var attachment = OnMain(() => photos.Attachments.Single());

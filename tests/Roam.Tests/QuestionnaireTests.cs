@@ -31,8 +31,6 @@ namespace Roam.Tests
     /// </summary>
     public class QuestionnaireTests : AppTest
     {
-        private const string Login = "alvovex-roam://login?url={0}&username=alice&password=Passw0rd!";
-
         [Fact]
         public void QuestionnaireIsAnsweredWithScoreAndResult() => InOwnProcess(async () =>
         {
@@ -157,23 +155,12 @@ namespace Roam.Tests
         });
 
         /// <summary>
-        /// Logs in to a fresh server stand-in and opens a new inspection once its templates are in.
+        /// Logs in to a fresh server stand-in and opens a new inspection once the first download is in.
         /// </summary>
         private static async Task<FormPage> OpenInspection()
         {
-            var server = StartServer();
-            StartApp(string.Format(Login, server));
-            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
-            await WaitFor(() => App.DB.GetMainForms().Any(f => f.UniqueId == "F_INSPECT")
-                && App.DB.GetMatchingTemplateBasedTemplates<AlvovexWalkthroughTemplate>(App.DB.GetFormField("FF_INS_WALKTHROUGH"), null).Any(),
-                "the forms and templates");
-            OnMain(() =>
-            {
-                var form = App.DB.GetForm("F_INSPECT");
-                Application.Current.MainPage.Navigation.PushModalAsync(new FormPage(form, form.GetCurrentlyEditedRecord()));
-                return 0;
-            });
-            return await WaitForPage<FormPage>();
+            await StartLoggedIn(StartServer());
+            return await OpenNewForm("F_INSPECT");
         }
 
         /// <summary>

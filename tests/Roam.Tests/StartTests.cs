@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Android.Views;
+using Autofac;
+using Roam.Utils;
 using Roam.View.Pages;
 using Roam.View.Pages.Login;
 using Xunit;
@@ -76,6 +79,22 @@ namespace Roam.Tests
             OnMain(() => { welcome.ScanAddressCommand.Execute(null); return 0; });
             await WaitForPage<LoginPage>();
             Assert.Equal(server, App.DB.GetServerUrl());
+        });
+
+        [Fact]
+        public void DeviceUtilitiesReadTheInstalledAppAndItsManagedConfiguration() => InOwnProcess(async () =>
+        {
+            var activity = StartApp(restrictions: "ServerURL=http://127.0.0.1:1;AllowChangeServer=true");
+            await WaitForPage<ServerAddressPage>();
+            var device = OnMain(() => App.IocContainer.Resolve<IDeviceUtils>());
+
+            Assert.Equal("1.0 (1)", device.GetVersionNumber());
+            Assert.Equal("http://127.0.0.1:1", device.GetServerUrlFromAppConfig());
+            Assert.True(device.AllowChangeServer());
+            Assert.False(device.IsJailBroken);
+            Assert.True(device.IsChromeInstalled);
+            OnMain(() => { device.PreventScreenLock(true); return 0; });
+            Assert.True(activity.Window.Flags.HasFlag(WindowManagerFlags.KeepScreenOn));
         });
     }
 }

@@ -61,10 +61,10 @@ namespace Roam.Data.Model
             return this.RecordValues.FirstOrDefault(rv => rv.FieldId == field.UniqueId);
         }
 
-        public override bool IsEditable
-        {
-            get;
-        }
+        /// <summary>
+        /// Editable when at least one of its values may be written.
+        /// </summary>
+        public override bool IsEditable => this.HasAtLeastOneEditableField;
 
         /// <summary>
         /// A value counts as editable only when it is both readable and writable.

@@ -23,11 +23,12 @@ namespace Roam.View.Pages
         private readonly IRepository _repository;
         private readonly INavigationService _navigationService;
         private readonly IRecordUploadService _recordUploadService;
+        private readonly ITransientRecordService _transientRecordService;
         private readonly HashSet<BaseFieldModel> _hiddenFields = new HashSet<BaseFieldModel>();
 
         public AlvovexForm Form { get; }
 
-        public AlvovexRecord RecordData { get; }
+        public AlvovexRecord RecordData { get; private set; }
 
         public string Name => Form.Name;
 
@@ -35,7 +36,7 @@ namespace Roam.View.Pages
 
         public bool IsNewRecord { get; }
 
-        public IList<FormSectionModel> Sections { get; }
+        public IList<FormSectionModel> Sections { get; private set; }
 
         public IEnumerable<FormSectionModel> FilteredSections { get; private set; }
 
@@ -51,6 +52,7 @@ namespace Roam.View.Pages
             _repository = App.IocContainer.Resolve<IRepository>();
             _navigationService = App.IocContainer.Resolve<INavigationService>();
             _recordUploadService = App.IocContainer.Resolve<IRecordUploadService>();
+            _transientRecordService = App.IocContainer.Resolve<ITransientRecordService>();
 
             Form = form;
             RecordData = record;
@@ -70,7 +72,12 @@ namespace Roam.View.Pages
                 _repository.Update(RecordData);
             }
 
-            Sections = form.GetSections()
+            BuildSections(validationErrors);
+        }
+
+        private void BuildSections(IEnumerable<AlvovexRecordValidationError> validationErrors)
+        {
+            Sections = Form.GetSections()
                 .Select(s => new FormSectionModel(s, GetFieldModels(s).ToList()))
                 .ToList();
 
@@ -86,6 +93,23 @@ namespace Roam.View.Pages
             }
 
             UpdateVisibility();
+        }
+
+        /// <summary>
+        /// A record opened from the server comes without its values; they are fetched with their
+        /// security and page visibility, and the sections are built again. False when there was
+        /// nothing to load.
+        /// </summary>
+        public async Task<bool> LoadRecordValues()
+        {
+            if (!(RecordData is TransientRecord transientRecord) || transientRecord.RecordValues.Any())
+            {
+                return false;
+            }
+
+            transientRecord.RecordValues = await _transientRecordService.GetRecordValues(transientRecord);
+            BuildSections(null);
+            return true;
         }
 
         /// <summary>
@@ -249,6 +273,13 @@ namespace Roam.View.Pages
                     SaveSubformRecord();
                     await _navigationService.PopModalAsync();
                     return;
+                }
+
+                // A record from the server is kept on the device first, as an online record that
+                // uploads only its changed values.
+                if (RecordData is TransientRecord transientRecord)
+                {
+                    RecordData = await _transientRecordService.PersistTransientRecord(transientRecord);
                 }
 
                 RecordData.Status = (int)RecordStatus.SubmittedAwaitingUpload;

@@ -27,6 +27,7 @@ using Roam.View.Pages.Fields.TemplateBased;
 using Roam.View.Pages.Fields.TemplateBasedTemplate;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.Fields.Time;
+using Serilog;
 using Xamarin.Forms;
 
 namespace Roam.View.Pages
@@ -54,10 +55,32 @@ namespace Roam.View.Pages
 
             Render();
             UpdateVisibility();
+            LoadRecordValues();
+        }
+
+        /// <summary>
+        /// A record opened from the server is drawn again once its values have arrived.
+        /// </summary>
+        private async void LoadRecordValues()
+        {
+            try
+            {
+                if (await Model.LoadRecordValues())
+                {
+                    Render();
+                    UpdateVisibility();
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, ex.Message);
+            }
         }
 
         private void Render()
         {
+            _fieldViews.Clear();
+            _sectionViews.Clear();
             BackgroundColor = Palette.Common.OffWhite;
             Title = Model.Name;
 
