@@ -1,3 +1,4 @@
+using Autofac;
 using Roam.RestApi;
 using Roam.RestApi.DataTransferObjects;
 using System;
@@ -234,7 +235,7 @@ namespace Roam.View.Pages.Notifications
                 _totalNotifications = notificationResultsDto.TotalNotifications;
                 results = notificationResultsDto.Notifications;
                 SetFormNames(results);
-            });
+            }, e => App.IocContainer.Resolve<IDialogService>().DisplayAlert(AppResources.Info, AppResources.NotificationsDownloadError, AppResources.OK));
             return results;
         }
 
