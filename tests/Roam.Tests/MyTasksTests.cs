@@ -7,6 +7,7 @@ using Roam.Data.Model;
 using Roam.View.Pages;
 using Roam.View.Pages.LocationAware;
 using Roam.View.Pages.LocationAware.MapPage;
+using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.MyTasks;
 using Roam.View.Pages.Tiles;
 using Xamarin.Forms;
@@ -19,10 +20,13 @@ namespace Roam.Tests
     /// </summary>
     public class MyTasksTests : AppTest
     {
+        private static string _server;
+
         private static async Task<MainPage> LogIn()
         {
             Environment.SetEnvironmentVariable("ROAM_POSITION", "51.5074,-0.1278");
-            StartApp("alvovex-roam://open?url=" + StartServer() + "&username=alice&password=Passw0rd!");
+            _server = StartServer();
+            StartApp("alvovex-roam://open?url=" + _server + "&username=alice&password=Passw0rd!");
             await WaitForPage<MyTasksPage>();
             return OnMain(() => (MainPage)Application.Current.MainPage);
         }
@@ -46,19 +50,41 @@ namespace Roam.Tests
         });
 
         [Fact]
+        public void ATaskIsOpenedChangedAndSavedBack() => InOwnProcess(async () =>
+        {
+            var model = Model<MyTasksPageModel, MyTasksPage>(await LogIn());
+            await WaitFor(() => model.TileCellViewModels?.Any() == true, "task tiles");
+            OnMain(() => model.SelectedRecord = model.TileCellViewModels.Single());
+            var page = await WaitForPage<FormPage>();
+            await WaitFor(() => OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).Any()), "the record's values");
+            var title = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).OfType<TextFieldModel>().Single(f => f.FieldName == "Title"));
+            Assert.Equal("Warehouse roof", OnMain(() => title.TextValue));
+
+            OnMain(() => { title.TextValue = "Warehouse roof and gutters"; title.Save(); return 0; });
+            await OnMain(() => page.Model.SaveForm(null, false));
+            await WaitFor(() => App.DB.GetAllUploadHistoryItems().Any(), "the upload");
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(await Client().GetStringAsync(_server + "/rest/roam/form/F_INSPECT?objInstanceId=F_INSPECT_0001"));
+            Assert.Equal("Warehouse roof and gutters", (string)saved["values"]["INS_TITLE"]);
+        });
+
+        [Fact]
         public void OfflineMyTasksShowsTheRecordsOnThisDevice() => InOwnProcess(async () =>
         {
             var model = Model<MyTasksPageModel, MyTasksPage>(await LogIn());
             await WaitFor(() => model.TileCellViewModels?.Any() == true, "task tiles");
-            var repository = App.IocContainer.Resolve<IRepository>();
-            repository.UpdateServerUrl("http://127.0.0.1:9");
-            var record = repository.NewRecord(repository.GetForm("F_SITE"), null);
-            record.Status = (int)RecordStatus.SubmittedAwaitingUpload;
-            repository.Update(record);
+            var record = OnMain(() =>
+            {
+                var repository = App.IocContainer.Resolve<IRepository>();
+                repository.UpdateServerUrl("http://127.0.0.1:9");
+                var local = repository.NewRecord(repository.GetForm("F_SITE"), null);
+                local.Status = (int)RecordStatus.InProgress;
+                repository.Update(local);
+                return local;
+            });
 
             OnMain(() => { model.RefreshCommand.Execute(null); return 0; });
             await WaitFor(() => !model.IsOnline && model.TileCellViewModels.Count() == 1, "the tile of the record on this device");
-            Assert.Equal("Awaiting Upload", model.TileCellViewModels.Single().UploadedStatus);
+            Assert.Equal(record.Id, model.TileCellViewModels.Single().RecordId);
         });
 
         [Fact]

@@ -68,6 +68,8 @@ namespace Roam.Tests
             var header = await App.IocContainer.Resolve<IAuthenticationService>().GetAuthenticationHeader();
             Assert.Equal(HttpStatusCode.OK, await LoginStatus(server, header));
 
+            // The sign-in that LoginPage starts by itself afterwards must not sign anyone in again.
+            Environment.SetEnvironmentVariable("ROAM_OIDC_USER", "nobody");
             await DownloadTests.TapMenu(AppResources.Logout, AppResources.LogoutConfirmYes);
             await WaitForPage<LoginPage>();
             Assert.Equal(HttpStatusCode.Unauthorized, await LoginStatus(server, header));
