@@ -162,8 +162,16 @@ namespace Roam.Services
                         _navigationService.PopModalAsync();
                     });
                 }));
-                if (attachment.IsImage) header.AddActionButton(Icons.Edit, new Command(() => ImageEditor.Instance.Open(attachment.Data, data =>
-                    { _repository.ResizePhotoAndCreateThumbnail(attachment.Data = data, attachment.FileId); attachment.ThumbnailData = _repository.LoadPhotoData(attachment.FileId, true); })));
+                if (attachment.IsImage)
+                {
+                    // The annotated photo replaces the attachment's photo and thumbnail.
+                    header.AddActionButton(Icons.Edit, new Command(() => ImageEditor.Instance.Open(attachment.Data, data =>
+                    {
+                        attachment.Data = data;
+                        _repository.ResizePhotoAndCreateThumbnail(data, attachment.FileId);
+                        attachment.ThumbnailData = _repository.LoadPhotoData(attachment.FileId, true);
+                    })));
+                }
             }
 
             // Bound, so the preview shows the photo again once the editor has saved it.

@@ -175,7 +175,9 @@ namespace Roam.Services
                 await Task.Run(() => UpdateData(config, forceFullUpdate: false, runningInBackground: true, cancelTokenSource: _runningDataUpdateToken), _runningDataUpdateToken.Token);
                 // A cancel that came too late to stop the update still gets its callback.
                 if (_cancellationCallback != null)
+                {
                     throw new OperationCanceledException();
+                }
                 DisableUpdating();
             }
             catch (Exception e)
