@@ -171,19 +171,7 @@ namespace Android.App
 
     public class PendingIntent : Java.Lang.Object
     {
-        readonly Intent _intent;
-
-        PendingIntent(Intent intent)
-        {
-            _intent = intent;
-        }
-
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
-
-        /// <summary>
-        /// Delivers the intent, as tapping the notification does.
-        /// </summary>
-        public void Send() => ActivityHost.Deliver(_intent);
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
     }
 
     [Flags]
@@ -198,8 +186,6 @@ namespace Android.App
         public string Title { get; private set; }
 
         public string Text { get; private set; }
-
-        public PendingIntent ContentIntent { get; private set; }
 
         public class Builder : Java.Lang.Object
         {
@@ -225,11 +211,7 @@ namespace Android.App
 
             public Builder SetAutoCancel(bool autoCancel) => this;
 
-            public Builder SetContentIntent(PendingIntent intent)
-            {
-                _notification.ContentIntent = intent;
-                return this;
-            }
+            public Builder SetContentIntent(PendingIntent intent) => this;
 
             public Notification Build() => _notification;
         }

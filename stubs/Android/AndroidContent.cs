@@ -36,9 +36,9 @@ namespace Android.Content
 
         public Android.Content.Res.Resources Resources { get; } = new Android.Content.Res.Resources();
 
-        public int ThemeResId { get; private set; }
-
-        public virtual void SetTheme(int resId) => ThemeResId = resId;
+        public virtual void SetTheme(int resId)
+        {
+        }
 
         public Java.Lang.Object GetSystemService(string name)
         {
@@ -58,8 +58,6 @@ namespace Android.Content
         public Stream OpenFileOutput(string name, FileCreationMode mode) =>
             new FileStream(Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, name),
                 mode == FileCreationMode.Append ? FileMode.Append : FileMode.Create);
-
-        public void StartActivity(Intent intent) => ActivityHost.Deliver(intent);
     }
 
     public class Intent : Java.Lang.Object
@@ -158,8 +156,6 @@ namespace Android.Util
     public class DisplayMetrics : Java.Lang.Object
     {
         public float Density => 3f;
-
-        public int WidthPixels => 1080;
 
         public int HeightPixels => 1920;
     }

@@ -13,8 +13,6 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        public static bool IsInitialized { get; private set; }
-
         public static Context Context { get; private set; }
 
         public static void Init(Context activity, Bundle bundle)
@@ -26,7 +24,6 @@ namespace Xamarin.Forms
             DependencyService.Register<IDeserializer, HeadlessDeserializer>();
             Registrar.RegisterAll(Array.Empty<Type>());
             Dialogs.Subscribe();
-            IsInitialized = true;
         }
     }
 }

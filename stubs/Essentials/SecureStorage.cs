@@ -1,5 +1,5 @@
 // Stands in for Xamarin.Essentials.SecureStorage: the values are kept in a file in the app data folder, one
-// key and Base64 value a line.
+// key and value a line, each in Base64, split by a tab.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -15,8 +15,6 @@ namespace ZXing.Net.Mobile.Forms
 
         public bool IsScanning { get; set; }
 
-        public bool IsAnalyzing { get; set; } = true;
-
         protected override void OnAppearing()
         {
             base.OnAppearing();
@@ -30,7 +28,7 @@ namespace ZXing.Net.Mobile.Forms
             var result = new Result(text, Encoding.UTF8.GetBytes(text), new ResultPoint[0], BarcodeFormat.QR_CODE);
             Task.Run(() =>
             {
-                if (IsScanning && IsAnalyzing)
+                if (IsScanning)
                 {
                     OnScanResult?.Invoke(result);
                 }

@@ -909,7 +909,7 @@ namespace Roam.Data
 
 				if (condition.IsDynamicFilter)
 				{
-					SetDynamicConditionProviders(condition);
+					SetDynamicConditionProvider(condition);
 					query = condition.Apply<AlvovexRefDataRecord>(query, recordId);
 				}
 
@@ -943,7 +943,7 @@ namespace Roam.Data
 
 				if (condition.IsDynamicFilter)
 				{
-					SetDynamicConditionProviders(condition);
+					SetDynamicConditionProvider(condition);
 					query = condition.Apply<AlvovexRefDataRecord>(query, recordId);
 				}
 
@@ -1403,20 +1403,20 @@ namespace Roam.Data
 			}
 		}
 
-		private void SetDynamicConditionProviders(ICondition condition)
+		/// <summary>
+		/// A composite's children are parsed on each read, so they are kept once before the
+		/// dynamic one that Apply uses gets its provider.
+		/// </summary>
+		private void SetDynamicConditionProvider(ICondition condition)
 		{
-			switch (condition)
+			if (condition is CompositeCondition compositeCondition)
 			{
-				case DynamicCondition dynamicCondition:
-					dynamicCondition.AlvovexRecordProvider = _database.GetTopmostParentRecord;
-					break;
-				case CompositeCondition compositeCondition:
-				{
-					var childConditions = compositeCondition.Conditions.ToList();
-					childConditions.ForEach(SetDynamicConditionProviders);
-					compositeCondition.Conditions = childConditions;
-					break;
-				}
+				compositeCondition.Conditions = compositeCondition.Conditions.ToList();
+			}
+
+			if (condition.AsDynamicCondition() is DynamicCondition dynamicCondition)
+			{
+				dynamicCondition.AlvovexRecordProvider = _database.GetTopmostParentRecord;
 			}
 		}
 		

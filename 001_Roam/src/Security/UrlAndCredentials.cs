@@ -35,7 +35,9 @@ namespace Roam.Security
             };
 
             if (!result.Url.HasValue())
+            {
                 throw new ValidationException(AppResources.InvalidServerAddress);
+            }
 
             return result;
         }

@@ -1,3 +1,4 @@
+using Roam.Services;
 using Xamarin.Forms;
 
 namespace Roam.Styles
@@ -7,7 +8,7 @@ namespace Roam.Styles
     /// </summary>
     public static class PageHeader
     {
-        public static Color GradientStartColor { get; set; } = Color.FromHex("#01419C");
+        public static Color GradientStartColor { get; set; } = Color.FromHex(StyleService.DefaultAccent800ColorCode);
         public static Color GradientEndColor { get; set; } = Palette.Common.Accent500;
     }
 }

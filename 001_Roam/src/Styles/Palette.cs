@@ -1,3 +1,4 @@
+using Roam.Services;
 using Xamarin.Forms;
 
 namespace Roam.Styles
@@ -10,11 +11,11 @@ namespace Roam.Styles
     {
         public static class Common
         {
-            public static Color Accent100 { get; set; } = Color.FromHex("#E8F1FF");
-            public static Color Accent200 { get; set; } = Color.FromHex("#D5E6FF");
-            public static Color Accent300 { get; set; } = Color.FromHex("#B2D2FF");
-            public static Color Accent400 { get; set; } = Color.FromHex("#73AEFF");
-            public static Color Accent500 { get; set; } = Color.FromHex("#016BFF");
+            public static Color Accent100 { get; set; } = Color.FromHex(StyleService.DefaultAccent100ColorCode);
+            public static Color Accent200 { get; set; } = Color.FromHex(StyleService.DefaultAccent200ColorCode);
+            public static Color Accent300 { get; set; } = Color.FromHex(StyleService.DefaultAccent300ColorCode);
+            public static Color Accent400 { get; set; } = Color.FromHex(StyleService.DefaultAccent400ColorCode);
+            public static Color Accent500 { get; set; } = Color.FromHex(StyleService.DefaultAccent500ColorCode);
             public static Color OffWhite { get; set; } = Color.FromHex("#F7F8FA");
             public static Color TitleColor { get; set; } = Color.FromHex("#1C2533");
             public static Color TextColor { get; set; } = Color.FromHex("#3C4655");

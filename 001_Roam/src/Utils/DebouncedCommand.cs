@@ -35,7 +35,9 @@ namespace Roam.Utils
         public async void Execute(object parameter)
         {
             if (!CanExecute(parameter))
+            {
                 return;
+            }
 
             _isRunning = true;
             ChangeCanExecute();

@@ -42,7 +42,9 @@ namespace Roam.Utils
         public static void HandleUnauthorizedException(this Exception exception)
         {
             if (App.IsReAuthenticating)
+            {
                 return;
+            }
 
             App.IsReAuthenticating = true;
             Log.Information(exception, "Authorization error, asking the user to log in again");
@@ -53,7 +55,9 @@ namespace Roam.Utils
         private static IEnumerable<Exception> SelfAndInner(this Exception exception)
         {
             if (exception == null)
+            {
                 yield break;
+            }
 
             yield return exception;
 

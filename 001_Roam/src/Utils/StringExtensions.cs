@@ -81,7 +81,9 @@ namespace Roam.Utils
         public static ImageSource FileTypeThumbnail(this string fileName)
         {
             if (fileName.HasImageExtension())
+            {
                 return ResourceImage.FileTypeImage;
+            }
 
             switch (Extension(fileName))
             {

@@ -8,7 +8,7 @@ using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 namespace Roam.Utils
 {
     /// <summary>
-    /// Fluent helpers for building views in code; each returns the view it was called on.
+    /// Helpers for building views in code; the fluent ones return the view they were called on.
     /// </summary>
     public static class ViewExtensions
     {
@@ -72,9 +72,13 @@ namespace Roam.Utils
         {
             var button = new IconButton { Text = icon };
             if (size.HasValue)
+            {
                 button.FontSize = size.Value;
+            }
             if (color.HasValue)
+            {
                 button.TextColor = color.Value;
+            }
 
             stackLayout.Children.Insert(nameNum, button);
             return button;

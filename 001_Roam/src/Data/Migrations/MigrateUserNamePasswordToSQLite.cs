@@ -23,7 +23,7 @@ namespace Roam.Data.Migrations
             if (!string.IsNullOrEmpty(kvPairCredentials.Key))
             {        
                 var insertScript = "INSERT INTO AlvovexSetting (key, value) VALUES (?, ?)";
-                // A plain insert. It fails if the LastLoggedInUser setting already exists and the
+                // A plain insert. It fails if the UserId setting already exists and the
                 // key column is unique.
                 connection.Execute(insertScript, (int)RoamSetting.UserId, kvPairCredentials.Key);
             }

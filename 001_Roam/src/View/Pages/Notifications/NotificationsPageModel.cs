@@ -1,4 +1,3 @@
-using Autofac;
 using Roam.RestApi;
 using Roam.RestApi.DataTransferObjects;
 using System;
@@ -30,6 +29,7 @@ namespace Roam.View.Pages.Notifications
         private readonly IRepository _repository;
         private readonly INotificationNavigationService _notificationNavigationService;
         private readonly ILinkCountService _linkCountService;
+        private readonly IDialogService _dialogService;
         /// <summary>
         /// Null until the first page arrives, so no further paging is attempted before then.
         /// </summary>
@@ -138,8 +138,10 @@ namespace Roam.View.Pages.Notifications
         }
 
         public NotificationsPageModel(IRoamApiService roamApiService, IRepository repository,
-            INotificationNavigationService notificationNavigationService, ILinkCountService linkCountService) : base(linkCountService)
+            INotificationNavigationService notificationNavigationService, ILinkCountService linkCountService,
+            IDialogService dialogService) : base(linkCountService)
         {
+            _dialogService = dialogService;
             _roamApiService = roamApiService;
             _repository = repository;
             _notificationNavigationService = notificationNavigationService;
@@ -235,7 +237,7 @@ namespace Roam.View.Pages.Notifications
                 _totalNotifications = notificationResultsDto.TotalNotifications;
                 results = notificationResultsDto.Notifications;
                 SetFormNames(results);
-            }, e => App.IocContainer.Resolve<IDialogService>().DisplayAlert(AppResources.Info, AppResources.NotificationsDownloadError, AppResources.OK));
+            }, e => _dialogService.DisplayAlert(AppResources.Info, AppResources.NotificationsDownloadError, AppResources.OK));
             return results;
         }
 

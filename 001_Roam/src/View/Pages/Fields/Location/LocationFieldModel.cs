@@ -4,8 +4,8 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Roam.Data.Model;
 using Roam.Utils;
+using Roam.View.Pages.LocationAware;
 using Serilog;
-using Xamarin.Essentials;
 using Xamarin.Forms.Maps;
 
 namespace Roam.View.Pages.Fields.Location
@@ -59,11 +59,7 @@ namespace Roam.View.Pages.Fields.Location
 
             try
             {
-                var location = await Geolocation.GetLocationAsync(new GeolocationRequest
-                {
-                    DesiredAccuracy = GeolocationAccuracy.Default,
-                    Timeout = TimeSpan.FromSeconds(30)
-                });
+                var location = await LocationAwarePageModel.TryGetCurrentLocation();
                 if (location == null) return;
 
                 PinPosition = new Position(location.Latitude, location.Longitude);
