@@ -7,6 +7,8 @@ using Roam.Data.Model;
 using Roam.View.Pages;
 using Roam.View.Pages.LocationAware;
 using Roam.View.Pages.LocationAware.MapPage;
+using Roam.View.Pages.Fields;
+using Roam.View.Pages.Fields.Date;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.MyTasks;
 using Roam.View.Pages.Tiles;
@@ -57,14 +59,22 @@ namespace Roam.Tests
             OnMain(() => model.SelectedRecord = model.TileCellViewModels.Single());
             var page = await WaitForPage<FormPage>();
             await WaitFor(() => OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).Any()), "the record's values");
-            var title = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).OfType<TextFieldModel>().Single(f => f.FieldName == "Title"));
+            var fields = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).ToList());
+            BaseFieldModel Field(string id) => fields.Single(f => f.RecordValue.ComponentFieldId == id);
+            var title = (TextFieldModel)Field("INS_TITLE");
             Assert.Equal("Warehouse roof", OnMain(() => title.TextValue));
+            Assert.Equal(new DateTime(2024, 5, 6), OnMain(() => ((DateFieldModel)Field("INS_DATE")).DateValue));
+            Assert.Equal("Open", OnMain(() => Field("INS_STATUS").FormDisplayValue));
+            Assert.Equal("INS-0001", OnMain(() => Field("INS_REF").FormDisplayValue));
+            Assert.False(OnMain(() => Field("INS_REF").ElementEditable()));
+            Assert.True(OnMain(() => title.ElementEditable()));
 
             OnMain(() => { title.TextValue = "Warehouse roof and gutters"; title.Save(); return 0; });
             await OnMain(() => page.Model.SaveForm(null, false));
             await WaitFor(() => App.DB.GetAllUploadHistoryItems().Any(), "the upload");
             var saved = Newtonsoft.Json.Linq.JObject.Parse(await Client().GetStringAsync(_server + "/rest/roam/form/F_INSPECT?objInstanceId=F_INSPECT_0001"));
             Assert.Equal("Warehouse roof and gutters", (string)saved["values"]["INS_TITLE"]);
+            Assert.Equal(("INS-0001", "OPENSTS_1"), ((string)saved["values"]["INS_REF"], (string)saved["values"]["INS_STATUS"]["enumValue"]));
         });
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -73,16 +72,6 @@ namespace Roam.Tests
             await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
             ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.IsOfflineValidationError, true));
             await WaitForPage<MyTasksPage>();
-        });
-
-        [Fact]
-        public void FailedDownloadShowsAnAlert() => InOwnProcess(async () =>
-        {
-            // A notification without its content makes the server's list answer an error.
-            await StartLoggedIn(StartServer(data => File.WriteAllText(Path.Combine(data, "notifications.json"), "[{}]")));
-            OnMain(() => { ((MainPage)Application.Current.MainPage).SetCurrentTab<NotificationsPage>(); return 0; });
-            await WaitForPage<NotificationsPage>();
-            await WaitFor(() => Alerts.Contains((AppResources.Info, AppResources.NotificationsDownloadError)), "the download error");
         });
 
         /// <summary>

@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.Views;
 using Autofac;
+using Plugin.Permissions;
+using Plugin.Permissions.Abstractions;
 using Roam.Utils;
 using Roam.View.Pages;
 using Roam.View.Pages.Login;
@@ -79,6 +81,7 @@ namespace Roam.Tests
             OnMain(() => { welcome.ScanAddressCommand.Execute(null); return 0; });
             await WaitForPage<LoginPage>();
             Assert.Equal(server, App.DB.GetServerUrl());
+            Assert.Equal(PermissionStatus.Granted, await CrossPermissions.Current.CheckPermissionStatusAsync(Permission.Camera));
         });
 
         [Fact]

@@ -1,18 +1,25 @@
 using System.Threading.Tasks;
+using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 
 namespace Roam.Utils
 {
     /// <summary>
-    /// Answers whether the app may use a device permission. The Plugin.Permissions stand-in has no
-    /// permission system (this host grants permissions at install time), so every permission is
-    /// granted.
+    /// Answers whether the app may use a device permission, asking the user for it when it has not
+    /// been granted yet.
     /// </summary>
     public static class Permissions
     {
-        public static Task<bool> HasPermission(Permission permission)
+        public static async Task<bool> HasPermission(Permission permission)
         {
-            return Task.FromResult(true);
+            var status = await CrossPermissions.Current.CheckPermissionStatusAsync(permission);
+            if (status != PermissionStatus.Granted)
+            {
+                var results = await CrossPermissions.Current.RequestPermissionsAsync(permission);
+                results.TryGetValue(permission, out status);
+            }
+
+            return status == PermissionStatus.Granted;
         }
     }
 }

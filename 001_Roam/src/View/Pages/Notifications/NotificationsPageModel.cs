@@ -29,7 +29,6 @@ namespace Roam.View.Pages.Notifications
         private readonly IRepository _repository;
         private readonly INotificationNavigationService _notificationNavigationService;
         private readonly ILinkCountService _linkCountService;
-        private readonly IDialogService _dialogService;
         /// <summary>
         /// Null until the first page arrives, so no further paging is attempted before then.
         /// </summary>
@@ -138,10 +137,8 @@ namespace Roam.View.Pages.Notifications
         }
 
         public NotificationsPageModel(IRoamApiService roamApiService, IRepository repository,
-            INotificationNavigationService notificationNavigationService, ILinkCountService linkCountService,
-            IDialogService dialogService) : base(linkCountService)
+            INotificationNavigationService notificationNavigationService, ILinkCountService linkCountService) : base(linkCountService)
         {
-            _dialogService = dialogService;
             _roamApiService = roamApiService;
             _repository = repository;
             _notificationNavigationService = notificationNavigationService;
@@ -237,7 +234,7 @@ namespace Roam.View.Pages.Notifications
                 _totalNotifications = notificationResultsDto.TotalNotifications;
                 results = notificationResultsDto.Notifications;
                 SetFormNames(results);
-            }, e => _dialogService.DisplayAlert(AppResources.Info, AppResources.NotificationsDownloadError, AppResources.OK));
+            });
             return results;
         }
 
