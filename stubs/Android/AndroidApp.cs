@@ -171,7 +171,19 @@ namespace Android.App
 
     public class PendingIntent : Java.Lang.Object
     {
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent();
+        readonly Intent _intent;
+
+        PendingIntent(Intent intent)
+        {
+            _intent = intent;
+        }
+
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(intent);
+
+        /// <summary>
+        /// Starts the activity with the intent kept, as Android does when the notification holding it is tapped.
+        /// </summary>
+        public void Send() => ActivityHost.Deliver(_intent);
     }
 
     [Flags]
@@ -186,6 +198,8 @@ namespace Android.App
         public string Title { get; private set; }
 
         public string Text { get; private set; }
+
+        public PendingIntent ContentIntent { get; private set; }
 
         public class Builder : Java.Lang.Object
         {
@@ -211,7 +225,11 @@ namespace Android.App
 
             public Builder SetAutoCancel(bool autoCancel) => this;
 
-            public Builder SetContentIntent(PendingIntent intent) => this;
+            public Builder SetContentIntent(PendingIntent intent)
+            {
+                _notification.ContentIntent = intent;
+                return this;
+            }
 
             public Notification Build() => _notification;
         }

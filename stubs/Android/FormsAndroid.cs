@@ -76,12 +76,19 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// The Forms pages handle back first; only when none does does the activity.
+        /// The top modal page handles back first, and is popped when it does not; with no modal page the main
+        /// page handles it, and only when it does not does the activity.
         /// </summary>
         public override void OnBackPressed()
         {
-            if (_application?.MainPage?.SendBackButtonPressed() == true)
+            var modal = _application?.MainPage?.Navigation.ModalStack.LastOrDefault();
+            if ((modal ?? _application?.MainPage)?.SendBackButtonPressed() == true)
             {
+                return;
+            }
+            if (modal != null)
+            {
+                _application.MainPage.Navigation.PopModalAsync();
                 return;
             }
             base.OnBackPressed();

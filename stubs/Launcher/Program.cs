@@ -36,6 +36,13 @@ namespace Roam.Launcher
         /// </summary>
         public static Activity Start(string link = null)
         {
+            // Android keeps the app's own files (its Personal folder) in the app's data folder: HOME points there,
+            // and the folder is made, since .NET gives no Personal folder where there is none.
+            var appData = Xamarin.Essentials.FileSystem.AppDataDirectory;
+            Environment.SetEnvironmentVariable("ROAM_APPDATA", appData);
+            Environment.SetEnvironmentVariable("HOME", appData);
+            Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
+
             // Android finds the launcher activity in the installed package: here, the assemblies beside this one.
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "Roam*.dll"))
             {

@@ -145,6 +145,7 @@ namespace RoamServer
             {
                 var profile = new Dictionary<string, JToken>(Current(context).Profile)
                 {
+                    ["username"] = Current(context).Username,
                     ["languageUid"] = (string)data.Config["languages"].First(l => (bool)l["default"])["uid"],
                     ["lastDownloadTime"] = DateTime.UtcNow.ToString(TimeFormat, CultureInfo.InvariantCulture),
                     ["myTasksPresent"] = data.MyTasks.Any() ? "true" : "false"

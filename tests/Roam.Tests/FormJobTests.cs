@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,6 +7,7 @@ using Autofac;
 using Newtonsoft.Json.Linq;
 using Roam.Data.Model;
 using Roam.Services;
+using Roam.View.Controls;
 using Roam.View.Pages;
 using Roam.View.Pages.Fields;
 using Roam.View.Pages.Fields.Attachments;
@@ -49,16 +51,19 @@ namespace Roam.Tests
             await StartLoggedIn(server);
             var page = await OpenNewForm("F_INSPECT");
             var fields = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).ToList());
+            Assert.Equal(new[] { "General", "Site", "Evidence", "Actions", "Checks" }, OnMain(() => page.Model.FilteredSections.Select(s => s.Name).ToArray()));
+            Assert.Equal("alice", OnMain(() => fields.Single(f => f.FieldName == "Assigned to").FormDisplayValue));
 
             var title = fields.OfType<TextFieldModel>().Single(f => f.IsRequired);
             await OnMain(() => page.Model.SaveForm(null, false));
             Assert.Contains(Alerts, a => a.Title == title.FieldName && a.Message == AppResources.RequiredField);
             Assert.Same(page, ShownPage());
 
-            foreach (var field in fields.Where(f => f.ElementEditable()))
+            foreach (var field in ShownEditableFields(page))
             {
-                await Fill(field);
+                await Fill(page, field);
             }
+            Assert.Contains(OnMain(() => Views<Label>(page).ToList()), l => l.Text == "High risk");
             await OnMain(() => page.Model.SaveForm(null, false));
             await WaitFor(() => !(ShownPage() is FormPage), "the submitted form to close");
 
@@ -71,8 +76,9 @@ namespace Roam.Tests
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd"), (string)values["INS_DATE"]["displayValue"]);
             Assert.Equal("09:30:00", (string)values["INS_TIME"]["displayValue"]);
             Assert.Equal(("51.5", "-0.12"), ((string)values["INS_LAT"], (string)values["INS_LNG"]));
-            Assert.All(new[] { "INS_STATUS", "INS_HAZARDS", "INS_SITE", "INS_RISK", "INS_PHOTOS", "INS_REPORT", "INS_SIGNATURE", "INS_ACTIONS" },
+            Assert.All(new[] { "INS_STATUS", "INS_HAZARDS", "INS_SITE", "INS_PHOTOS", "INS_REPORT", "INS_SIGNATURE", "INS_ACTIONS" },
                 key => Assert.True(values[key]?.HasValues, key));
+            Assert.Equal("RISKRES_4", (string)values["INS_RISK"]["enumValue"]);
             // The multi component lookup offers the sites of its filter (the north region).
             var otherSites = fields.OfType<MultiLookupFieldModel>().Single(f => f.FieldName == "Other sites visited");
             Assert.Equal(new[] { "F_SITE_0001", "F_SITE_0003" }, OnMain(() => otherSites.LookupValues.Select(v => v.Value).OrderBy(v => v).ToArray()));
@@ -80,9 +86,15 @@ namespace Roam.Tests
         });
 
         /// <summary>
+        /// The editable fields of the form's shown pages.
+        /// </summary>
+        private static List<BaseFieldModel> ShownEditableFields(FormPage page) => OnMain(() =>
+            page.Model.FilteredSections.SelectMany(s => s.Fields).Where(f => page.Model.IsFieldVisible(f) && f.ElementEditable()).ToList());
+
+        /// <summary>
         /// Enters a value the way the field's view does and writes it back.
         /// </summary>
-        private static async Task Fill(BaseFieldModel field)
+        private static async Task Fill(FormPage page, BaseFieldModel field)
         {
             switch (field)
             {
@@ -104,9 +116,16 @@ namespace Roam.Tests
                 case MultiLookupFieldModel multiLookup:
                     OnMain(() => { multiLookup.LookupValues.Take(1).ToList().ForEach(multiLookup.ToggleValue); return 0; });
                     break;
-                case MatrixFieldModel matrix:
-                    OnMain(() => matrix.SelectedColumnValue = matrix.ColumnValues.First());
-                    OnMain(() => matrix.SelectedRowValue = matrix.RowValues.First());
+                case MatrixFieldModel _:
+                    // Each axis is picked from the picker that offers its value.
+                    foreach (var label in new[] { "Likely", "Major" })
+                    {
+                        OnMain(() =>
+                        {
+                            var picker = Views<CustomPicker>(page).Single(p => p.ItemsSource?.OfType<AlvovexMatrixValue>().Any(v => v.Label == label) == true);
+                            return picker.SelectedItem = picker.ItemsSource.OfType<AlvovexMatrixValue>().Single(v => v.Label == label);
+                        });
+                    }
                     break;
                 case LocationFieldModel location:
                     await Run(location.TappedCommand);
@@ -120,9 +139,9 @@ namespace Roam.Tests
                 case SubformFieldModel subform:
                     await Run(subform.AddRecordCommand);
                     var child = await WaitForPage<FormPage>();
-                    foreach (var childField in OnMain(() => child.Model.Sections.SelectMany(s => s.Fields).Where(f => f.ElementEditable()).ToList()))
+                    foreach (var childField in ShownEditableFields(child))
                     {
-                        await Fill(childField);
+                        await Fill(child, childField);
                     }
                     await OnMain(() => child.Model.SaveForm(null, false));
                     await WaitFor(() => OnMain(() => subform.Records.Count) == 1, "the subform record");

@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Android.App;
 using Autofac;
+using Newtonsoft.Json.Linq;
 using Roam.Data;
 using Roam.Data.Model;
 using Roam.View.Pages;
@@ -14,6 +16,7 @@ using Roam.View.Pages.MyTasks;
 using Roam.View.Pages.Tiles;
 using Xamarin.Forms;
 using Xunit;
+using Application = Xamarin.Forms.Application;
 
 namespace Roam.Tests
 {
@@ -56,25 +59,40 @@ namespace Roam.Tests
         {
             var model = Model<MyTasksPageModel, MyTasksPage>(await LogIn());
             await WaitFor(() => model.TileCellViewModels?.Any() == true, "task tiles");
-            OnMain(() => model.SelectedRecord = model.TileCellViewModels.Single());
-            var page = await WaitForPage<FormPage>();
-            await WaitFor(() => OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).Any()), "the record's values");
-            var fields = OnMain(() => page.Model.Sections.SelectMany(s => s.Fields).ToList());
-            BaseFieldModel Field(string id) => fields.Single(f => f.RecordValue.ComponentFieldId == id);
-            var title = (TextFieldModel)Field("INS_TITLE");
+            async Task<Func<string, BaseFieldModel>> Open()
+            {
+                OnMain(() => model.SelectedRecord = model.TileCellViewModels.Single());
+                var shown = await WaitForPage<FormPage>();
+                await WaitFor(() => OnMain(() => shown.Model.Sections.SelectMany(s => s.Fields).Any()), "the record's values");
+                var fields = OnMain(() => shown.Model.Sections.SelectMany(s => s.Fields).ToList());
+                return id => fields.Single(f => f.RecordValue.ComponentFieldId == id);
+            }
+            async Task<JToken> ServerValues() => JObject.Parse(await Client().GetStringAsync(_server + "/rest/roam/form/F_INSPECT?objInstanceId=F_INSPECT_0001"))["values"];
+
+            // Changed, then closed with the back key and discarded: the server's record stays as it was.
+            var title = (TextFieldModel)(await Open())("INS_TITLE");
+            OnMain(() => { title.TextValue = "Discarded"; title.Save(); return 0; });
+            Answer((t, message, buttons) => message == AppResources.DiscardChangesQuestion ? AppResources.Yes : null);
+            OnMain(() => { ActivityHost.Current.OnBackPressed(); return 0; });
+            await WaitFor(() => !(ShownPage() is FormPage), "the discarded form to close");
+            Assert.Equal("Warehouse roof", (string)(await ServerValues())["INS_TITLE"]);
+
+            var field = await Open();
+            var page = (FormPage)ShownPage();
+            title = (TextFieldModel)field("INS_TITLE");
             Assert.Equal("Warehouse roof", OnMain(() => title.TextValue));
-            Assert.Equal(new DateTime(2024, 5, 6), OnMain(() => ((DateFieldModel)Field("INS_DATE")).DateValue));
-            Assert.Equal("Open", OnMain(() => Field("INS_STATUS").FormDisplayValue));
-            Assert.Equal("INS-0001", OnMain(() => Field("INS_REF").FormDisplayValue));
-            Assert.False(OnMain(() => Field("INS_REF").ElementEditable()));
+            Assert.Equal(new DateTime(2024, 5, 6), OnMain(() => ((DateFieldModel)field("INS_DATE")).DateValue));
+            Assert.Equal("Open", OnMain(() => field("INS_STATUS").FormDisplayValue));
+            Assert.Equal("INS-0001", OnMain(() => field("INS_REF").FormDisplayValue));
+            Assert.False(OnMain(() => field("INS_REF").ElementEditable()));
             Assert.True(OnMain(() => title.ElementEditable()));
 
             OnMain(() => { title.TextValue = "Warehouse roof and gutters"; title.Save(); return 0; });
             await OnMain(() => page.Model.SaveForm(null, false));
             await WaitFor(() => App.DB.GetAllUploadHistoryItems().Any(), "the upload");
-            var saved = Newtonsoft.Json.Linq.JObject.Parse(await Client().GetStringAsync(_server + "/rest/roam/form/F_INSPECT?objInstanceId=F_INSPECT_0001"));
-            Assert.Equal("Warehouse roof and gutters", (string)saved["values"]["INS_TITLE"]);
-            Assert.Equal(("INS-0001", "OPENSTS_1"), ((string)saved["values"]["INS_REF"], (string)saved["values"]["INS_STATUS"]["enumValue"]));
+            var saved = await ServerValues();
+            Assert.Equal("Warehouse roof and gutters", (string)saved["INS_TITLE"]);
+            Assert.Equal(("INS-0001", "OPENSTS_1"), ((string)saved["INS_REF"], (string)saved["INS_STATUS"]["enumValue"]));
         });
 
         [Fact]

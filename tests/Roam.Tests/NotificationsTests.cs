@@ -2,8 +2,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using Autofac;
 using Newtonsoft.Json.Linq;
 using Roam.Droid.Notifications;
+using Roam.Notifications;
 using Roam.View.Pages;
 using Roam.View.Pages.MyTasks;
 using Roam.View.Pages.Notifications;
@@ -68,9 +70,16 @@ namespace Roam.Tests
             var details = OnMain(() => Application.Current.MainPage.Navigation.ModalStack.OfType<NotificationDetailsPage>().Single());
             await WaitFor(() => OnMain(() => ((NotificationDetailsPageModel)details.BindingContext).Title) == "Maintenance", "the details");
 
-            await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
-            await OnMain(() => Application.Current.MainPage.Navigation.PopModalAsync(false));
-            ActivityHost.Deliver(new Intent(Intent.ActionMain).PutExtra(PushNotificationKeys.IsOfflineValidationError, true));
+            // The back key closes the list, then the details under it.
+            OnMain(() => { ActivityHost.Current.OnBackPressed(); return 0; });
+            await WaitForPage<NotificationDetailsPage>();
+            OnMain(() => { ActivityHost.Current.OnBackPressed(); return 0; });
+            await WaitFor(() => OnMain(() => !Application.Current.MainPage.Navigation.ModalStack.Any()), "the details to close");
+
+            // Tapping the notification of an offline validation failure opens My tasks.
+            OnMain(() => { App.IocContainer.Resolve<ILocalNotificationService>().Show("Upload", "Refused", 1, new ExtraNotificationData { IsOfflineValidationError = true }); return 0; });
+            var manager = (NotificationManager)Android.App.Application.Context.GetSystemService(Context.NotificationService);
+            manager.GetActiveNotifications().Single(n => n.Id == 1).Notification.ContentIntent.Send();
             await WaitForPage<MyTasksPage>();
         });
 

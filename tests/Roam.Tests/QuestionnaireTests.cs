@@ -11,6 +11,7 @@ using Roam.Data.Model;
 using Roam.Font;
 using Roam.RestApi;
 using Roam.View.Pages;
+using Roam.View.Pages.Fields;
 using Roam.View.Pages.Fields.TemplateBased;
 using Roam.View.Pages.Fields.Text;
 using Roam.View.Pages.Questions;
@@ -102,7 +103,17 @@ namespace Roam.Tests
             OnMain(() => tidy.SelectedQuestionAnswer = tidy.QuestionAnswers.Single(a => a.Label == "Good"));
             OnMain(() => { Check(walkthrough.QuestionnaireSections[0]); return 0; });
 
+            // The checklist's only template was chosen by itself; cleared on its page, the form shows it empty.
+            var checklist = OnMain(() => Views<FormFieldContent>(page).Single(c => c.LabelText == "Checklist"));
+            Assert.Equal("Site safety", OnMain(() => checklist.DisplayValue));
+            await Run(OnMain(() => checklist.TappedCommand));
+            Answer((title, message, buttons) => title == AppResources.Clear ? AppResources.Yes : null);
+            await Run(OnMain(() => FindCommand(ShownPage(), "\uE912")));
+            await WaitForPage<FormPage>();
+            Assert.Null(OnMain(() => checklist.DisplayValue));
+
             var uploaded = await Submit(page);
+            Assert.Null((string)uploaded["INS_QTEMPLATE"]);
             var questionnaireValue = JObject.Parse((string)uploaded["INS_QUESTIONNAIRE"]);
             Assert.Equal("Pass", (string)questionnaireValue["result"]);
             Assert.Equal(3, (double)questionnaireValue["score"]);

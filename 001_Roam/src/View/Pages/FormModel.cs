@@ -349,7 +349,8 @@ namespace Roam.View.Pages
 
         /// <summary>
         /// Closing a record that can be edited discards it once the user agrees; a saved subform
-        /// record or an online record only drops its unsaved changes.
+        /// record or an online record only drops its unsaved changes, and a record opened from the
+        /// server, which is stored only when saved, has nothing to drop.
         /// </summary>
         public async Task Close(TaskCompletionSource<bool> tcs)
         {
@@ -362,7 +363,11 @@ namespace Roam.View.Pages
                         return;
                     }
 
-                    if (RecordData.IsOnlineRecord && RecordData.ParentId.HasValue())
+                    if (RecordData is TransientRecord)
+                    {
+                        // Nothing of it is stored on the device until it is saved.
+                    }
+                    else if (RecordData.IsOnlineRecord && RecordData.ParentId.HasValue())
                     {
                         _repository.RestoreOnlineRecord(RecordData);
                     }

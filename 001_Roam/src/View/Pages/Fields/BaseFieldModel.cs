@@ -97,10 +97,15 @@ namespace Roam.View.Pages.Fields
             UpdateValidationStateAndDisplayErrors();
         }
 
+        /// <summary>
+        /// The shown value is refreshed even when no stored value changed, as with a value that was
+        /// chosen automatically and never stored.
+        /// </summary>
         public void ClearFieldValue()
         {
             SetModelValueToEmpty();
             Save();
+            OnPropertyChanged(nameof(FormDisplayValue));
         }
 
         public bool ElementEditable()

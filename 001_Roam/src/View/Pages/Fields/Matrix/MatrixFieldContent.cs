@@ -29,7 +29,7 @@ namespace Roam.View.Pages.Fields.Matrix
                     new Label { FontFamily = RobotoFont.Light, FontSize = 17 }
                         .Bind(Label.TextProperty, nameof(MatrixFieldModel.ResultInfo))
                 }
-            };
+            }.Bind(BindingContextProperty, nameof(BindingContext), source: this);
 
             Content = new MultiControlFieldContainer(label, content, isElementEditable)
                 .Bind(MultiControlFieldContainer.ShowValidationErrorProperty, nameof(BaseFieldModel.ShouldDisplayAsInvalid))
