@@ -1,5 +1,5 @@
 // Stands in for Plugin.Permissions' Android implementation: the results of permission requests, which the
-// Plugin.Permissions stand-in of stubs/Packages answers as it asks, so none is pending when a result arrives.
+// Plugin.Permissions stand-in of stubs/Packages answers at once, so none is pending when a result arrives.
 using Android.Content.PM;
 
 namespace Plugin.Permissions
