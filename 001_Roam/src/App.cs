@@ -490,9 +490,12 @@ namespace Roam
                 var username = appSettings.Username;
                 var password = appSettings.Password;
 
-                // The server address is stored first so that the configuration fetch and the login
-                // go to the server named in the link.
-                _settingsService.Value.SetServerAddress(appSettings.Url);
+                // The server address is stored first, where app config allows changing it, so that
+                // the configuration fetch and the login go to the server named in the link.
+                if (!_settingsService.Value.HasAppConfigServerAddress() || _settingsService.Value.AllowChangeServer())
+                {
+                    _settingsService.Value.SetServerAddress(appSettings.Url);
+                }
                 await CheckWebAppVersion();
 
                 if (string.IsNullOrWhiteSpace(username) || string.IsNullOrWhiteSpace(password))

@@ -85,6 +85,15 @@ namespace Roam.Tests
         });
 
         [Fact]
+        public void LinkToAnotherServerLogsInToTheManagedServer() => InOwnProcess(async () =>
+        {
+            var server = StartServer();
+            StartApp($"alvovex-roam://login?url={server}/elsewhere&username=alice&password=Passw0rd!", $"ServerURL={server}");
+            await WaitFor(() => OnMain(() => Application.Current.MainPage is MainPage), "the main page");
+            Assert.Equal(server, App.DB.GetServerUrl());
+        });
+
+        [Fact]
         public void LinkWithUserOnlyFillsInTheLoginPage() => InOwnProcess(async () =>
         {
             var server = StartServer();
