@@ -65,6 +65,22 @@ namespace Roam.Conditions
                 }
                 else
                 {
+                    if (RighthandSide.IsCurrentObjId())
+                    {
+                        AlvovexRecord entryRecord = AlvovexRecordProvider?.Invoke(recordId);
+                        return (IQueryBuilder<TEntity>) refDataQuery
+                            .Join<AlvovexRefDataRecord, AlvovexRelationship, string>(On.Table<AlvovexRelationship>(),
+                                                            rd => rd.UniqueId,
+                                                            v => v.PrimaryKeyValue,
+                                                            "Rel")
+                            .Where<AlvovexRelationship, string>(LefthandSide.RelationshipId,
+                                                             EqualityOperator.Equals,
+                                                             v => v.RelationshipId)
+                            .AndWhere<AlvovexRelationship, string>(entryRecord.ServerId,
+                                                                EqualityOperator.Equals,
+                                                                v => v.ForeignKeyValue).With<AlvovexRefDataRecord>(null);
+                    }
+
                     refDataQuery = refDataQuery
                         .Join<AlvovexRefDataRecord, AlvovexRelationship, string>(
                              On.Table<AlvovexRelationship>(),
