@@ -90,8 +90,8 @@ namespace Roam.Data.FormDataUpdates
             //Check for UWP. Issue identified if Parameter is specified. 
             if (Device.RuntimePlatform == Device.UWP)
             {
-                // On UWP the statement runs without the args, so the ? placeholder gets no value.
-                _database.Execute(deleteStatement);
+                // On UWP the ListId is put into the statement as a quoted literal instead of being bound.
+                _database.Execute(deleteStatement.Replace("ListId = ?", $"ListId = '{args[0]?.ToString()?.Replace("'", "''")}'"));
                 return;
             }
             _database.Execute(deleteStatement, args);
