@@ -314,7 +314,7 @@ namespace Roam.Data.Model
             
             // Values from the lookup include parents fetched through the provider, so a changed
             // parent is returned along with the batch records.
-            return refDataRecordsLookup.Values.Where(r => r.IsDirty).ToList();
+            return refDataRecordsLookup.Values.Where(r => r != null && r.IsDirty).ToList();
         }
 
         private static void SetHierarchyPaths(AlvovexRefDataRecord refDataRecord,
