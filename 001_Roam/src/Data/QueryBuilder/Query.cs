@@ -349,9 +349,12 @@ namespace Roam.Data.QueryBuilder
 
         private static string GetName<TEntity, TKey>(Expression<Func<TEntity, TKey>> selector, string alias = null)
         {
-            // The selector must be a direct member access; anything else, including a boxed
-            // value-type member of an object selector, throws InvalidCastException.
-            var member = ((MemberExpression) selector.Body).Member.Name;
+            // The selector must be a direct member access, optionally boxed by an object selector;
+            // anything else throws InvalidCastException.
+            var body = selector.Body is UnaryExpression unary && unary.NodeType == ExpressionType.Convert
+                ? unary.Operand
+                : selector.Body;
+            var member = ((MemberExpression) body).Member.Name;
 
             if (!alias.HasValue())
             {
