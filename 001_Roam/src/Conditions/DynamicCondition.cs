@@ -16,8 +16,8 @@ namespace Roam.Conditions
         }
 
         /// <summary>
-        /// Looks up the entry record for the current-object case. If no provider is set,
-        /// entryRecord is null and reading ServerId throws.
+        /// Looks up the entry record for the current-object case. If no provider is set, or the
+        /// record has no row, entryRecord is null and the server id is compared as NULL.
         /// </summary>
         public AlvovexRecordProvider AlvovexRecordProvider { get; set; }
 
@@ -43,7 +43,7 @@ namespace Roam.Conditions
                             .Where<AlvovexRelationship, string>(LefthandSide.RelationshipId,
                                                              EqualityOperator.Equals,
                                                              v => v.RelationshipId)
-                            .AndWhere<AlvovexRelationship, string>(entryRecord.ServerId,
+                            .AndWhere<AlvovexRelationship, string>(entryRecord?.ServerId,
                                                                 EqualityOperator.Equals,
                                                                 v => v.PrimaryKeyValue).With<AlvovexRefDataRecord>(null);
                     }
@@ -76,7 +76,7 @@ namespace Roam.Conditions
                             .Where<AlvovexRelationship, string>(LefthandSide.RelationshipId,
                                                              EqualityOperator.Equals,
                                                              v => v.RelationshipId)
-                            .AndWhere<AlvovexRelationship, string>(entryRecord.ServerId,
+                            .AndWhere<AlvovexRelationship, string>(entryRecord?.ServerId,
                                                                 EqualityOperator.Equals,
                                                                 v => v.ForeignKeyValue).With<AlvovexRefDataRecord>(null);
                     }

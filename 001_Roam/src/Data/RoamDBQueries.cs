@@ -24,9 +24,8 @@ namespace Roam.Data
             var parentRecord = connection.Table<AlvovexRecord>()
                 .FirstOrDefault(x => x.Id == recordId);
 
-            // A record id with no row makes parentRecord null, so this line throws rather than
-            // returning null.
-            if (!string.IsNullOrWhiteSpace(parentRecord.ParentId))
+            // A record id with no row makes parentRecord null, so null is returned.
+            if (!string.IsNullOrWhiteSpace(parentRecord?.ParentId))
             {
                 // Walks up one level per call until a record has a blank ParentId; a cycle in
                 // ParentId would recurse without end.
