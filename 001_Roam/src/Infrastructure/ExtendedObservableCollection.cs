@@ -62,6 +62,22 @@ namespace Roam.Infrastructure
             }
         }
 
+        /// <summary>
+        /// Clear raises a Reset without OldItems, so the cleared items are unsubscribed here.
+        /// </summary>
+        protected override void ClearItems()
+        {
+            var clearedItems = new List<T>(Items);
+            base.ClearItems();
+            foreach (var item in clearedItems)
+            {
+                if (item is INotifyPropertyChanged notifyPropertyChanged)
+                {
+                    notifyPropertyChanged.PropertyChanged -= HandleChildPropertyChanged;
+                }
+            }
+        }
+
         private void HandleChildPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Child is null when the sender is not a T.
