@@ -47,10 +47,11 @@ namespace Roam.Infrastructure.Migrations
                     .OrderBy(m => m.Version)
                     .ToArray();
 
-                // With nothing to apply, the early return skips the commit; the transaction stays
-                // open on the connection unless the finally block closes it.
+                // With nothing to apply, the transaction is committed before the early return so it
+                // does not stay open on the connection.
                 if (!migrations.Any())
                 {
+                    connection.Commit();
                     return;
                 }
 
