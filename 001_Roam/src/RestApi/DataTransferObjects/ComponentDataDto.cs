@@ -74,7 +74,7 @@ namespace Roam.RestApi.DataTransferObjects
                    .Select(manyToManyReference => manyToManyReference.StartsWith("R+") ? "F" + manyToManyReference.Substring(2) : manyToManyReference).ToArray();
 
         public string[] OrderedDisplayableAttributes => AttributesOrderAsArray
-                   .Where(a => !(References?.Contains(a) ?? false)).ToArray();
+                   .Where(a => !ReferencesAsArray.Contains(a)).ToArray();
         
         public static ComponentDataDto FromJson(string json)
         {
