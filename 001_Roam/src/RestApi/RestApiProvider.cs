@@ -42,18 +42,21 @@ namespace Roam.RestApi
             var serverAddress = new Uri(_repository.GetServerRestUrl());
             var keys = _settingsService.GetPinnedKeys();
 
+            var keysMatch = (_keys == null && keys == null)
+                || (_keys != null && keys != null && _keys.TrueForAll(keys.Contains) && keys.TrueForAll(_keys.Contains));
+
             //Recreate the HttpClient only if the Config has been updated
             if (_httpClients.ContainsKey(timeout)
                 && _httpClients[timeout].BaseAddress.Equals(serverAddress)
-                && ((_keys == null && keys == null)
-                    || (_keys != null && keys != null && _keys.TrueForAll(keys.Contains))))
+                && keysMatch)
             {
                 httpClient = _httpClients[timeout];
             }
             else
             {
-                // The remembered key list is shared across all timeouts, so rebuilding one client
-                // updates it for all.
+                // The remembered key list is shared across all timeouts, so a key change drops
+                // the clients for all timeouts.
+                if (!keysMatch) _httpClients.Clear();
                 _keys = keys;
                 httpClient = CreateHttpClient(serverAddress, timeout, keys);
                 _httpClients[timeout] = httpClient;
