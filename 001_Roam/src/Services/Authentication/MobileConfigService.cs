@@ -135,8 +135,11 @@ namespace Roam.Services.Authentication
                     mobileConfig.KeepAlive = keepAliveLength;
                 }
 
-                _repository.SaveSetting(RoamSetting.DeltaDownloadFrequency, mobileConfigResponse.DeltaDownloadFrequency);
-                _repository.SaveSetting(RoamSetting.MaxDaysWithoutDeltaDownload, mobileConfigResponse.MaxDaysWithoutDeltaDownload);
+                if (mobileConfigResponse != null)
+                {
+                    _repository.SaveSetting(RoamSetting.DeltaDownloadFrequency, mobileConfigResponse.DeltaDownloadFrequency);
+                    _repository.SaveSetting(RoamSetting.MaxDaysWithoutDeltaDownload, mobileConfigResponse.MaxDaysWithoutDeltaDownload);
+                }
                 // Cached only after the config is fully built, so a failure earlier on leaves the
                 // previous entry in place.
                 _mobileConfigCache[serverUrl] = mobileConfig;
@@ -152,10 +155,13 @@ namespace Roam.Services.Authentication
                     _restApiProvider.ResetHttpClient();
                 }
 
-                _repository.SaveSetting(RoamSetting.AttachmentsMaxSize, mobileConfigResponse.AttachmentsMaxSize);
-                _repository.SaveSetting(RoamSetting.AttachmentsWhitelist, mobileConfigResponse.AttachmentsWhitelist);
+                if (mobileConfigResponse != null)
+                {
+                    _repository.SaveSetting(RoamSetting.AttachmentsMaxSize, mobileConfigResponse.AttachmentsMaxSize);
+                    _repository.SaveSetting(RoamSetting.AttachmentsWhitelist, mobileConfigResponse.AttachmentsWhitelist);
+                }
 
-                var colorCodes = mobileConfigResponse.AccentColorCodes != null ? string.Join(",", mobileConfigResponse.AccentColorCodes) : null;
+                var colorCodes = mobileConfigResponse?.AccentColorCodes != null ? string.Join(",", mobileConfigResponse.AccentColorCodes) : null;
                 _repository.SaveSetting(RoamSetting.AccentColorCodes, colorCodes);
 
                 return mobileConfig;
