@@ -219,7 +219,7 @@ namespace Roam.Services
 
         public void GoToMyTasksTab()
         {
-            if(MainPage is Roam.View.Pages.MainPage mainPage)
+            if(GetMainPage() is Roam.View.Pages.MainPage mainPage)
             {
                 mainPage.GoToMyTasksTab();
             }
