@@ -24,6 +24,10 @@ namespace Roam.Tests
             Assert.Equal("REGIONS_2", OnMain(() => form.Model.RecordData.GetValueForField(fields.Single(f => f.ComponentFieldId == "SITE_REGION")).Value));
             Assert.Equal("STATUSX_2", OnMain(() => form.Model.RecordData.GetValueForField(fields.Single(f => f.ComponentFieldId == "SITE_STATUS")).Value));
 
+            // A matrix takes one value; a link giving it two gets the alert and the form still opens.
+            await Scan(page, "alvovex-roam://new/F_INSPECT?INS_RISK=RISKRES_1&INS_RISK=RISKRES_4");
+            Assert.Contains(Alerts, a => a.Message == string.Format(AppResources.CannotSetMultipleValues, "INS_RISK"));
+
             form = await Scan(page, "alvovex-roam://open/F_SITE?UniqueId=F_SITE_0002");
             Assert.Equal("F_SITE_0002", OnMain(() => form.Model.RecordData.ServerId));
             form = await Scan(page, "alvovex-roam://open/F_SITE?SITE_CODE=SIT-0003");

@@ -70,9 +70,9 @@ namespace Roam.Services.Routing
                     return;
                 }
 
-                // Single lookups are checked here because Single() below would throw on more than
-                // one value.
-                if (values.Length > 1 && new [] {RoamFormFieldType.Lookup, RoamFormFieldType.ComponentLookup}.Contains(matchingField.FieldType))
+                // Single lookups and matrix fields are checked here because Single() below would
+                // throw on more than one value.
+                if (values.Length > 1 && new [] {RoamFormFieldType.Lookup, RoamFormFieldType.ComponentLookup, RoamFormFieldType.Matrix}.Contains(matchingField.FieldType))
                 {
                     var message = string.Format(AppResources.CannotSetMultipleValues, fieldBmsId);
                     await DialogService.DisplayAlert(AppResources.Info, message, AppResources.OK);
@@ -94,8 +94,8 @@ namespace Roam.Services.Routing
                         await SetMultiComponentLookupValue(record, matchingField, values);
                         break;
                     case RoamFormFieldType.Matrix:
-                        // A Matrix parameter given several values is not caught by the check
-                        // above, so Single() throws here.
+                        // A Matrix parameter given several values is caught by the check
+                        // above, so Single() sees exactly one value here.
                         await SetMatrixValue(record, matchingField, values.Single());
                         break;
                     default:
