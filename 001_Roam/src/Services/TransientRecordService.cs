@@ -503,7 +503,7 @@ namespace Roam.Services
             // display.
             if (DateTime.TryParseExact(value, apiFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
             {
-                record.Value = date.ToString(dbFormat);
+                record.Value = date.ToString(dbFormat, CultureInfo.InvariantCulture);
             }
 
             return record;
