@@ -7,6 +7,9 @@ namespace Roam.View.Controls
     {
         public ExtendedButton() { }
 
+        Trigger currentEnabledStyleTrigger;
+        Trigger currentDisabledStyleTrigger;
+
         public static readonly BindableProperty EnabledStyleProperty =
             BindableProperty.Create(
                 nameof(EnabledStyle),
@@ -30,8 +33,9 @@ namespace Roam.View.Controls
                 // GetEnabledStyleTrigger reads EnabledStyle once and the Setter keeps that style.
                 SetValue(EnabledStyleProperty, value);
                 var enabledStyleTrigger = GetEnabledStyleTrigger();
-                Triggers.Clear();
+                Triggers.Remove(currentEnabledStyleTrigger);
                 Triggers.Add(enabledStyleTrigger);
+                currentEnabledStyleTrigger = enabledStyleTrigger;
                 OnPropertyChanged(nameof(EnabledStyle));
             }
         }
@@ -55,8 +59,9 @@ namespace Roam.View.Controls
 
                 SetValue(DisabledStyleProperty, value);
                 var disabledStyleTrigger = GetDisabledStyleTrigger();
-                Triggers.Clear();
+                Triggers.Remove(currentDisabledStyleTrigger);
                 Triggers.Add(disabledStyleTrigger);
+                currentDisabledStyleTrigger = disabledStyleTrigger;
                 OnPropertyChanged(nameof(DisabledStyle));
             }
         }
