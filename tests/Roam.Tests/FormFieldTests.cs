@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -111,6 +112,20 @@ namespace Roam.Tests
             date.DateValue = new DateTime(2024, 3, 15);
             date.Save();
             Assert.Equal("20240315", Stored(date));
+
+            // A device whose calendar is the Thai Buddhist one still stores the Gregorian year.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+            try
+            {
+                date.DateValue = new DateTime(2024, 3, 16);
+                date.Save();
+                Assert.Equal("20240316", Stored(date));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             var time = Model<TimeFieldModel>(Field(RoamFormFieldType.Time));
             time.TimeValue = new TimeSpan(14, 5, 0);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -160,7 +161,7 @@ namespace Roam.Data.Model
                     // "20240315" style yyyyMMdd from the local clock; anything else gives null.
                     if (!DefaultValue.EndsWith("TODAY"))
                         return null;
-                    return DateTime.Now.ToString("yyyyMMdd");
+                    return DateTime.Now.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
                 }
 
                 if (Type == (int)RoamFormFieldType.Time)

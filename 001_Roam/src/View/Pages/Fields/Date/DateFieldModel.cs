@@ -44,7 +44,7 @@ namespace Roam.View.Pages.Fields.Date
         
         public override string GetDatabaseValue()
         {
-            return !DateValue.HasValue ? null : DateValue.Value.ToString(DateDatabaseFormat);
+            return !DateValue.HasValue ? null : DateValue.Value.ToString(DateDatabaseFormat, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
