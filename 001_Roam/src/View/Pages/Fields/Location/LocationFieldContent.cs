@@ -128,7 +128,8 @@ namespace Roam.View.Pages.Fields.Location
                     // removal runs later on the main thread.
                     if (_pin != null)
                     {
-                        Device.BeginInvokeOnMainThread(() => _map.Pins.Remove(_pin));
+                        var pin = _pin;
+                        Device.BeginInvokeOnMainThread(() => _map.Pins.Remove(pin));
                         _pin = null;
                     }
                     return;
@@ -143,8 +144,8 @@ namespace Roam.View.Pages.Fields.Location
                 }
                 else
                 {
-                    _pin = new Pin { Type = PinType.Place, Position = position, Label = AppLanguage.LocationSetInfo };
-                    Device.BeginInvokeOnMainThread(() => _map.Pins.Add(_pin));
+                    var pin = _pin = new Pin { Type = PinType.Place, Position = position, Label = AppLanguage.LocationSetInfo };
+                    Device.BeginInvokeOnMainThread(() => _map.Pins.Add(pin));
                 }
 
                 Device.BeginInvokeOnMainThread(async () =>
