@@ -216,7 +216,7 @@ namespace Roam.View.Pages.Questions.Attachments
         private async Task LoadThumbnailData()
         {
             foreach (var attachment
-                     in FileAttachments)
+                     in FileAttachments.ToList())
             {
                 // Thumbnails are loaded one at a time in list order.
                 await _attachmentsService.LoadThumbnailData(attachment);
