@@ -268,9 +268,9 @@ namespace Roam.View.Pages.Questions
 
         public bool IsApplicable
         {
-            // A missing "notApplicable" key reads as not applicable, because only an explicit
-            // false counts as applicable.
-            get => (bool?) QuestionData["notApplicable"] == false;
+            // A missing or null "notApplicable" key reads as applicable; only an explicit true
+            // makes the question not applicable.
+            get => (bool?) QuestionData["notApplicable"] != true;
             set => ToggleIsApplicable(value);
         }
 

@@ -214,9 +214,9 @@ namespace Roam.View.Pages.Questions
 
         public bool IsApplicable
         {
-            // A missing or null "notApplicable" flag reads as not applicable; only an explicit
-            // false makes the section applicable.
-            get => (bool?) SectionData["notApplicable"] == false;
+            // A missing or null "notApplicable" flag reads as applicable; only an explicit
+            // true makes the section not applicable.
+            get => (bool?) SectionData["notApplicable"] != true;
             set => ToggleIsApplicable(value);
         }
 
