@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Roam.Data.Model;
 
 namespace Roam.View.Pages.RecordSearchPage.SearchFields.Date
@@ -94,10 +95,10 @@ namespace Roam.View.Pages.RecordSearchPage.SearchFields.Date
                 // Either bound may be set on its own, giving an open-ended range; the time of day
                 // is dropped, so 5 March 2021 14:30 sends "2021-03-05".
                 if (FromDateValue.HasValue)
-                    result.Add(new BaseSearchCriteriaModel(FromDateValue?.ToString("yyyy-MM-dd"), "gte"));
+                    result.Add(new BaseSearchCriteriaModel(FromDateValue?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "gte"));
 
                 if (ToDateValue.HasValue)
-                    result.Add(new BaseSearchCriteriaModel(ToDateValue?.ToString("yyyy-MM-dd"), "lte"));
+                    result.Add(new BaseSearchCriteriaModel(ToDateValue?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), "lte"));
 
                 return result;
             }
