@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Roam.Data.Model;
 using Roam.Styles;
@@ -297,10 +298,10 @@ namespace Roam.View.Pages.Tiles
         private static double? GetCoordinate(IReadOnlyDictionary<string, string> resultItem, string componentFieldId)
         {
             // A missing field id, a missing key, or text that does not parse as a double all give
-            // null. Parsing uses the current culture.
+            // null. Parsing uses the invariant culture.
             if (!componentFieldId.HasValue() ||
                 !resultItem.TryGetValue(componentFieldId, out var coordinateString) ||
-                !double.TryParse(coordinateString, out var coordinate))
+                !double.TryParse(coordinateString, NumberStyles.Float, CultureInfo.InvariantCulture, out var coordinate))
                 return null;
             return coordinate;
         }
