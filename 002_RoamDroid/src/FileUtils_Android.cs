@@ -212,11 +212,11 @@ namespace Roam.Droid
                 return new KeyValuePair<string, string>();
             }
 
-            // Stored as "name:secret". Only the parts before the first and second colon are
-            // returned.
-            var split = credential.Split(':');
+            // Stored as "name:secret". The name is the part before the first colon and the
+            // secret is everything after it.
+            var split = credential.Split(new[] { ':' }, 2);
 
-            return KeyValuePair.Create(split[0], split[1]);
+            return KeyValuePair.Create(split[0], split.Length > 1 ? split[1] : null);
         }
 
         string GetPersonalFolderPath(string path, string fileName)
