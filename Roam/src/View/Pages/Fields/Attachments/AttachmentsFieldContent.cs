@@ -338,7 +338,7 @@ namespace Roam.View.Pages.Fields.Attachments
                 }
             };
 
-            var noAttachmentsMessage = new Label()
+            var filesInfoMessage = new Label()
             {
                 BindingContext = this,
                 Text = string.Format(AppResources.FilesInfo, 6),
@@ -357,10 +357,10 @@ namespace Roam.View.Pages.Fields.Attachments
                 Margin = new Thickness(0, 0, 0, 5),
             }.Bind(VisualElement.IsVisibleProperty, nameof(AttachmentMaxReached));
 
-            takePhotoFilesGrid.Children.Add(noAttachmentsMessage, 0, 0);
+            takePhotoFilesGrid.Children.Add(filesInfoMessage, 0, 0);
             // The span must match the column count chosen above (3 with the files feature, 2
             // without), or the message would not stretch across every button.
-            noAttachmentsMessage.SetGridColumnSpan(attachNonImageFilesEnabled ? 3 : 2);
+            filesInfoMessage.SetGridColumnSpan(attachNonImageFilesEnabled ? 3 : 2);
 
             takePhotoFilesGrid.Children.Add(noAttachmentsAvailableMessage, 0, 0);
             noAttachmentsAvailableMessage.SetGridColumnSpan(attachNonImageFilesEnabled ? 3 : 2);

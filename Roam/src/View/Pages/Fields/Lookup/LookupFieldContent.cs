@@ -77,7 +77,7 @@ namespace Roam.View.Pages.Fields.Lookup
         /// </summary>
         public LookupFieldContent(bool isElementEditable, string displayPropertyName, bool hasRequiredIndicator = true)
         {
-            var ml = new Label { BindingContext = this, FontFamily = RobotoFont.Regular, FontSize = 14 }
+            var label = new Label { BindingContext = this, FontFamily = RobotoFont.Regular, FontSize = 14 }
                 .Bind(Xamarin.Forms.Label.TextProperty, nameof(LabelText));
 
             var picker = new CustomPicker()
@@ -132,7 +132,7 @@ namespace Roam.View.Pages.Fields.Lookup
                 pickerStack.AddButton(ClearCommand, "\uE711", "Segoe MDL2 Assets");
             }
 
-            var contents = new FieldContainer(ml, pickerStack, isElementEditable, hasRequiredIndicator) { BindingContext = this };
+            var contents = new FieldContainer(label, pickerStack, isElementEditable, hasRequiredIndicator) { BindingContext = this };
 
             SetContent(contents);
         }

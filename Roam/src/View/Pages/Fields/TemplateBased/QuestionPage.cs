@@ -122,7 +122,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
         /// <summary>
         /// Notes in the log which record the page opens and whether it may be edited.
         /// </summary>
-        private void markAsCurrentlyEditing(AlvovexRecord record, bool editable)
+        private void LogEditing(AlvovexRecord record, bool editable)
         {
             Log.Information("Editing {Title} of record {RecordId}, editable: {Editable}", Title, record?.Id, editable);
         }
@@ -134,7 +134,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
             if(Content != null)
                 return;
                 
-            markAsCurrentlyEditing(Record, Editable);
+            LogEditing(Record, Editable);
             // A waiting indicator is shown first and Task.Yield lets it render before the heavier
             // layout is built.
             Content = new ActivityViewControl(AppResources.PleaseWait);

@@ -71,12 +71,11 @@ namespace Roam.View.Pages.Fields.TemplateBased
             WalkthroughSectionModel[] sections = QuestionnaireData["sections"]
                                             .Select((data, index) =>
                                             {
-                                                // Despite its name, this flag is true for every
-                                                // section except the final one. For example, with 3
-                                                // sections, indexes 0 and 1 get true and index 2
-                                                // gets false.
-                                                bool last = (sectionCount > index + 1);
-                                                return new WalkthroughSectionModel(data, isEditable, this, index, hasNextSection: last);
+                                                // True for every section except the final one. For
+                                                // example, with 3 sections, indexes 0 and 1 get true
+                                                // and index 2 gets false.
+                                                bool hasNextSection = (sectionCount > index + 1);
+                                                return new WalkthroughSectionModel(data, isEditable, this, index, hasNextSection: hasNextSection);
                                             }).ToArray();
 
             return sections;
