@@ -341,7 +341,7 @@ namespace Roam.View.Pages.Fields.Attachments
             var filesInfoMessage = new Label()
             {
                 BindingContext = this,
-                Text = string.Format(AppResources.FilesInfo, 6),
+                Text = string.Format(AppResources.FilesInfo, AttachmentsFieldModel.MaxLocalAttachments),
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
                 HorizontalTextAlignment = TextAlignment.Center,
                 Margin = new Thickness(0, 0, 0, 5),
