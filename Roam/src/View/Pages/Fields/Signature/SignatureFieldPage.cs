@@ -153,8 +153,7 @@ namespace Roam.View.Pages.Fields.Signature
                     if (signatureStream == null) return null;
 
                     await signatureStream.CopyToAsync(memoryStream);
-                    var signatureBytes = memoryStream.ToArray();
-                    return signatureBytes;
+                    return memoryStream.ToArray();
                 }
             }
         }

@@ -62,9 +62,8 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 HasShadow = false
             };
 
-            // Bind returns the same frame, so workflowFrame and validationFrame are one object,
-            // hidden while there is no questionnaire data.
-            var workflowFrame = validationFrame.Bind(IsVisibleProperty, nameof(ViewModel.QuestionnaireData), converter: new IsNotNullConverter());
+            // Hidden while there is no questionnaire data.
+            validationFrame.Bind(IsVisibleProperty, nameof(ViewModel.QuestionnaireData), converter: new IsNotNullConverter());
 
 
             if (!CanChangeTemplate)
@@ -72,7 +71,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 // The border colour reflects whether the value should display as invalid.
                 validationFrame.Bind(Frame.BorderColorProperty, nameof(ViewModel.ShouldDisplayAsInvalid), converter: new ValidationColorConverter());
             }
-            return workflowFrame;
+            return validationFrame;
         }
 
         private Xamarin.Forms.View GetQuestionnaireHeader()

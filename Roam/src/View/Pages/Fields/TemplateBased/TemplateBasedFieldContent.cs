@@ -119,7 +119,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
         /// </summary>
         internal Label GetValidationLabel()
         {
-            var validationLabel = new Label
+            return new Label
                 {
                     TextColor = Styles.Palette.Common.DarkRed,
                     FontFamily = Font.RobotoFont.Regular,
@@ -127,8 +127,6 @@ namespace Roam.View.Pages.Fields.TemplateBased
                     Margin = new Thickness(20, 0, 20, 0)
                 }.Bind(IsVisibleProperty, nameof(IValidatableModel.ShouldDisplayAsInvalid))
                 .Bind(Label.TextProperty, nameof(IValidatableModel.ValidationMessage));
-
-            return validationLabel;
         }
     }
 }

@@ -47,7 +47,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
                 var labelName = new Label { VerticalTextAlignment = TextAlignment.Center };
                 labelName.SetBinding(Label.TextProperty, nameof(TemplateBasedDataModel.Name));
 
-                var cell = new ViewCell
+                return new ViewCell
                 {
                     View = new StackLayout
                     {
@@ -56,8 +56,6 @@ namespace Roam.View.Pages.Fields.TemplateBased
                         Children = { imageSelected, labelName }
                     }
                 };
-
-                return cell;
             });
             
             //Item selected event handler

@@ -68,7 +68,7 @@ namespace Roam.View.Pages.Fields.TemplateBased
             // The code assumes QuestionnaireData is loaded and has a "sections" array, and throws
             // if it does not.
             int sectionCount = QuestionnaireData["sections"].Count();
-            WalkthroughSectionModel[] sections = QuestionnaireData["sections"]
+            return QuestionnaireData["sections"]
                                             .Select((data, index) =>
                                             {
                                                 // True for every section except the final one. For
@@ -77,8 +77,6 @@ namespace Roam.View.Pages.Fields.TemplateBased
                                                 bool hasNextSection = (sectionCount > index + 1);
                                                 return new WalkthroughSectionModel(data, isEditable, this, index, hasNextSection: hasNextSection);
                                             }).ToArray();
-
-            return sections;
         }
 
         protected override void SectionSelected(object section, TaskCompletionSource<bool> tcs)
