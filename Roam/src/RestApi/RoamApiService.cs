@@ -72,12 +72,12 @@ namespace Roam.RestApi
             // ids sent. A null entry sets the unfiltered flag. Example: ["a", null, "a", " "]
             // sends ["a"] with the flag true.
             var filtersToSend = filterIds.Distinct().ToArray();
-            var unfiltered = filtersToSend.Where((filter) => !string.IsNullOrWhiteSpace(filter)).ToArray();
+            var nonBlankFilterIds = filtersToSend.Where((filter) => !string.IsNullOrWhiteSpace(filter)).ToArray();
             bool isUnfiltered = filtersToSend.Any((filter) => filter == null);
             // Runs under the None policy key from the registry rather than Standard.
             return await DoApiCall(ResiliencePolicy.None,
                 (header) => ExtendedRoamApi.GetCachedComponentData(
-                    listViewBpdId, isUnfiltered, unfiltered, header, cancellationToken), cancellationToken);
+                    listViewBpdId, isUnfiltered, nonBlankFilterIds, header, cancellationToken), cancellationToken);
         }
 
         public async Task<ComponentDataDto> GetComponentData(string listViewBpdId,
@@ -92,25 +92,25 @@ namespace Roam.RestApi
             // Same filter normalisation as GetCachedComponentData, so a null entry sets the
             // unfiltered flag and blank entries are never sent.
             var filtersToSend = filterIds.Distinct().ToArray();
-            var unfiltered = filtersToSend.Where((filter) => !string.IsNullOrWhiteSpace(filter)).ToArray();
+            var nonBlankFilterIds = filtersToSend.Where((filter) => !string.IsNullOrWhiteSpace(filter)).ToArray();
             bool isUnfiltered = filtersToSend.Any((filter) => filter == null);
             // A delta download needs both the feature flag and a previous download time. Otherwise
             // the full component data is fetched.
             if (Feature.IsEnabled<DeltaDownloadFeature>() && lastDownloadTime.HasValue())
             {
                 // ToDictionary throws if the repository returns the same FilterId twice.
-                var filterHashes = _repository.GetFilterHashes(unfiltered)
+                var filterHashes = _repository.GetFilterHashes(nonBlankFilterIds)
                     .ToDictionary(k => k.FilterId, v => v.Hash);
 
 
                 return await DoApiCall(ResiliencePolicy.Standard,
                     (header) => ExtendedRoamApi.GetComponentDataDelta(
-                    listViewBpdId, isUnfiltered, unfiltered, lastDownloadTime, filterHashes, header, cancellationToken), cancellationToken);
+                    listViewBpdId, isUnfiltered, nonBlankFilterIds, lastDownloadTime, filterHashes, header, cancellationToken), cancellationToken);
             }
 
             return await DoApiCall(ResiliencePolicy.Standard,
                 (header) => ExtendedRoamApi.GetComponentData(
-                listViewBpdId, isUnfiltered, unfiltered, header, cancellationToken), cancellationToken);
+                listViewBpdId, isUnfiltered, nonBlankFilterIds, header, cancellationToken), cancellationToken);
         }
 
         public async Task<IDictionary<string, string>> GetFilterConditions(string[] filterId)

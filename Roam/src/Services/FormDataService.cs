@@ -523,9 +523,9 @@ namespace Roam.Services
                     Dictionary<string, TemplateDto> data)
         {
             // A reply without modifications or without deletions leaves that date as it was.
-            var modificationLastDeleted = data.Where(d => !d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
-            var deletionLastDeleted = data.Where(d => d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
-            templateLastUpdated.SetLastUpdated(modificationLastDeleted, deletionLastDeleted);
+            var lastModified = data.Where(d => !d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
+            var lastDeleted = data.Where(d => d.Value.IsDeleted).Max(d => (DateTime?)d.Value.LastModified);
+            templateLastUpdated.SetLastUpdated(lastModified, lastDeleted);
         }
 
         private QuestionnaireTemplateLastUpdated GetQuestionnaireTemplateLastUpdated()

@@ -136,12 +136,12 @@ namespace Roam.Services
 
         private void DeleteUploadedRecords()
         {
-            var uploadingRecords = _repository.GetUploadedRecords();
-            foreach (var uploadingRecord in uploadingRecords)
+            var uploadedRecords = _repository.GetUploadedRecords();
+            foreach (var uploadedRecord in uploadedRecords)
             {
                 try
                 {
-                    _repository.DeleteSavedRecord(uploadingRecord);
+                    _repository.DeleteSavedRecord(uploadedRecord);
                 }
                 catch (Exception e)
                 {

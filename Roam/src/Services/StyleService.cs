@@ -139,26 +139,26 @@ namespace Roam.Services
 
         private Color GetAccent100Color(string[] accentColors)
         {
-            string accent600ColorCode = GetAccentColorCode(accentColors, 0);
-            return DefaultColorCodeIfBlank(accent600ColorCode, DefaultAccent100ColorCode).ToColor();
+            string accent100ColorCode = GetAccentColorCode(accentColors, 0);
+            return DefaultColorCodeIfBlank(accent100ColorCode, DefaultAccent100ColorCode).ToColor();
         }
 
         private Color GetAccent200Color(string[] accentColors)
         {
-            string accent600ColorCode = GetAccentColorCode(accentColors, 1);
-            return DefaultColorCodeIfBlank(accent600ColorCode, DefaultAccent200ColorCode).ToColor();
+            string accent200ColorCode = GetAccentColorCode(accentColors, 1);
+            return DefaultColorCodeIfBlank(accent200ColorCode, DefaultAccent200ColorCode).ToColor();
         }
 
         private Color GetAccent300Color(string[] accentColors)
         {
-            string accent600ColorCode = GetAccentColorCode(accentColors, 2);
-            return DefaultColorCodeIfBlank(accent600ColorCode, DefaultAccent300ColorCode).ToColor();
+            string accent300ColorCode = GetAccentColorCode(accentColors, 2);
+            return DefaultColorCodeIfBlank(accent300ColorCode, DefaultAccent300ColorCode).ToColor();
         }
 
         private Color GetAccent400Color(string[] accentColors)
         {
-            string accent600ColorCode = GetAccentColorCode(accentColors, 3);
-            return DefaultColorCodeIfBlank(accent600ColorCode, DefaultAccent400ColorCode).ToColor();
+            string accent400ColorCode = GetAccentColorCode(accentColors, 3);
+            return DefaultColorCodeIfBlank(accent400ColorCode, DefaultAccent400ColorCode).ToColor();
         }
 
         private ImageSource GetCustomLogo()

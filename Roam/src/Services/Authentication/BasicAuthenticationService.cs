@@ -13,11 +13,11 @@ namespace Roam.Services.Authentication
         private readonly IRoamLoginApiService _roamLoginApiService;
         private readonly IAuthenticationResponseService _authenticationResponseService;
 
-        public BasicAuthenticationService(IRepository repository, IRoamLoginApiService roamLoginApiService, IAuthenticationResponseService authenticationService)
+        public BasicAuthenticationService(IRepository repository, IRoamLoginApiService roamLoginApiService, IAuthenticationResponseService authenticationResponseService)
         {
             _repository = repository;
             _roamLoginApiService = roamLoginApiService;
-            _authenticationResponseService = authenticationService;
+            _authenticationResponseService = authenticationResponseService;
         }
 
         public async Task<AuthenticationStatus> Authenticate(string username, string password)

@@ -32,7 +32,7 @@ namespace Roam.Services.Authentication
         private readonly IRoamLoginApiService _roamLoginApiService;
         private readonly IBrowser _browser;
         private readonly IMobileConfigService _mobileConfigService;
-        private readonly IAuthenticationResponseService _authenticationService;
+        private readonly IAuthenticationResponseService _authenticationResponseService;
         private OidcClient _client;
         private LoginResult _result;
         private string _serverAddress;
@@ -55,7 +55,7 @@ namespace Roam.Services.Authentication
             IRepository repository,
             IDateTimeOffsetProvider dateTimeOffsetProvider,
             IMobileConfigService mobileConfigService,
-            IAuthenticationResponseService authenticationService)
+            IAuthenticationResponseService authenticationResponseService)
         {
             _roamLoginApiService = roamLoginApiService;
             _browser = browser;
@@ -63,7 +63,7 @@ namespace Roam.Services.Authentication
             _repository = repository;
             _dateTimeOffsetProvider = dateTimeOffsetProvider;
             _mobileConfigService = mobileConfigService;
-            _authenticationService = authenticationService;
+            _authenticationResponseService = authenticationResponseService;
         }
 
         /// <summary>
@@ -211,7 +211,7 @@ namespace Roam.Services.Authentication
             }
             catch (Exception ex)
             {
-                return _authenticationService.ProcessAuthenticationError(ex);
+                return _authenticationResponseService.ProcessAuthenticationError(ex);
             }
         }
 

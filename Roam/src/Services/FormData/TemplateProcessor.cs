@@ -43,8 +43,8 @@ namespace Roam.Services.FormData
             actions.AddRange(GetRepository().GetInsertOrReplaceAllActions(enabled));
             
             //Remove
-            var deletedActions = data.Where(d => d.Value.IsDeleted || !d.Value.IsEnabled).Select(d => d.Key).ToArray();
-            actions.AddRange(GetRepository().GetDeleteActions<T>(deletedActions));
+            var deletedKeys = data.Where(d => d.Value.IsDeleted || !d.Value.IsEnabled).Select(d => d.Key).ToArray();
+            actions.AddRange(GetRepository().GetDeleteActions<T>(deletedKeys));
 
             await RunActions(actions, runningInBackground, $"Update {typeName}", cancellationToken);
             
