@@ -571,7 +571,7 @@ namespace Roam.Services
         /// still reaches every task. Results come back in input order, and a cancelled item yields
         /// null, so callers must filter out nulls.
         /// </summary>
-        private static async Task<IEnumerable<TOut>> DownloadConcurrently<TIn, TOut>(IEnumerable<TIn> itemsToDownload, Func<TIn, Task<TOut>> downloadFunc, CancellationTokenSource parentCancelTokenSource, int maxConcurrentDownloads = 2) where TOut : class
+        private static async Task<IEnumerable<TOut>> DownloadConcurrently<TIn, TOut>(IEnumerable<TIn> itemsToDownload, Func<TIn, Task<TOut>> downloadFunc, CancellationTokenSource parentCancelTokenSource, int maxConcurrentDownloads = MaxConcurrentDownloads) where TOut : class
         {
             // The linked source is disposed when WhenAll completes. The LINQ Select is lazy and is
             // only enumerated inside WhenAll, so every task starts while the semaphore and token
