@@ -19,13 +19,11 @@ namespace Roam.RestApi
     {
         public static PolicyRegistry GetRegistry()
         {
-            var policyRegistry = new PolicyRegistry
+            return new PolicyRegistry
             {
                 { ResiliencePolicy.None, Policy.NoOpAsync() },
                 { ResiliencePolicy.Standard, StandardPolicy() }
             };
-
-            return policyRegistry;
         }
 
         /// <summary>

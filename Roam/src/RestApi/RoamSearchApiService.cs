@@ -79,9 +79,7 @@ namespace Roam.RestApi
 
                     // An empty or "null" body deserialises to null, which is returned to the
                     // caller unchanged.
-                    RecordsSummaryDto results = JsonConvert.DeserializeObject<RecordsSummaryDto>(content);
-
-                    return results;
+                    return JsonConvert.DeserializeObject<RecordsSummaryDto>(content);
                 }
             }
             finally

@@ -105,8 +105,7 @@ namespace Roam.Services
         
         public async Task DeregisterDevice()
         {
-            string installationId = App.InstallationId;
-            await CallApiToDeregisterDevice(installationId);
+            await CallApiToDeregisterDevice(App.InstallationId);
         }
 
         /// <summary>

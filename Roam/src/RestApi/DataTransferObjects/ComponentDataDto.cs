@@ -79,9 +79,7 @@ namespace Roam.RestApi.DataTransferObjects
         public static ComponentDataDto FromJson(string json)
         {
             // Returns null for "null" JSON and throws on malformed input.
-            ComponentDataDto results = JsonConvert.DeserializeObject<ComponentDataDto>(json);
-            
-            return results;
+            return JsonConvert.DeserializeObject<ComponentDataDto>(json);
         }
     }
 

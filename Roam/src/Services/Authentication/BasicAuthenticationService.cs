@@ -50,8 +50,7 @@ namespace Roam.Services.Authentication
             }
             catch (Exception ex)
             {
-                var status = _authenticationResponseService.ProcessAuthenticationError(ex);
-                return status;
+                return _authenticationResponseService.ProcessAuthenticationError(ex);
             }
         }
 
@@ -67,8 +66,7 @@ namespace Roam.Services.Authentication
             // Example: user "a" with password "b" encodes "a:b" as "YTpi", giving the header
             // "Basic YTpi".
             string credentials = Convert.ToBase64String(Encoding.UTF8.GetBytes(username + ":" + password));
-            string authHeader = "Basic " + credentials;
-            return authHeader;
+            return "Basic " + credentials;
         }
 
         public string GetAuthorisationHeader()

@@ -235,8 +235,7 @@ namespace Roam.Services.Authentication
                 var userInfo = await oidcClient.GetUserInfoAsync(_result.AccessToken);
                 // First throws if the user info carries no claim of the configured type, and the
                 // exception is handled by Login's catch.
-                var username = userInfo.Claims.First(c => c.Type == mobileConfig.UsernameClaim).Value;
-                return username;
+                return userInfo.Claims.First(c => c.Type == mobileConfig.UsernameClaim).Value;
             }
 
             // Without a user-info call the username is the id token's subject claim.
@@ -246,8 +245,7 @@ namespace Roam.Services.Authentication
         private async Task<bool> LoginViaApi(string authHeader)
         {
             var response = await _roamLoginApiService.Login(authHeader);
-            var loginSuccessful = response.Login == "successful";
-            return loginSuccessful;
+            return response.Login == "successful";
         }
 
         private void AddTokensToCache(LoginResult result)
