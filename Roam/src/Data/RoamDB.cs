@@ -560,28 +560,28 @@ namespace Roam.Data
 		{
 			lock (Locker)
 			{
-				var lineCommandSetSuffix = "\n%";
-				var carriageCommandSetSuffix = "\r%";
-				var commandSetSuffix = ",%";
-				var commandSetPrefix = "%\"sectionIndex\": " + ((int)linkData["sectionIndex"]).ToString();
+				var newlineSuffix = "\n%";
+				var carriageReturnSuffix = "\r%";
+				var commaSuffix = ",%";
+				var sectionIndexPrefix = "%\"sectionIndex\": " + ((int)linkData["sectionIndex"]).ToString();
 
-				var lineCommandSetFilter = commandSetPrefix + lineCommandSetSuffix;
-				var carriageCommandSetFilter = commandSetPrefix + carriageCommandSetSuffix;
-				var commandSetFilter = commandSetPrefix + commandSetSuffix;
+				var sectionIndexNewlineFilter = sectionIndexPrefix + newlineSuffix;
+				var sectionIndexCarriageReturnFilter = sectionIndexPrefix + carriageReturnSuffix;
+				var sectionIndexCommaFilter = sectionIndexPrefix + commaSuffix;
 
-				var linkFilterCommandSetPrefix = "%\"questionIndex\": " + ((int)linkData["questionIndex"]).ToString();
+				var questionIndexPrefix = "%\"questionIndex\": " + ((int)linkData["questionIndex"]).ToString();
 
-				var linkFilterLineCommandSetFilter = linkFilterCommandSetPrefix + lineCommandSetSuffix;
-				var linkFilterCarriageCommandSetFilter = linkFilterCommandSetPrefix + carriageCommandSetSuffix;
-				var linkFilterCommandSetFilter = linkFilterCommandSetPrefix + commandSetSuffix;
+				var questionIndexNewlineFilter = questionIndexPrefix + newlineSuffix;
+				var questionIndexCarriageReturnFilter = questionIndexPrefix + carriageReturnSuffix;
+				var questionIndexCommaFilter = questionIndexPrefix + commaSuffix;
 
 				var questionnaireNameFilter = "%\"questionnaireName\": \"" + linkData["questionnaireName"]?.ToString() + "\"%";
 
 				var query = "select r.* from AlvovexRecord r join AlvovexRecordValue rv on (rv.RecordId = r.Id and rv.FieldId = ? and rv.Value LIKE ? and (rv.Value LIKE ? OR rv.Value LIKE ? OR rv.Value LIKE ?) and (rv.Value LIKE ? OR rv.Value LIKE ? OR rv.Value LIKE ?))where FormId = ? and ParentId = ? order by Created";
 				var dbRecord = _database.Query<AlvovexRecord>(query,
 					linkField.UniqueId, questionnaireNameFilter,
-					lineCommandSetFilter, carriageCommandSetFilter, commandSetFilter,
-					linkFilterLineCommandSetFilter, linkFilterCarriageCommandSetFilter, linkFilterCommandSetFilter,
+					sectionIndexNewlineFilter, sectionIndexCarriageReturnFilter, sectionIndexCommaFilter,
+					questionIndexNewlineFilter, questionIndexCarriageReturnFilter, questionIndexCommaFilter,
 					form.UniqueId, parentRecord.Id);
 				return RecordsWithForms(dbRecord, parentRecord);
 			}
@@ -1567,11 +1567,11 @@ namespace Roam.Data
             DeleteAlvovexRefDataRecordQRTarget(qrRefDataListIdPredicate);
             DeleteAlvovexRefDataRecords(refDataListIdPredicate);
 
-			foreach (var _ in relationshipsGroupedByListId.Keys)
+			foreach (var listId in relationshipsGroupedByListId.Keys)
 			{
 				lock (Locker)
 				{
-					_database.Delete<AlvovexRefDataType>(_);
+					_database.Delete<AlvovexRefDataType>(listId);
 				}
 			}
 		}
