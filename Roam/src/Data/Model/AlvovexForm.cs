@@ -265,7 +265,7 @@ namespace Roam.Data.Model
         /// <summary>
         /// Type codes 21 and 22 are treated as display-only text.
         /// </summary>
-        public bool IsDisplayText => Type == 22 || Type == 21;
+        public bool IsDisplayText => Type == (int)RoamFormFieldType.Note || Type == (int)RoamFormFieldType.Header;
 
         public string GetRelatedFieldId()
         {

@@ -260,7 +260,7 @@ namespace Roam.Data.Model
                 // Online records are always editable, and so are records with status 1 or 5. Any
                 // other status takes its answer from the parent chain, and with no parent the
                 // record is read-only.
-                if (IsOnlineRecord || Status == 1 || Status == 5)
+                if (IsOnlineRecord || Status == (int)RecordStatus.CurrentlyEdited || Status == (int)RecordStatus.InProgress)
                     return true;
 
                 if (ParentRecord != null)
