@@ -11,7 +11,6 @@ namespace Roam.Data.Migrations
         {
         }
 
-        // Addresses bug 27425
         public override void Apply(SQLiteConnection connection)
         {
             var tempTableName = "AlvovexRefDataRecordFilter_temp";
