@@ -65,10 +65,10 @@ namespace Roam.Utils
         }
 
         /// <summary>
-        /// Inserts an icon-font button at position nameNum; a null size or colour keeps the
+        /// Inserts an icon-font button at position index; a null size or colour keeps the
         /// button's own.
         /// </summary>
-        public static Button AddIconButton(this StackLayout stackLayout, string icon, int nameNum, double? size, Color? color)
+        public static Button AddIconButton(this StackLayout stackLayout, string icon, int index, double? size, Color? color)
         {
             var button = new IconButton { Text = icon };
             if (size.HasValue)
@@ -80,7 +80,7 @@ namespace Roam.Utils
                 button.TextColor = color.Value;
             }
 
-            stackLayout.Children.Insert(nameNum, button);
+            stackLayout.Children.Insert(index, button);
             return button;
         }
 

@@ -38,7 +38,7 @@ namespace Roam.View.Pages.LocationAware
 				.Bind(IsVisibleProperty, nameof(LocationAwarePageModel.ShowTiles))
 				.SetGridRow(0));
 
-			grid.Children.Add(GetMyTaskView()
+			grid.Children.Add(GetTileListView()
 				.Bind(IsVisibleProperty, nameof(LocationAwarePageModel.ShowTiles))
 				.SetGridRow(1));
 
@@ -70,9 +70,9 @@ namespace Roam.View.Pages.LocationAware
 		{
 			// Extends the base toolbar items instead of replacing them, so the shared buttons
 			// stay.
-			var tiles = base.GetAdditionalToolbarItems();
-			tiles.Add(LocationMapToolbarItem);
-			return tiles;
+			var toolbarItems = base.GetAdditionalToolbarItems();
+			toolbarItems.Add(LocationMapToolbarItem);
+			return toolbarItems;
 		}
 
 		protected override void OnAppearing()
@@ -111,7 +111,7 @@ namespace Roam.View.Pages.LocationAware
 			};
 		}
 
-		private StackLayout GetMyTaskView()
+		private StackLayout GetTileListView()
 		{
 			var stackLayout = new StackLayout { VerticalOptions = LayoutOptions.FillAndExpand };
 

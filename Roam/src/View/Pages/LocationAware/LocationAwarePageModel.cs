@@ -314,10 +314,10 @@ namespace Roam.View.Pages.LocationAware
         {
             try
             {
-                var locationTask = await Geolocation.GetLastKnownLocationAsync();
+                var lastKnownLocation = await Geolocation.GetLastKnownLocationAsync();
 
-                if (locationTask != null)
-                    return locationTask;
+                if (lastKnownLocation != null)
+                    return lastKnownLocation;
 
                 return await Geolocation.GetLocationAsync(new GeolocationRequest
                 {

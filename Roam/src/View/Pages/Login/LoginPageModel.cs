@@ -52,18 +52,18 @@ namespace Roam.View.Pages.Login
 			RetryOpenIdConnectCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>(LoginWithOpenIdConfigDebounced));
 			ForceBasicAuthCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>(ForceBasicAuth));
 			TogglePasswordCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>(TogglePassword));
-			OIDCLoginCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>(async (_) =>
+			OIDCLoginCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>(async (tcs) =>
 			{
 				IsShowingBusy = true;
 				IsUsingDualLogin = false;
 				await LoginWithOpenIdConfig();
 				IsShowingBusy = false;
-				_.SetResult(true);
+				tcs.SetResult(true);
 			}));
-			BasicAuthLoginCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>((_) =>
+			BasicAuthLoginCommand = new DebouncedCommand(new Action<TaskCompletionSource<bool>>((tcs) =>
 			{
 				IsUsingBasicAuthInsetView = true;
-				_.SetResult(true);
+				tcs.SetResult(true);
 			}));
 		}
 

@@ -29,7 +29,7 @@ namespace Roam.View.Pages.NewTask
             }
         }
 
-        public NewTaskCellView(Action<AlvovexForm> tappedCommand)
+        public NewTaskCellView(Action<AlvovexForm> cellTappedAction)
         {
             Padding = 0;
             HasShadow = false;
@@ -40,7 +40,7 @@ namespace Roam.View.Pages.NewTask
             // re-enables it.
             TappedCommand = new DebouncedCommand(tcs =>
             {
-                tappedCommand?.Invoke((AlvovexForm) BindingContext);
+                cellTappedAction?.Invoke((AlvovexForm) BindingContext);
                 tcs.SetResult(true);
             });
 

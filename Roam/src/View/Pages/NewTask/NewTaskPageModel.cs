@@ -67,8 +67,8 @@ namespace Roam.View.Pages.NewTask
         /// </summary>
         private void HandleCellTapped(AlvovexForm form)
         {
-            var noRecordsForm = form.GetCurrentlyEditedRecord();
-            _navigationService.PushModalAsync(new FormPage(form, noRecordsForm), false);
+            var record = form.GetCurrentlyEditedRecord();
+            _navigationService.PushModalAsync(new FormPage(form, record), false);
         }
     }
 }

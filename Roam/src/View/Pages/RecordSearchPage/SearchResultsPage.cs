@@ -60,7 +60,7 @@ namespace Roam.View.Pages.RecordSearchPage
                 // there doesn't seem to be another way to do this...
                 titleStackLayout.AddIconButton(
                         "\uE900",
-                        nameNum: 0,
+                        index: 0,
                         size: null,
                         color: null)
                     .Bind(Button.CommandProperty, nameof(SearchResultsPageModel.BackCommand));

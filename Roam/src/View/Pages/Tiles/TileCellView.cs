@@ -256,14 +256,14 @@ namespace Roam.View.Pages.Tiles
         private static string GetDisplayDistance(double distanceInKm)
         {
             var isMetric = App.Region.IsMetric;
-            var distanceInMeters = new Length(distanceInKm, LengthUnit.Kilometer);
+            var distance = new Length(distanceInKm, LengthUnit.Kilometer);
             if (isMetric)
             {
-                return $"{Math.Ceiling(distanceInMeters.Meters)} m";
+                return $"{Math.Ceiling(distance.Meters)} m";
             }
             else
             {
-                return $"{Math.Ceiling(distanceInMeters.Feet)} ft";
+                return $"{Math.Ceiling(distance.Feet)} ft";
             }
         }
 

@@ -93,11 +93,11 @@ namespace Roam.View.Pages.LocationAware.MapPage
 
         public Distance CalculateGreatCircleDistance(double latitude1, double longitude1, double latitude2, double longitude2)
         {
-            var radiusLat1 = ToRadian(latitude1);
-            var radiusLat2 = ToRadian(latitude2);
+            var lat1Radians = ToRadian(latitude1);
+            var lat2Radians = ToRadian(latitude2);
             var deltaLat = ToRadian(latitude2 - latitude1);
             var deltaLon = ToRadian(longitude2 - longitude1);
-            var aa = System.Math.Pow(System.Math.Sin(deltaLat / 2), 2) + System.Math.Cos(radiusLat1) * System.Math.Cos(radiusLat2) * System.Math.Pow(System.Math.Sin(deltaLon / 2), 2);
+            var aa = System.Math.Pow(System.Math.Sin(deltaLat / 2), 2) + System.Math.Cos(lat1Radians) * System.Math.Cos(lat2Radians) * System.Math.Pow(System.Math.Sin(deltaLon / 2), 2);
             var cc = 2 * System.Math.Atan2(System.Math.Sqrt(aa), System.Math.Sqrt(1 - aa));
 
             // The radius is 0.7 of the corner-to-corner distance. A 10 km diagonal gives a 7 km
@@ -115,15 +115,15 @@ namespace Roam.View.Pages.LocationAware.MapPage
                                     double latitude2, 
                                     double longitude2)
         {
-            var radiusLat1 = ToRadian(latitude1);
-            var radiusLat2 = ToRadian(latitude2);
-            var radiusLong1 = ToRadian(longitude1);
+            var lat1Radians = ToRadian(latitude1);
+            var lat2Radians = ToRadian(latitude2);
+            var lon1Radians = ToRadian(longitude1);
             var deltaLon = ToRadian(longitude2 - longitude1);
 
-            var x = System.Math.Cos(radiusLat2) * System.Math.Cos(deltaLon); 
-            var y = System.Math.Cos(radiusLat2) * System.Math.Sin(deltaLon); 
-            var lat3 = System.Math.Atan2(System.Math.Sin(radiusLat1) + System.Math.Sin(radiusLat2), System.Math.Sqrt((System.Math.Cos(radiusLat1) + x) * (System.Math.Cos(radiusLat1) + x) + y * y)); 
-            var lon3 = radiusLong1 + System.Math.Atan2(y, System.Math.Cos(radiusLat1) + x);
+            var x = System.Math.Cos(lat2Radians) * System.Math.Cos(deltaLon); 
+            var y = System.Math.Cos(lat2Radians) * System.Math.Sin(deltaLon); 
+            var lat3 = System.Math.Atan2(System.Math.Sin(lat1Radians) + System.Math.Sin(lat2Radians), System.Math.Sqrt((System.Math.Cos(lat1Radians) + x) * (System.Math.Cos(lat1Radians) + x) + y * y)); 
+            var lon3 = lon1Radians + System.Math.Atan2(y, System.Math.Cos(lat1Radians) + x);
 
             return new Position(ToDegree(lat3), ToDegree(lon3));
         }
