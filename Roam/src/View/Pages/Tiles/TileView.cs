@@ -1,4 +1,5 @@
 using System.Linq;
+using Roam.Data.Model;
 using Roam.Font;
 using Roam.Styles;
 using Roam.Utils;
@@ -158,7 +159,7 @@ namespace Roam.View.Pages.Tiles
                 : tileCellViewModel.UploadedStatus;
             var uploadedOnField = new TileFieldModel
             {
-                FormFieldType = 3,
+                FormFieldType = (int)RoamFormFieldType.Date,
                 Label = AppResources.UploadedOn,
                 Value = uploadedOnValue
             };
