@@ -32,7 +32,7 @@ namespace Roam.View.Pages.Questions.DateQuestion
 
                 // Clearing the date stores an empty string, for example 2024-03-05 becomes
                 // "2024-03-05".
-                var resultValue = value?.ToString(DateQuestionFormat) ?? string.Empty;
+                var resultValue = value?.ToString(DateQuestionFormat, CultureInfo.InvariantCulture) ?? string.Empty;
                 SetResult(resultValue);
                 OnPropertyChanged();
             }
