@@ -151,7 +151,7 @@ namespace Roam.View.Controls
                 // The picker fills the star column and the arrow sits in the auto column. The
                 // arrow's -10 top and bottom margins take 20 off its layout height, so the 20-size
                 // glyph does not make the row taller than the picker.
-                Grid grid = new Grid
+                return new Grid
                     {
                         ColumnDefinitions =
                             {
@@ -194,8 +194,6 @@ namespace Roam.View.Controls
                                 .SetGridColumn(1)
                         }
                     };
-
-                return grid;
             }
         }
 

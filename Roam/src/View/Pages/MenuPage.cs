@@ -196,10 +196,8 @@ namespace Roam.View.Pages
 
         private async Task<bool> ConfirmLogout()
         {
-            var logout = await _navigationService.DisplayAlert(AppResources.LogoutConfirmTitle,
+            return await _navigationService.DisplayAlert(AppResources.LogoutConfirmTitle,
                 AppResources.LogoutConfirmMessage, AppResources.LogoutConfirmYes, AppResources.LogoutConfirmNo);
-
-            return logout;
         }
 
         private async Task RunFullUpdateFormsAndData()

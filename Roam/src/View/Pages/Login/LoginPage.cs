@@ -139,10 +139,9 @@ namespace Roam.View.Pages.Login
         private Xamarin.Forms.View CheckingConfigView()
         {
             // Checking config progress bar
-            var connectingProgressBar = new ActivityViewControl(AppResources.PleaseWait)
+            return new ActivityViewControl(AppResources.PleaseWait)
                 .SetGridRow(1)
                 .Bind(IsVisibleProperty, "IsShowingBusy");
-            return connectingProgressBar;
 
         }
 
@@ -152,7 +151,7 @@ namespace Roam.View.Pages.Login
         /// </summary>
         private Grid OpenIdConnectView()
         {
-            var grid = new Grid
+            return new Grid
             {
                 BackgroundColor = Color.White,
                 Children =
@@ -192,7 +191,6 @@ namespace Roam.View.Pages.Login
                 }
             }.SetGridRow(1)
                 .Bind(IsVisibleProperty, "ShowOpenIdConnectView");
-            return grid;
         }
 
         /// <summary>
@@ -202,7 +200,7 @@ namespace Roam.View.Pages.Login
         /// </summary>
         private Grid BasicAuthView()
         {
-            var grid = new Grid
+            return new Grid
             {
                 RowDefinitions =
                 {
@@ -250,8 +248,6 @@ namespace Roam.View.Pages.Login
                     }
                 }
             };
-
-            return grid;
         }
     }
 }

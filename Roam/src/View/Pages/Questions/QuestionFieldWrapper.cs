@@ -72,7 +72,7 @@ namespace Roam.View.Pages.Questions
             // Icon is null. The icon binds to this wrapper rather than the inherited context. Its
             // -15 vertical margin cancels the 15 padding, so a large icon does not make the box
             // taller.
-            var grid = new Grid
+            return new Grid
             {
                 ColumnSpacing = 0,
                 ColumnDefinitions =
@@ -108,8 +108,6 @@ namespace Roam.View.Pages.Questions
                             .SetGridColumn(1)
                 }
             };
-
-            return grid;
         }
     }
 }

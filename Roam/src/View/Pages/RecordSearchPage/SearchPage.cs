@@ -37,7 +37,7 @@ namespace Roam.View.Pages.RecordSearchPage
 
             // The filter and search views are shown only online and the offline tile only offline,
             // all driven by the same IsOnline flag.
-            var mainStackLayout = new StackLayout
+            return new StackLayout
             {
                 Margin = new Thickness(20, 0, 20, 20),
                 Spacing = 20,
@@ -50,8 +50,6 @@ namespace Roam.View.Pages.RecordSearchPage
                     GetLoadingView().Bind(IsVisibleProperty, nameof(SearchPageModel.ShowLoading)),
                 }
             };
-
-            return mainStackLayout;
         }
 
         protected override void InitialiseAdditionalUwpToolbarItems()
