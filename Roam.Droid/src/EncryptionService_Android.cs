@@ -13,12 +13,12 @@ namespace Roam.Droid
     /// </summary>
     public class EncryptionService_Android : IEncryptionService
     {
-        public byte[] Encrypt(byte[] imageToEncrypt, string key)
+        public byte[] Encrypt(byte[] data, string key)
         {
             using (var aes = CreateAes(key))
             {
                 aes.GenerateIV();
-                var encrypted = aes.EncryptCbc(imageToEncrypt, aes.IV);
+                var encrypted = aes.EncryptCbc(data, aes.IV);
 
                 using (var stream = new MemoryStream())
                 {
@@ -29,11 +29,11 @@ namespace Roam.Droid
             }
         }
 
-        public byte[] Decrypt(byte[] imageToDecrypt, string key)
+        public byte[] Decrypt(byte[] encryptedData, string key)
         {
             using (var aes = CreateAes(key))
             {
-                return aes.DecryptCbc(imageToDecrypt[16..], imageToDecrypt[..16]);
+                return aes.DecryptCbc(encryptedData[16..], encryptedData[..16]);
             }
         }
 

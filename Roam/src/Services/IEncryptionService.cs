@@ -5,7 +5,7 @@ namespace Roam.Services
         /// <summary>
         /// The same key string must be passed to Decrypt.
         /// </summary>
-        byte[] Encrypt(byte[] imageToEncrypt, string key);
-        byte[] Decrypt(byte[] imageToDecrypt, string key);
+        byte[] Encrypt(byte[] data, string key);
+        byte[] Decrypt(byte[] encryptedData, string key);
     }
 }
