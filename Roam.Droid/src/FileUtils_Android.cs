@@ -151,7 +151,7 @@ namespace Roam.Droid
 
             if (largestSize > maxWidthHeight)
             {
-                float scaleRatio = largestSize / (float) maxWidthHeight;
+                float scaleRatio = largestSize / maxWidthHeight;
                 data = this.ResizeImage(imageData, scaleRatio);
             }
             else

@@ -150,7 +150,7 @@ namespace Roam.Droid
             base.OnActivityResult(requestCode, resultCode, data);
             
             // We receive a request code from starting the login screen
-            if (requestCode == 14803)
+            if (requestCode == OidcAuthenticationActivity.RequestCode)
                 OidcAuthenticationActivity.ProcessAuthenticationResult(resultCode, data);
         }
 
