@@ -123,8 +123,7 @@ namespace Roam.Droid
             if (extras != null && !extras.IsEmpty)
             {
                 // There may be data on why we're launching but it's up to the client to handle it
-                var notificationData = GetPushNotificationData(extras);
-                await app.HandleOpenPushNotification(notificationData);
+                await app.HandleOpenPushNotification(GetPushNotificationData(extras));
             }
         }
 

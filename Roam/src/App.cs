@@ -88,10 +88,7 @@ namespace Roam
 
             var serverUri = new Uri(webAppServerRestUrl);
 
-            bool canReachServerAddress =
-                await CrossConnectivity.Current.IsRemoteReachable(serverUri, TimeSpan.FromMilliseconds(5000));
-
-            return canReachServerAddress;
+            return await CrossConnectivity.Current.IsRemoteReachable(serverUri, TimeSpan.FromMilliseconds(5000));
         }
 
         /// <summary>
@@ -596,8 +593,7 @@ namespace Roam
             // Configuration fetch failures go to ExceptionHandler rather than up to the caller.
             await ExceptionHandler.Run(async () =>
             {
-                string restUrl = DB.GetServerRestUrl();
-                await _mobileConfigService.Value.GetConfiguration(restUrl);
+                await _mobileConfigService.Value.GetConfiguration(DB.GetServerRestUrl());
             });
         }
 
