@@ -61,8 +61,9 @@ namespace Roam.Tests
             OnMain(() => { welcome.ServerAddressCommand.Execute(null); return 0; });
             var page = await WaitForPage<ServerAddressPage>();
 
-            OnMain(() => { page.ServerAddress = "not an address"; page.SubmitCommand.Execute(null); return 0; });
-            await WaitFor(() => Alerts.Any(a => a.Message == AppResources.InvalidServerAddress), "the invalid address alert");
+            OnMain(() => page.ServerAddress = "not an address");
+            await Run(page.SubmitCommand);
+            Assert.Contains(Alerts, a => a.Message == AppResources.InvalidServerAddress);
             Assert.Same(page, ShownPage());
             Assert.Null(App.DB.GetServerUrl());
 
