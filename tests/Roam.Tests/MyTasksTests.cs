@@ -111,8 +111,8 @@ namespace Roam.Tests
             });
 
             OnMain(() => { model.RefreshCommand.Execute(null); return 0; });
-            await WaitFor(() => !model.IsOnline && model.TileCellViewModels.Count() == 1, "the tile of the record on this device");
-            Assert.Equal(record.Id, model.TileCellViewModels.Single().RecordId);
+            await WaitFor(() => !model.IsOnline && model.TileCellViewModels.Count() == 1 && model.TileCellViewModels.Single().RecordId == record.Id,
+                "the tile of the record on this device");
         });
 
         [Fact]
