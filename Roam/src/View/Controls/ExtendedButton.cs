@@ -7,8 +7,8 @@ namespace Roam.View.Controls
     {
         public ExtendedButton() { }
 
-        Trigger currentEnabledStyleTrigger;
-        Trigger currentDisabledStyleTrigger;
+        private Trigger _currentEnabledStyleTrigger;
+        private Trigger _currentDisabledStyleTrigger;
 
         public static readonly BindableProperty EnabledStyleProperty =
             BindableProperty.Create(
@@ -33,9 +33,9 @@ namespace Roam.View.Controls
                 // GetEnabledStyleTrigger reads EnabledStyle once and the Setter keeps that style.
                 SetValue(EnabledStyleProperty, value);
                 var enabledStyleTrigger = GetEnabledStyleTrigger();
-                Triggers.Remove(currentEnabledStyleTrigger);
+                Triggers.Remove(_currentEnabledStyleTrigger);
                 Triggers.Add(enabledStyleTrigger);
-                currentEnabledStyleTrigger = enabledStyleTrigger;
+                _currentEnabledStyleTrigger = enabledStyleTrigger;
                 OnPropertyChanged(nameof(EnabledStyle));
             }
         }
@@ -59,9 +59,9 @@ namespace Roam.View.Controls
 
                 SetValue(DisabledStyleProperty, value);
                 var disabledStyleTrigger = GetDisabledStyleTrigger();
-                Triggers.Remove(currentDisabledStyleTrigger);
+                Triggers.Remove(_currentDisabledStyleTrigger);
                 Triggers.Add(disabledStyleTrigger);
-                currentDisabledStyleTrigger = disabledStyleTrigger;
+                _currentDisabledStyleTrigger = disabledStyleTrigger;
                 OnPropertyChanged(nameof(DisabledStyle));
             }
         }
