@@ -216,11 +216,12 @@ namespace Roam.View.Pages.Fields.Subform
         public void Refresh()
         {
             // The stored dirty flag is read only while the local one is false, so a locally set
-            // true is never overwritten. Records are reloaded only when dirty.
+            // true is never overwritten; a value not stored yet is clean. Records are reloaded
+            // only when dirty.
             if (!RecordValue.IsDirty)
             {
                 var recordValueById = _repository.GetRecordValueById(RecordValue.Id);
-                RecordValue.IsDirty = recordValueById.IsDirty;
+                RecordValue.IsDirty = recordValueById?.IsDirty ?? false;
             }
 
             if (RecordValue.IsDirty)
