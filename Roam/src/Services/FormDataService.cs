@@ -148,8 +148,12 @@ namespace Roam.Services
             try
             {
                 _isUpdating = true;
+                // Settings and forms are committed together, so a failed full download keeps the
+                // stored forms.
+                _repository.BeginTransaction();
                 var config = await Task.Run(UpdateSettings);
                 await Task.Run(() => UpdateForms(forceFullUpdate: false));
+                _repository.CommitTransaction();
                 // Not awaited on purpose. The method returns once forms are updated and the data
                 // phase keeps running. _isUpdating stays true until that phase clears it.
                 RunDataUpdateInBackground(config, exceptionHandler);
@@ -158,6 +162,7 @@ namespace Roam.Services
             {
                 // Cleared only on failure. On success the background task owns the flag and clears
                 // it when it finishes.
+                _repository.RollbackTransaction();
                 DisableUpdating();
                 await exceptionHandler(e);
             }
@@ -311,8 +316,8 @@ namespace Roam.Services
 
             var isSubform = false;
 
-            // Everything is wiped before the full download. This only stays consistent inside the
-            // transaction when called from RunUpdateFormsAndData.
+            // Everything is wiped before the full download; the caller's transaction restores it if
+            // the download fails.
             _repository.DeleteExisitingFormDefinitionData();
 
             var processedFormIds = new HashSet<string>();
@@ -603,7 +608,9 @@ namespace Roam.Services
                 semaphore.Release();
                 return downloadResult;
             }
-            catch (OperationCanceledException) //If the task was cancelled manually, we do not want to re-throw the exception.
+            // A cancellation that the shared token did not cause, such as a request timeout, is a
+            // failure like any other.
+            catch (OperationCanceledException) when (cts.IsCancellationRequested) //If the task was cancelled manually, we do not want to re-throw the exception.
             {
                 return null;
             }
