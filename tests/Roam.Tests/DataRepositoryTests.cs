@@ -68,10 +68,18 @@ namespace Roam.Tests
         [Fact]
         public void ConditionIsEvaluatedAgainstTheStoredRecord()
         {
-            var record = SaveRecord(SaveForm(), "North", null);
+            var form = SaveForm();
+            var record = SaveRecord(form, "North", null);
 
             Assert.True(_repository.IsConditionTrue(record.Id, Condition.FromXml(@"<Condition lhs=""bms_site"" op=""eq"" type=""text"" rhs=""north""/>")));
             Assert.False(_repository.IsConditionTrue(record.Id, Condition.FromXml(@"<Condition lhs=""bms_site"" op=""eq"" type=""text"" rhs=""South""/>")));
+
+            // Comparing with another field by "in" gives the same answer for values held in memory.
+            var sameSite = SaveRecord(form, "North", "north");
+            var values = _repository.GetFields("F" + _id).Select(f => _repository.GetRecordValue(sameSite, f)).ToList();
+            var attribute = Condition.FromXml(@"<Condition lhs=""bms_site"" op=""in"" type=""attrib"" rhs=""bms_due""/>");
+            Assert.True(_repository.IsConditionTrue(sameSite.Id, attribute));
+            Assert.True(_repository.IsConditionTrue(sameSite.Id, values, attribute));
         }
 
         [Fact]

@@ -39,11 +39,14 @@ namespace Roam.Conditions
 
             switch (conditionOperator)
             {
+                // In and Contains compare as the query's LIKE with the other field's value does,
+                // which holds no wildcard: equal, ignoring case.
                 case ConditionOperator.Eq:
+                case ConditionOperator.In:
+                case ConditionOperator.Contains:
                     return recordValue == rhsValue;
                 case ConditionOperator.Ne:
                     return recordValue != rhsValue;
-                // Only Eq and Ne are supported. Any other operator throws.
                 default:
                     throw new InvalidOperationException("Not supported");
             }

@@ -315,14 +315,26 @@ namespace Roam.Data.QueryBuilder
         {
             if (value is string)
             {
-                // Double quotes are doubled so the value stays one quoted token; other values are
-                // inlined via ToString as they are.
+                // Double quotes are doubled so the value stays one quoted token.
                 var escaped = value.ToString().Replace("\"", "\"\"");
                 return LikeOperators.Contains(equalityOperator) ? $"\"%{escaped}%\"" : $"\"{escaped}\"";
             }
 
-            
-            return value?.ToString();
+            // Other values are written as the connection stores them: enums as their number, dates
+            // as ticks and numbers in the invariant culture.
+            switch (value)
+            {
+                case Enum enumValue:
+                    return Convert.ToInt64(enumValue).ToString();
+                case DateTime dateTime:
+                    return dateTime.Ticks.ToString();
+                case DateTimeOffset dateTimeOffset:
+                    return dateTimeOffset.UtcTicks.ToString();
+                case IFormattable number:
+                    return number.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
+                default:
+                    return value?.ToString();
+            }
         }
         
         private static string GetOperator(EqualityOperator equalityOperator)
