@@ -156,14 +156,12 @@ namespace Roam.View.Pages.Fields.TemplateBased
 
         public double MaxScore
         {
-            // Throws when QuestionnaireData is null or has no "max", since a null token cannot be
-            // cast to a non-nullable double.
-            get => (double) QuestionnaireData?["max"];
+            // A questionnaire with no "max" yet has a maximum of 0.
+            get => (double?) QuestionnaireData?["max"] ?? 0;
             set
             {
-                // Compares against the current value, so this setter also throws while "max" is
-                // missing.
-                if (MaxScore == value)
+                // Compares against the stored value, so a missing "max" is stored even when it is 0.
+                if ((double?) QuestionnaireData["max"] == value)
                 {
                     return;
                 }
