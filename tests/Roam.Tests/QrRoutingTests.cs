@@ -9,7 +9,8 @@ using Xunit;
 namespace Roam.Tests
 {
     /// <summary>
-    /// The search tab's QR item: scanned new and open links, and a link to no searchable form.
+    /// The search tab's QR item: scanned new and open links, a link to no searchable form and a code
+    /// that is no link.
     /// </summary>
     public class QrRoutingTests : AppTest
     {
@@ -32,11 +33,19 @@ namespace Roam.Tests
             Assert.Equal("F_SITE_0002", OnMain(() => form.Model.RecordData.ServerId));
             form = await Scan(page, "alvovex-roam://open/F_SITE?SITE_CODE=SIT-0003");
             Assert.Equal("F_SITE_0003", OnMain(() => form.Model.RecordData.ServerId));
+            // The server no longer holds this record's signature: the record opens without it.
+            form = await Scan(page, "alvovex-roam://open/F_INSPECT?UniqueId=F_INSPECT_0002");
+            Assert.Equal("F_INSPECT_0002", OnMain(() => form.Model.RecordData.ServerId));
 
             await CloseRecord();
-            Environment.SetEnvironmentVariable("ROAM_QRCODE", "alvovex-roam://open/F_NONE?UniqueId=1");
-            OnMain(() => { page.GetToolbarItems()[0].OnTapCommand.Execute(null); return 0; });
-            await WaitFor(() => Alerts.Any(a => a.Message == AppResources.SearchNoResults), "the bad link alert", 20);
+            // A link to no searchable form, and a code that is no link, each get the alert.
+            foreach (var code in new[] { "alvovex-roam://open/F_NONE?UniqueId=1", "Site 12" })
+            {
+                var shown = Alerts.Count(a => a.Message == AppResources.SearchNoResults);
+                Environment.SetEnvironmentVariable("ROAM_QRCODE", code);
+                OnMain(() => { page.GetToolbarItems()[0].OnTapCommand.Execute(null); return 0; });
+                await WaitFor(() => Alerts.Count(a => a.Message == AppResources.SearchNoResults) > shown, "the bad link alert", 20);
+            }
         });
 
         internal static async Task<SearchPage> ShowSearchTab()

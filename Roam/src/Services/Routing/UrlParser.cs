@@ -15,11 +15,7 @@ namespace Roam.Services.Routing
             , ISearchService searchService = null
             , ITransientRecordService transientRecordService = null)
         {
-            // The Uri constructor throws on a malformed string, so such a link never reaches the
-            // error result below.
-            var newUri = new Uri(url);
-
-            if (newUri.Segments.Length != 2)
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var newUri) || newUri.Segments.Length != 2)
             {
                 return UrlParserResult.Error("Malformed URL: " + url);
             }

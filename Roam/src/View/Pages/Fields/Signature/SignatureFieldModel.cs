@@ -203,7 +203,8 @@ namespace Roam.View.Pages.Fields.Signature
 
         /// <summary>
         /// Called from the constructor without being awaited, so Data may arrive after the model is
-        /// built. Online images come from the service, and local ones come from local storage.
+        /// built. Online images come from the service, and local ones come from local storage. A
+        /// failed load is logged and leaves Data empty.
         /// </summary>
         private async void LoadSignatureData()
         {
@@ -211,9 +212,16 @@ namespace Roam.View.Pages.Fields.Signature
 
             if (Signature.Data == null)
             {
-                Signature.Data = Signature.IsOnline
-                    ? await _transientRecordService.GetImage(Signature.FileId, isThumbnail: false)
-                    : _repository.LoadPhotoData(Signature.FileId, thumbnail: false);
+                try
+                {
+                    Signature.Data = Signature.IsOnline
+                        ? await _transientRecordService.GetImage(Signature.FileId, isThumbnail: false)
+                        : _repository.LoadPhotoData(Signature.FileId, thumbnail: false);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, ex.Message);
+                }
             }
         }
 
